@@ -1,0 +1,3 @@
+namespace ObnoTec;
+
+public delegate void Handler<T>(object sender, Args<T> e);

@@ -1,0 +1,7 @@
+namespace ObnoTec.Communication
+{
+    public interface IDeviceService
+	{
+        void Sync(BaseBluetoothDevice device);
+    }
+}

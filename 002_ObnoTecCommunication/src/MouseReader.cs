@@ -1,0 +1,12 @@
+namespace ObnoTec.Communication
+{
+    public class MouseReader : BaseReader
+	{
+
+        public MouseReader()
+            : base()
+        {
+
+        }
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace ObnoTec.Data
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class IgnoreAttribute : Attribute
+    {
+        public IgnoreAttribute()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer;
+
+public enum EncryptionType
+{
+   None,
+   RC4Legacy,
+   SQLCipher,
+   EncryptedUnknown
+}

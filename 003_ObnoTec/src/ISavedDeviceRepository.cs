@@ -1,0 +1,8 @@
+using ObnoTec.Models;
+
+namespace ObnoTec;
+
+public interface ISavedDeviceRepository : IRepository<SavedDevice>
+{
+   SavedDevice GetByAddress(ulong address);
+}

@@ -1,0 +1,8 @@
+namespace ObnoTec.Models;
+
+public enum GraphMarkerType
+{
+   Marker,
+   Artifact,
+   None = 999
+}

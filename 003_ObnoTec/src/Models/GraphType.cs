@@ -1,0 +1,7 @@
+namespace ObnoTec.Models;
+
+public enum GraphType
+{
+   Line = 0x00,
+   Filled = 0x01
+}

@@ -1,0 +1,8 @@
+namespace ObnoTec.Models.Sessions;
+
+public enum Difficulty
+{
+   Easy,
+   Medium,
+   Hard
+}

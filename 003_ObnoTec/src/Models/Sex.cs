@@ -1,0 +1,7 @@
+namespace ObnoTec.Models;
+
+public enum Sex
+{
+   Male = 0,
+   Female = 1
+}

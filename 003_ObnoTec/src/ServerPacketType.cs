@@ -1,0 +1,8 @@
+namespace ObnoTec;
+
+public enum ServerPacketType
+{
+   Ping,
+   Success,
+   Failure,
+}

@@ -1,0 +1,20 @@
+/*
+ * Code-behind for the About window; the constructor only loads the XAML with its single Close
+ * button.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ObnoTec.Views
+{
+    /// <summary>
+    /// Interaction logic for AboutView.xaml
+    /// </summary>
+    public partial class AboutView : Window
+    {
+        public AboutView()
+        {
+            InitializeComponent();
+        }
+    }
+}
