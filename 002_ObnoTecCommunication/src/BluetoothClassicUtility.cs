@@ -221,7 +221,7 @@ namespace ObnoTec.Communication
                             {
                                 using (var client = new BluetoothClient())
                                 {
-                                    discoveredDevices = client.DiscoverDevices().Where(x => x.ClassOfDevice.Device == DeviceClass.Health).ToArray().Select(x => (Name: x.DeviceName, Address: x.DeviceAddress.ToUInt64())).ToArray();
+                                    discoveredDevices = client.DiscoverDevices().Where(x => x.ClassOfDevice.Device == DeviceClass.Medical).ToArray().Select(x => (Name: x.DeviceName, Address: x.DeviceAddress.ToUInt64())).ToArray();
                                 }
                             }
                             catch (PlatformNotSupportedException)

@@ -1,5 +1,4 @@
 using ObnoTec.Communication;
-using ObnoTec.Communication.Misc;
 
 namespace ObnoTec.Communication
 {

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Security.Cryptography;
 
 namespace ObnoTec.Communication
 {
@@ -221,7 +220,7 @@ namespace ObnoTec.Communication
             }
             else
             {
-                result.DeviceType = DeviceType.Unknow;
+                result.DeviceType = DeviceType.Unknown;
             }
             return result;
         }

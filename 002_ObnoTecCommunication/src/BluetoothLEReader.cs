@@ -33,12 +33,12 @@ namespace ObnoTec.Communication
         private readonly SemaphoreSlim _writeSemaphoreLv3 = new SemaphoreSlim(1);
 
         private readonly TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> _chaRcv_OnValueChanged;
-        private readonly BluetoothLEDevice _bluetoothDevice;
+        private readonly Windows.Devices.Bluetooth.BluetoothLEDevice _bluetoothDevice;
         private readonly GattDeviceService _gattService;
         private DateTime _lastName;
 
         public BluetoothLEReader(
-            BluetoothLEDevice device,
+            Windows.Devices.Bluetooth.BluetoothLEDevice device,
             GattDeviceService service,
             GattCharacteristic chaRcv,
             GattCharacteristic chaWrt,

@@ -44,7 +44,7 @@ namespace ObnoTec.Communication
             {
                 while (reader.TryRead(out var advertisementAddress))
                 {
-                    BluetoothLEDevice device = await BluetoothLEDevice.FromBluetoothAddressAsync(advertisementAddress);
+                    Windows.Devices.Bluetooth.BluetoothLEDevice device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(advertisementAddress);
                     if (device is object && !string.IsNullOrEmpty(device.Name))
                     {
                         _deviceCache[device.BluetoothAddress] = device.Name;

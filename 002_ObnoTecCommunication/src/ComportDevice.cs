@@ -28,7 +28,7 @@ namespace ObnoTec.Communication
         public bool IsBluetooth { get; private set; }
 
         public ComportDevice(string name, bool isBluetooth)
-            : base(DeviceKind.Local)
+            : base(DeviceKind.Comport)
         {
             this.Name = name;
 

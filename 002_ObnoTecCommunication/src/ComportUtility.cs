@@ -1,4 +1,3 @@
-using ObnoTec.Property;
 
 using System;
 using System.Collections.Generic;
@@ -8,15 +7,9 @@ using System.Management;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Windows.Media.Devices;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Runtime.ExceptionServices;
-using Windows.Devices.Enumeration;
-using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Foundation;
-using Windows.Storage.Streams;
-using Windows.Devices.Bluetooth;
 using InTheHand.Net.Sockets;
 using Microsoft.Win32;
 

@@ -1,5 +1,3 @@
-using ObnoTec.Property;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -222,21 +220,21 @@ namespace ObnoTec.Communication
         {
             var common = clinicalModes[mode];
             if (common == CommonMode.EmgCustom)
-                return EmgEtsStim.Emg;
+                return EmgEtsStim.EMG;
             if (common == CommonMode.EtsCustom)
-                return EmgEtsStim.Ets;
+                return EmgEtsStim.ETS;
             if (common == CommonMode.StimCustom)
-                return EmgEtsStim.Stim;
+                return EmgEtsStim.ESTIM;
             var p = Programs.Program.GetProgram(mode, program);
             if (p == null)
-                return EmgEtsStim.Emg;
+                return EmgEtsStim.EMG;
             bool etsf = p.Phases.Any(pp => pp.Type == PhaseType.Ets);
             if (etsf)
-                return EmgEtsStim.Ets;
+                return EmgEtsStim.ETS;
             bool stimf = p.Phases.Any(pp => pp.Type != PhaseType.Emg);
             if (stimf)
-                return EmgEtsStim.Stim;
-            return EmgEtsStim.Emg;
+                return EmgEtsStim.ESTIM;
+            return EmgEtsStim.EMG;
         }
 
         public static DeviceMode PhaseTypeToMode(CurrentPhaseType phaseType)

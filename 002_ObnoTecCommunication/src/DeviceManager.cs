@@ -641,7 +641,7 @@ namespace ObnoTec.Communication
 										// updating name
 										if (newDevice.HasName)
 										{
-											device.VmlId = newDevice.VmlId;
+											device.NorvovioId = newDevice.NorvovioId;
 											device.Name = newDevice.Name;
 											device.DeviceType = newDevice.DeviceType;
 										}
@@ -736,7 +736,7 @@ namespace ObnoTec.Communication
 
 				if (devices.Count > 0)
 				{
-					Device.State = HasUsbStick ? DeviceState.Ready : DeviceState.NoUsbStick;
+					Device.State = HasUsbStick ? DeviceState.NotConnected : DeviceState.NoUsbStick;
 					foreach (var device in devices)
 					{
 						try
@@ -783,7 +783,7 @@ namespace ObnoTec.Communication
 						}
 					}
 					IsConnected = false;
-					Device.Reset(HasUsbStick ? DeviceState.Ready : DeviceState.NoUsbStick);
+					Device.Reset(HasUsbStick ? DeviceState.NotConnected : DeviceState.NoUsbStick);
 				}
 				else
 				{
@@ -819,6 +819,7 @@ namespace ObnoTec.Communication
 						IsBluetooth = device.Connection is BluetoothClassicReader
 							|| device.Connection is BluetoothLEReader;
 						IsConnected = true;
+						Execute.OnUIThread(() => Devices.Add(device));
 						lock (connectionLocker)
 						{
 							d.IsConnecting = false;
@@ -870,6 +871,7 @@ namespace ObnoTec.Communication
 				{
 					this.Device.Connection = null;
 					d.IsConnected = false;
+					Execute.OnUIThread(() => Devices.Remove(device));
 				}
 			}
 		}

@@ -1,88 +1,104 @@
 namespace ObnoTec.Communication;
 
+using System.Collections.Generic;
+
 public static class DeviceTypeUtility {
     public static string GetDeviceName(DeviceType type) {
-        if (type == DeviceType.ETS) return "ETS";
-        if (type == DeviceType.PELVIC_OLD) return "Simplex (old)";
-        if (type == DeviceType.SIMPLEX) return "Simplex";
-        if (type == DeviceType.GARRITIA_COACH) return "Garritia EMG Coach";
-        if (type == DeviceType.PERITONE) return "LANMETRA Peritone";
-        if (type == DeviceType.MYOPLUS_PRO) return "MyoPlus Pro";
-        if (type == DeviceType.MYOPLUS2_PRO) return "MyoPlus2 Pro";
-        if (type == DeviceType.MYOPLUS4_PRO) return "MyoPlus4 Pro";
-        if (type == DeviceType.PELVIC_I_PRO) return "MyoPlus Pro";
-        if (type == DeviceType.PELVIC_II_PRO) return "MyoPlus2 Pro";
-        if (type == DeviceType.PELVIC_IV_PRO) return "MyoPlus4 Pro";
-        if (type == DeviceType.VALNERO_1) return "Valnero ETS 1";
-        if (type == DeviceType.VALNERO_2) return "Valnero ETS 2";
-        if (type == DeviceType.VALNERO_4) return "Valnero ETS 4";
-        if (type == DeviceType.DENOVO_PRO) return "DeNovo4 Pro";
-        if (type == DeviceType.SIMPLEX_PRO) return "Simplex Pro";
-        if (type == DeviceType.GARRITIA_COACH_PRO) return "Garritia EMG Coach Pro";
-        if (type == DeviceType.PERITONE_PRO) return "LANMETRA Peritone Pro";
+        if (type == DeviceType.Ets) return "ETS";
+        if (type == DeviceType.SimplexLegacy) return "Simplex (old)";
+        if (type == DeviceType.Simplex) return "Simplex";
+        if (type == DeviceType.EmgCoach) return "Garritia EMG Coach";
+        if (type == DeviceType.Peritone) return "LANMETRA Peritone";
+        if (type == DeviceType.MyoPlus1Pro) return "MyoPlus Pro";
+        if (type == DeviceType.MyoPlus2Pro) return "MyoPlus2 Pro";
+        if (type == DeviceType.MyoPlus4Pro) return "MyoPlus4 Pro";
+        if (type == DeviceType.MyoPlusProSM) return "MyoPlus Pro";
+        if (type == DeviceType.MyoPlusPro2SM) return "MyoPlus2 Pro";
+        if (type == DeviceType.MyoPlusPro4SM) return "MyoPlus4 Pro";
+        if (type == DeviceType.IntelectETS1) return "Valnero ETS 1";
+        if (type == DeviceType.IntelectETS2) return "Valnero ETS 2";
+        if (type == DeviceType.IntelectETS4) return "Valnero ETS 4";
+        if (type == DeviceType.Dnv4Pro) return "DeNovo4 Pro";
+        if (type == DeviceType.SimplexPro) return "Simplex Pro";
+        if (type == DeviceType.EmgCoachPro) return "Garritia EMG Coach Pro";
+        if (type == DeviceType.PeritonePro) return "LANMETRA Peritone Pro";
         return type.ToString();
     }
 
     public static DeviceType DeviceIdToType(string id) {
-        if (id == "pel120p") return DeviceType.PELVIC_I_PRO;
-        if (id == "pel220p") return DeviceType.PELVIC_II_PRO;
-        if (id == "pel420p") return DeviceType.PELVIC_IV_PRO;
-        if (id == "myo120p") return DeviceType.MYOPLUS_PRO;
-        if (id == "myo120") return DeviceType.MYOPLUS;
-        if (id == "myo220p") return DeviceType.MYOPLUS2_PRO;
-        if (id == "myo220") return DeviceType.MYOPLUS2;
-        if (id == "myo420p") return DeviceType.MYOPLUS4_PRO;
-        if (id == "myo420") return DeviceType.MYOPLUS4;
-        if (id == "ctt120p") return DeviceType.VALNERO_1;
-        if (id == "ctt220p") return DeviceType.VALNERO_2;
-        if (id == "ctt420p") return DeviceType.VALNERO_4;
-        if (id == "vsm") return DeviceType.SPORT;
-        if (id == "vsm420p") return DeviceType.SPORT;
-        if (id == "ecs323p") return DeviceType.LANMETRA;
-        if (id == "oph120p") return DeviceType.GARRITIA;
-        if (id == "ess102") return DeviceType.SIMPLEX;
-        if (id == "oph102") return DeviceType.GARRITIA_COACH;
-        if (id == "nen102") return DeviceType.PERITONE;
-        if (id == "ess102p") return DeviceType.SIMPLEX_PRO;
-        if (id == "oph102p") return DeviceType.GARRITIA_COACH_PRO;
-        if (id == "nen102p") return DeviceType.PERITONE_PRO;
-        if (id == "dnv420p") return DeviceType.DENOVO_PRO;
-        return DeviceType.NA;
+        if (id == "pel120p") return DeviceType.MyoPlusProSM;
+        if (id == "pel220p") return DeviceType.MyoPlusPro2SM;
+        if (id == "pel420p") return DeviceType.MyoPlusPro4SM;
+        if (id == "myo120p") return DeviceType.MyoPlus1Pro;
+        if (id == "myo120") return DeviceType.MyoPlus;
+        if (id == "myo220p") return DeviceType.MyoPlus2Pro;
+        if (id == "myo220") return DeviceType.MyoPlus2;
+        if (id == "myo420p") return DeviceType.MyoPlus4Pro;
+        if (id == "myo420") return DeviceType.MyoPlus4;
+        if (id == "ctt120p") return DeviceType.IntelectETS1;
+        if (id == "ctt220p") return DeviceType.IntelectETS2;
+        if (id == "ctt420p") return DeviceType.IntelectETS4;
+        if (id == "vsm") return DeviceType.MyoPlus4Sports;
+        if (id == "vsm420p") return DeviceType.MyoPlus4Sports;
+        if (id == "ecs323p") return DeviceType.Lanmetra;
+        if (id == "oph120p") return DeviceType.Garritia;
+        if (id == "ess102") return DeviceType.Simplex;
+        if (id == "oph102") return DeviceType.EmgCoach;
+        if (id == "nen102") return DeviceType.Peritone;
+        if (id == "ess102p") return DeviceType.SimplexPro;
+        if (id == "oph102p") return DeviceType.EmgCoachPro;
+        if (id == "nen102p") return DeviceType.PeritonePro;
+        if (id == "dnv420p") return DeviceType.Dnv4Pro;
+        return DeviceType.Unknown;
     }
 
     public static int GetChannelCount(DeviceType type) {
         switch (type) {
-            case DeviceType.PELVIC_OLD:
-            case DeviceType.MINI:
-            case DeviceType.MYOPLUS:
-            case DeviceType.MYOPLUS_PRO:
-            case DeviceType.PELVIC_I_PRO:
-            case DeviceType.LANMETRA:
-            case DeviceType.SIMPLEX:
-            case DeviceType.GARRITIA:
-            case DeviceType.GARRITIA_COACH:
-            case DeviceType.PERITONE:
+            case DeviceType.SimplexLegacy:
+            case DeviceType.Mini:
+            case DeviceType.MyoPlus:
+            case DeviceType.MyoPlus1Pro:
+            case DeviceType.MyoPlusProSM:
+            case DeviceType.Lanmetra:
+            case DeviceType.Simplex:
+            case DeviceType.Garritia:
+            case DeviceType.EmgCoach:
+            case DeviceType.Peritone:
                 return 1;
-            case DeviceType.SIMPLEX_PRO:
-            case DeviceType.GARRITIA_COACH_PRO:
-            case DeviceType.PERITONE_PRO:
+            case DeviceType.SimplexPro:
+            case DeviceType.EmgCoachPro:
+            case DeviceType.PeritonePro:
                 return 2;
-            case DeviceType.MYOPLUS4:
-            case DeviceType.DNIV:
-            case DeviceType.MYOPLUS4_PRO:
-            case DeviceType.SPORT_PRO:
-            case DeviceType.VALNERO_4:
-            case DeviceType.SPORT:
-            case DeviceType.PELVIC_IV_PRO:
-            case DeviceType.DENOVO_PRO:
+            case DeviceType.MyoPlus4:
+            case DeviceType.Dniv:
+            case DeviceType.MyoPlus4Pro:
+            case DeviceType.SportPro:
+            case DeviceType.IntelectETS4:
+            case DeviceType.MyoPlus4Sports:
+            case DeviceType.MyoPlusPro4SM:
+            case DeviceType.Dnv4Pro:
                 return 4;
             default:
                 return 2;
         }
     }
 
+    // The device generation that can report its type (packet 0x62) and sends the Pro packet set.
+    private static readonly HashSet<DeviceType> proGeneration = new HashSet<DeviceType> {
+        DeviceType.MyoPlus1Pro, DeviceType.MyoPlus2Pro, DeviceType.MyoPlus4Pro, DeviceType.MyoPlusProSM,
+        DeviceType.MyoPlusPro2SM, DeviceType.MyoPlusPro4SM, DeviceType.IntelectETS1, DeviceType.IntelectETS2,
+        DeviceType.IntelectETS4, DeviceType.Dnv4Pro, DeviceType.Simplex, DeviceType.SimplexPro, DeviceType.EmgCoach,
+        DeviceType.EmgCoachPro, DeviceType.Peritone, DeviceType.PeritonePro, DeviceType.MyoPlus4Sports,
+        DeviceType.SportPro, DeviceType.EtsPro, DeviceType.Lanmetra, DeviceType.Garritia, DeviceType.MyoTrac,
+        DeviceType.MyoWalk,
+    };
+
+    public static bool IsProGeneration(DeviceType type) {
+        return proGeneration.Contains(type);
+    }
+
     public static bool ShouldRequestId(DeviceType type) {
-        return type >= DeviceType.MYOPLUS_PRO && type != DeviceType.MYOTRAC && type != DeviceType.MYO_WALK;
+        return IsProGeneration(type) && type != DeviceType.MyoTrac && type != DeviceType.MyoWalk;
     }
 
     public static void CheckDeviceType(Device device, byte[] buffer, int offset) {
@@ -90,22 +106,22 @@ public static class DeviceTypeUtility {
         var deviceIdBit = (buffer[offset + 2] & 0xF0) >> 4;
         if (device.DeviceTypeFromPacket)
             return; // device type determined from 'ReadDeviceType'
-        if (device.Type == DeviceType.ETS && deviceIdBit == 10)
+        if (device.Type == DeviceType.Ets && deviceIdBit == 10)
             return;  // Simplex has type ETS until device type packet is read
         if (command >= 0xE && command <= 0x1A) {
             // Status packet
             if (command == 0x12 && buffer[offset + 6] == 0x00 && buffer[offset + 7] == 0x00 && buffer[offset + 8] == 0x00) {
-                device.Type = DeviceType.PELVIC_OLD;
+                device.Type = DeviceType.SimplexLegacy;
             }
-            else if (device.Type != DeviceType.PELVIC_OLD) {
-                device.Type = DeviceType.ETS;
+            else if (device.Type != DeviceType.SimplexLegacy) {
+                device.Type = DeviceType.Ets;
             }
         }
-        else if (device.Type < DeviceType.MYOPLUS_PRO && command >= 0x28 && command <= 0x2D) {
+        else if (!IsProGeneration(device.Type) && command >= 0x28 && command <= 0x2D) {
             // Show MyoPlus2 Pro when ReadDeviceType is not supported
-            device.Type = DeviceType.MYOPLUS2_PRO;
+            device.Type = DeviceType.MyoPlus2Pro;
         }
-        else if (device.Type < DeviceType.MYOPLUS_PRO || command < 0x1D || command > 0x27) {
+        else if (!IsProGeneration(device.Type) || command < 0x1D || command > 0x27) {
             if ((deviceIdBit & 12) == 0 || (command >= 0x28 && command <= 0x2D)) {
                 if (command == 0x02) {
                     device.Type = ReadProDeviceType(buffer[offset + 8]);
@@ -119,10 +135,10 @@ public static class DeviceTypeUtility {
                 else if (command == 0x2b) {
                     device.Type = ReadProDeviceType(buffer[offset + 7]);
                 }
-                else if (device.Type < DeviceType.MYOPLUS_PRO) {
+                else if (!IsProGeneration(device.Type)) {
                     // Show MyoPlus2 Pro when ReadDeviceType is not supported and not enough data received
                     if (device.DeviceTypeCounter <= 0) {
-                        device.Type = DeviceType.MYOPLUS2_PRO;
+                        device.Type = DeviceType.MyoPlus2Pro;
                     }
                     else {
                         device.DeviceTypeCounter--;
@@ -131,18 +147,18 @@ public static class DeviceTypeUtility {
             }
             else if (command < 0x28) {
                 if (command == 0x1e && buffer[offset + 7] >= 0xc9 && buffer[offset + 7] <= 0xcc) {
-                    device.Type = (buffer[offset + 7] == 0xc9 ? DeviceType.BRAVO_I : DeviceType.BRAVO_II);
+                    device.Type = (buffer[offset + 7] == 0xc9 ? DeviceType.SineBravo : DeviceType.DuoBravo);
                 }
                 if (deviceIdBit == 8 || deviceIdBit == 9) {
                     // 0xFF00 is used before April 2009
                     if (command <= 0x07 && ReadShort(buffer, offset + 5, true) == 0xFF00) {
-                        device.Type = DeviceType.PELVIC_OLD;
+                        device.Type = DeviceType.SimplexLegacy;
                     }
                 }
                 if (deviceIdBit == 5) {
                     device.Type = ReadBravoDeviceType(device.Type, buffer, offset);
                 }
-                else if (deviceIdBit != 13 || command < 30 || command > 39 || (device.Type != DeviceType.BRAVO_I && device.Type != DeviceType.BRAVO_II)) {
+                else if (deviceIdBit != 13 || command < 30 || command > 39 || (device.Type != DeviceType.SineBravo && device.Type != DeviceType.DuoBravo)) {
                     device.Type = DeviceIdToDeviceType(device.Type, deviceIdBit);
                 }
             }
@@ -152,24 +168,24 @@ public static class DeviceTypeUtility {
     private static DeviceType DeviceIdToDeviceType(DeviceType current, int deviceId) {
         switch (deviceId) {
             case 6:
-                return DeviceType.DNIV;
+                return DeviceType.Dniv;
             case 13:
-                return DeviceType.MYOPLUS2;
+                return DeviceType.MyoPlus2;
             case 14:
-                return DeviceType.MYOPLUS4;
+                return DeviceType.MyoPlus4;
             case 15:
-                return DeviceType.DNII;
+                return DeviceType.Dnii;
             case 10:
-                return DeviceType.MYOPLUS;
+                return DeviceType.MyoPlus;
             case 11:
             case 12:
-                return DeviceType.MINI;
+                return DeviceType.Mini;
             case 8:
             case 9:
-                if (current != DeviceType.PELVIC_OLD) {
-                    return DeviceType.ETS;
+                if (current != DeviceType.SimplexLegacy) {
+                    return DeviceType.Ets;
                 }
-                return DeviceType.PELVIC_OLD;
+                return DeviceType.SimplexLegacy;
             default:
                 return current;
         }
@@ -177,21 +193,21 @@ public static class DeviceTypeUtility {
 
     private static DeviceType ReadProDeviceType(byte value) {
         switch (((value & 0xF0) >> 4)) {
-            case 0: return DeviceType.ETS_PRO;
-            case 1: return DeviceType.SPORT_PRO;
-            case 2: return DeviceType.MYOPLUS_PRO;
-            case 3: return DeviceType.PELVIC_I_PRO;
-            case 4: return DeviceType.LANMETRA;
-            case 5: return DeviceType.MYOPLUS2_PRO;
-            case 6: return DeviceType.MYOPLUS4_PRO;
-            case 7: return DeviceType.SIMPLEX;
-            case 8: return DeviceType.GARRITIA;
-            case 9: return DeviceType.SPORT;
-            case 10: return DeviceType.PELVIC_II_PRO;
-            case 11: return DeviceType.PELVIC_IV_PRO;
-            case 12: return DeviceType.DENOVO_PRO;
-            case 13: return DeviceType.SIMPLEX_PRO;
-            default: return DeviceType.MYOPLUS2_PRO;
+            case 0: return DeviceType.EtsPro;
+            case 1: return DeviceType.SportPro;
+            case 2: return DeviceType.MyoPlus1Pro;
+            case 3: return DeviceType.MyoPlusProSM;
+            case 4: return DeviceType.Lanmetra;
+            case 5: return DeviceType.MyoPlus2Pro;
+            case 6: return DeviceType.MyoPlus4Pro;
+            case 7: return DeviceType.Simplex;
+            case 8: return DeviceType.Garritia;
+            case 9: return DeviceType.MyoPlus4Sports;
+            case 10: return DeviceType.MyoPlusPro2SM;
+            case 11: return DeviceType.MyoPlusPro4SM;
+            case 12: return DeviceType.Dnv4Pro;
+            case 13: return DeviceType.SimplexPro;
+            default: return DeviceType.MyoPlus2Pro;
         }
     }
 
@@ -210,15 +226,15 @@ public static class DeviceTypeUtility {
             deviceId = buffer[offset + 7];
         }
         if (deviceId == 0xC9) {
-            return DeviceType.BRAVO_I;
+            return DeviceType.SineBravo;
         }
         if (deviceId >= 0xCA && deviceId <= 0xCC) {
-            return DeviceType.BRAVO_II;
+            return DeviceType.DuoBravo;
         }
-        if (current == DeviceType.BRAVO_I || current == DeviceType.BRAVO_II) {
+        if (current == DeviceType.SineBravo || current == DeviceType.DuoBravo) {
             return current;
         }
-        return DeviceType.BRAVO_II;
+        return DeviceType.DuoBravo;
     }
 
     private static ushort ReadShort(byte[] buffer, int offset, bool plusOne) {

@@ -3,7 +3,6 @@ namespace ObnoTec.Communication;
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using ObnoTec.Shared;
 
 public class DeviceWatcher : IDisposable {
     private DeviceManager manager;
@@ -15,6 +14,10 @@ public class DeviceWatcher : IDisposable {
     public DeviceWatcher(DeviceManager manager) {
         this.manager = manager;
         manager.PropertyChanged += manager_PropertyChanged;
+        this.device = manager.Device;
+        if (this.device != null) {
+            this.device.PropertyChanged += device_PropertyChanged;
+        }
     }
 
     private void manager_PropertyChanged(object? sender, PropertyChangedEventArgs e) {
@@ -27,13 +30,13 @@ public class DeviceWatcher : IDisposable {
                 if (this.device != null) {
                     this.device.PropertyChanged += device_PropertyChanged;
                 }
-                DeviceChanged.Invoke(this.device);
+                DeviceChanged?.Invoke(this.device);
             }
         }
     }
 
     private void device_PropertyChanged(object? sender, PropertyChangedEventArgs e) {
-        DevicePropertyChanged.Invoke(e);
+        DevicePropertyChanged?.Invoke(e);
     }
 
     public void Dispose() {

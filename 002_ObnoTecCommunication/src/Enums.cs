@@ -189,7 +189,13 @@ namespace ObnoTec.Communication
 		SessionStatistics,
 		ReportStatistics,
 		NoData,
-		Sessions
+		Sessions,
+		Connected,
+		Started,
+		QuickCheck,
+		InfrareOn,
+		Standby,
+		EMG = Emg
 	}
 
 	public enum DeviceUsedAs
@@ -201,9 +207,9 @@ namespace ObnoTec.Communication
 
 	public enum EmgEtsStim
 	{
-		Emg = 0,
-		Ets = 1,
-		Stim = 2
+		EMG = 0,
+		ETS = 1,
+		ESTIM = 2
 	}
 
 	public enum EmgStim
@@ -223,7 +229,9 @@ namespace ObnoTec.Communication
 		StimMod,
 		StimBst,
 		StimHan,
-		StimConWarmup
+		StimConWarmup,
+		emgStim,
+		etsStim
 	}
 
 	public enum OnOff
@@ -264,7 +272,8 @@ namespace ObnoTec.Communication
 		StimTime,
 		StimLimit,
 		BargraphAveraging,
-		Unused
+		Unused,
+		ArtifactCancellation
 	}
 
 	public enum SettingsScreen
@@ -297,13 +306,21 @@ namespace ObnoTec.Communication
 		Alt = 3,
 		Mod = 4,
 		Bst = 5,
-		Han = 6
+		Han = 6,
+		BME = 7,
+		Variable = 8,
+		Static = 9,
+		Burst = 10,
+		Waveform = 11,
+		WaveformBME = 12
 	}
 
 	public enum ThresholdRatio
 	{
 		Threshold = 1,
-		Ratio = 0
+		Ratio = 0,
+		MinMax = 2,
+		MaxOnly = 3
 	}
 
 	public enum Warning

@@ -18,7 +18,7 @@ namespace ObnoTec.Communication
             Func<double> getEmg2,
             CancellationToken token = default(CancellationToken),
             double sampleRateHz = 16.0
-        ) : base(DeviceKind.Mouse)
+        ) : base(DeviceKind.Other)
         {
             this.getEmg1 = getEmg1;
             this.getEmg2 = getEmg2;
@@ -36,7 +36,7 @@ namespace ObnoTec.Communication
         {
             device.LastConnected = DateTime.Now;
             device.Mode = DeviceMode.Emg;
-            device.Type = DeviceType.MouseSimulator;
+            device.Type = DeviceType.EmgSimulator;
             device.State = DeviceState.Emg;
             device.EmgStim = EmgStim.Emg;
             device.Channel2State = OnOff.On;

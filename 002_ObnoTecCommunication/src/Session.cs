@@ -1,7 +1,6 @@
 namespace ObnoTec.Communication;
 
 using System;
-using ObnoTec.Shared;
 
 public class DailyEntryChannel {
     public double WorkAverage { get; set; }

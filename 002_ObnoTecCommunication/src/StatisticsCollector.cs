@@ -1,5 +1,3 @@
-using ObnoTec.Property;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +42,7 @@ namespace ObnoTec.Communication
             // Reports are no more packet based
             collector.IsReport = true;
             collector.reportCallback = callback;
+            collector.progressCallback = progressCallback;
             return collector;
         }
 

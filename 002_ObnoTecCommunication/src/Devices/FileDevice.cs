@@ -1,16 +1,17 @@
 /*
- * Presents a recorded file as a connectable device that needs no PIN. The constructor stores the
- * path and cancellation token, and each Connect call hands both to a new FileReader.
+ * Presents a recorded file as a device that needs no PIN. The constructor stores the path and
+ * cancellation token, and each ConnectAsync call hands both to a new FileReader.
  */
 using System.IO;
 using System.Net.WebSockets;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using System.Security.Principal;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace ObnoTec.Communication.Devices
 {
-    public class FileDevice : Device
+    public class FileDevice : BaseDevice
     {
         #region Fields
         private string fileName;
@@ -22,7 +23,7 @@ namespace ObnoTec.Communication.Devices
         /// Shows only the file name without its folder, so a path ending in rec.dat gives "[File]:
         /// rec.dat".
         /// </summary>
-        public override string Description
+        public string Description
         {
             get
             {
@@ -36,22 +37,21 @@ namespace ObnoTec.Communication.Devices
         /// The token defaults to CancellationToken.None, which can never be cancelled.
         /// </summary>
         public FileDevice(string fileName, CancellationToken token = default(CancellationToken))
+            : base(DeviceKind.Other)
         {
             this.fileName = fileName;
             this.token = token;
-            IsConnectable = true;
             IsPinRequired = false;
-            Icon = "fileIcon";
         }
         #endregion
 
-        #region IDeviceFactory implementation
+        #region BaseDevice implementation
         /// <summary>
         /// Returns a new reader on every call; the device keeps no reader of its own.
         /// </summary>
-        public override IConnection Connect()
+        public override Task<IConnection> ConnectAsync()
         {
-            return new FileReader(fileName, token);
+            return Task.FromResult<IConnection>(new FileReader(fileName, token));
         }
         #endregion
     }

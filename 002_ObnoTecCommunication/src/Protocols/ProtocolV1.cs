@@ -2,9 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using ObnoTec.Communication.Device;
-using ObnoTec.Communication.Protocols.ProtocolV1Source;
-using ObnoTec.Communication.Protocols.ProtocolV1Source.Extensions;
 
 namespace ObnoTec.Communication.Protocols
 {
@@ -247,7 +244,7 @@ namespace ObnoTec.Communication.Protocols
                 device.State = DeviceState.SessionStatistics;
                 deviceType = device.Type;
 
-                if (collector != null && collector.IsValid())
+                if (collector != null && collector.IsValid(false))
                 {
                     var added = collector.GetOrAdd(default(DateTime).Date, packetId);
                     this.ReadStatsPacketX(collector.CurrentEntry, buffer, packetId);
