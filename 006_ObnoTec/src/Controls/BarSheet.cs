@@ -302,7 +302,7 @@ namespace ObnoTec.Controls
 
                     // A Normal row has one bar per cell. Its legend shows the bar's maximum at the
                     // top and a fixed zero at the bottom.
-                    if (bar.Type == RowType.Normal)
+                    if (bar.Type == RowType.Single)
                     {
                         if (AreValuesVisible)
                         {
@@ -400,7 +400,7 @@ namespace ObnoTec.Controls
                         // A Normal bar uses one entry of category.Numbers for its tooltip, and any
                         // other type uses two, joined into one path. ElementAt throws if Numbers
                         // has fewer entries than the iconned bars need.
-                        if (bar.Type == RowType.Normal)
+                        if (bar.Type == RowType.Single)
                         {
                             var number = category.Numbers.ElementAt(i);
                             if (!string.IsNullOrEmpty(number.Path))
@@ -698,7 +698,7 @@ namespace ObnoTec.Controls
                 inner.ColumnDefinitions.Add(new ColumnDefinition());
             }
 
-            int n = theRow.Type == RowType.Normal ? 1 : 2;
+            int n = theRow.Type == RowType.Single ? 1 : 2;
 
             int fontSize = SmallFonts ? 6 : 10;
 

@@ -523,7 +523,7 @@ namespace ObnoTec.ViewModels
         {
             // The device report is shown in the same screen type as home reports, with the second
             // argument set to true.
-            HomeReport report = ReportHelper.CreateDeviceReport(Patient);
+            DeviceReport report = ReportHelper.CreateDeviceReport(Patient);
             Show.Screen(new HomeReportViewModel(report, true));
         }
 

@@ -1,0 +1,15 @@
+/*
+ * Holds one value under the property name Key, so a constant can be the source of a Binding.
+ */
+namespace ObnoTec
+{
+    public class j<T>
+    {
+        public j(T key)
+        {
+            Key = key;
+        }
+
+        public T Key { get; }
+    }
+}
