@@ -1,0 +1,20 @@
+/*
+ * Pairs a patient and session with a new WorkRestSessionTable and hands all three to
+ * OpenDisplaySessionDocument.
+ */
+using ObnoTec.Controls.SessionTables;
+using ObnoTec.Models;
+
+namespace ObnoTec.Views.Documents
+{
+    public class WorkRestSessionDocument : OpenDisplaySessionDocument
+    {
+        /// <summary>
+        /// Leaves both patient and session null.
+        /// </summary>
+        public WorkRestSessionDocument() : this(null, null) { }
+        public WorkRestSessionDocument(Patient patient, Session session)
+            : base(patient, session, new WorkRestSessionTable())
+        { }
+    }
+}
