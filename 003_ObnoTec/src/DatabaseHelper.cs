@@ -130,12 +130,12 @@ namespace ObnoTec
 		{
             using(var tr = dst.BeginTransaction())
             {
-                var userIds = SyncTables(dst, src, UsersEqual, u => u.Id);
+                var userIds = SyncTables<User>(dst, src, UsersEqual, u => u.Id);
                 var conditionIds = SyncTables<Condition>(dst, src, (a, b) => a.Name == b.Name, c => c.Id);
                 var painTypeIds = SyncTables<PainType>(dst, src, (a, b) => a.Name == b.Name, p => p.Id);
-                var referrerIds = SyncTables(dst, src, ReferrersEqual, r => r.Id);
+                var referrerIds = SyncTables<Referrer>(dst, src, ReferrersEqual, r => r.Id);
                 var dstPatients = dst.QueryAll<Patient>();
-                var patientIds = SyncTables(dst, src, PatientsEqual, p => p.Id, p =>
+                var patientIds = SyncTables<Patient>(dst, src, PatientsEqual, p => p.Id, p =>
                 {
                     p.IsDefault = false; // default user is in both database, but was inserted at database creation
                     if (dstPatients.Any(x => x.PatientId == p.PatientId))

@@ -1,0 +1,6 @@
+namespace ObnoTec;
+
+/// <summary>Marks a repository; the key type of the repository locator.</summary>
+public interface IRepository
+{
+}
