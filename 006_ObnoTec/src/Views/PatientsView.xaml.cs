@@ -72,7 +72,7 @@ namespace ObnoTec.Views
         }
 
         /// <summary>
-        /// Pushes every keystroke to Comments, because the binding's trigger is Explicit.
+        /// Pushes every keystroke to Notes, because the binding's trigger is Explicit.
         /// </summary>
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
