@@ -17,8 +17,8 @@ namespace ObnoTec.Communication
 		private Protocol _protocol;
 		public Protocol Protocol { get => _protocol; private set => SetField(ref _protocol, value, nameof(Protocol)); }
 
-		/// <summary>True while a connection is open and the device sends data.</summary>
-		public bool IsConnected => Connection != null && State != DeviceState.NoUsbStick && State != DeviceState.NotConnected;
+		/// <summary>True while DeviceManager holds a connection to the device.</summary>
+		public bool IsConnected => Connection != null;
 
 		private string _name;
 		public string Name { get => _name; set => SetField(ref _name, value, nameof(Name)); }
@@ -87,7 +87,7 @@ namespace ObnoTec.Communication
 
 		#region State
 		private DeviceState _state;
-		public DeviceState State { get => _state; set { if (SetField(ref _state, value, nameof(State))) NotifyChange(nameof(IsConnected)); } }
+		public DeviceState State { get => _state; set => SetField(ref _state, value, nameof(State)); }
 
 		private DeviceMode _mode;
 		public DeviceMode Mode { get => _mode; set => SetField(ref _mode, value, nameof(Mode)); }
@@ -105,10 +105,10 @@ namespace ObnoTec.Communication
 		public bool IsPaused { get => _isPaused; set => SetField(ref _isPaused, value, nameof(IsPaused)); }
 
 		private ClinicalMode _clinicalMode;
-		public ClinicalMode ClinicalMode { get => _clinicalMode; set => SetField(ref _clinicalMode, value, nameof(ClinicalMode)); }
+		public ClinicalMode ClinicalMode { get => _clinicalMode; set { if (SetField(ref _clinicalMode, value, nameof(ClinicalMode))) NotifyChange(nameof(IsCustomMode)); } }
 
 		private int _program;
-		public int Program { get => _program; set => SetField(ref _program, value, nameof(Program)); }
+		public int Program { get => _program; set { if (SetField(ref _program, value, nameof(Program))) NotifyChange(nameof(IsCustomMode)); } }
 
 		private CurrentPhaseType _currentPhaseType;
 		public CurrentPhaseType CurrentPhaseType { get => _currentPhaseType; set => SetField(ref _currentPhaseType, value, nameof(CurrentPhaseType)); }
@@ -125,8 +125,7 @@ namespace ObnoTec.Communication
 		private SettingType _setting;
 		public SettingType Setting { get => _setting; set => SetField(ref _setting, value, nameof(Setting)); }
 
-		private bool _isCustomMode;
-		public bool IsCustomMode { get => _isCustomMode; set => SetField(ref _isCustomMode, value, nameof(IsCustomMode)); }
+		public bool IsCustomMode => DeviceHelper.IsCustomMode(ClinicalMode, Program);
 
 		private bool _isLocked;
 		public bool IsLocked { get => _isLocked; set => SetField(ref _isLocked, value, nameof(IsLocked)); }
