@@ -2,8 +2,8 @@ namespace ObnoTec
 {
     public enum ClientPacketType
     {
-        Ping,
-        Authorize,
-        Action
+        ValidateProtocol,
+        Login,
+        UserPacket
     }
 }

@@ -4,5 +4,5 @@ public enum ServerPacketType
 {
    Ping,
    Success,
-   Failure,
+   Exception,
 }
