@@ -17,10 +17,27 @@ namespace ObnoTec.Views
             InitializeComponent();
         }
 
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ShowSheet();
+        }
+
         private void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (e.OriginalSource == tabs)
+            {
+                ShowSheet();
+            }
+        }
+
+        /// <summary>
+        /// Puts into the selected tab a bar sheet of its categories, bound to the report's values
+        /// and details; a double click on a day opens its session.
+        /// </summary>
+        private void ShowSheet()
+        {
             var model = DataContext as HomeReportViewModel;
-            if (e.OriginalSource != tabs || model == null)
+            if (model == null || tabs.SelectedIndex < 0)
             {
                 return;
             }
