@@ -17,7 +17,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ObnoTec.Commands;
 using ObnoTec.Communication;
 using ObnoTec.Controls;
 using ObnoTec.Data;
@@ -26,7 +25,7 @@ using ObnoTec.Localization;
 using ObnoTec.Models;
 using ObnoTec.Proxies;
 using ObnoTec.ViewModels;
-using ObnoTec.ViewModels.Setup;
+using Condition = ObnoTec.Models.Condition;
 
 namespace ObnoTec
 {

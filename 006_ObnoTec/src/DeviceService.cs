@@ -5,6 +5,7 @@
  * recent connection. Any exception is caught and ignored, so Sync never throws to its caller.
  */
 using ObnoTec.Communication;
+using ObnoTec.Framework;
 using ObnoTec.Models;
 
 namespace ObnoTec

@@ -22,7 +22,7 @@ namespace ObnoTec
 				return FormatDutyCycle((int)session.WorkTime, (int)session.RestTime);
 		}
 
-		public static bool IsVms(RalveTroMode mode)
+		public static bool IsVms(this RalveTroMode mode)
 		{
 			return mode == RalveTroMode.VMS || mode == RalveTroMode.MandibularRest ||
 				mode == RalveTroMode.Microathetic || mode == RalveTroMode.Unilateral ||

@@ -29,7 +29,7 @@ namespace ObnoTec
             };
         }
 		
-        public static Models.Sessions.RalveTroSession ToSession(ObnoTec.Communication.Protocols.Packet190v1.SessionStatistics stats)
+        public static Models.Sessions.RalveTroSession ToSession(this ObnoTec.Communication.Protocols.Packet190v1.SessionStatistics stats)
         {
             Models.ProtocolType protocol;
             // Maps the device mode to a stored protocol. Several device modes share one protocol,

@@ -6,7 +6,7 @@ namespace ObnoTec
 {
 	public static class StringHelper
 	{
-		public static string OneShortLine(string text, int maxLength = 30)
+		public static string OneShortLine(this string text, int maxLength = 30)
 		{
 			int idx = text.IndexOf('\n');
 			if (idx != -1)

@@ -455,7 +455,7 @@ namespace ObnoTec.Controls
                     {
                         // Without a category icon, the line runs from the values area through the
                         // details area (columns 1 to so+2); otherwise it skips the icon column.
-                        grid.AddChild(separatorRow, 1, new Border() { Style = thinBorderStyle }, colSpan: so + 2);
+                        grid.AddChild(separatorRow, 1, new Border() { Style = thinBorderStyle }, columnSpan: so + 2);
                     }
                     else
                     {
@@ -474,7 +474,7 @@ namespace ObnoTec.Controls
                 // against Categories.Last(), so any entry equal to the last one is also treated as
                 // last.
                 int cols = (isLast ? 5 : 6) + ((AreNumbersVisible || isLast) ? 1 : 0);
-                grid.AddChild(categoryRow + category.Rows.Count() - 1, 0, new Border() { Style = thickBorderStyle }, colSpan: cols);
+                grid.AddChild(categoryRow + category.Rows.Count() - 1, 0, new Border() { Style = thickBorderStyle }, columnSpan: cols);
 
                 //Add right icons
                 if (AreNumbersVisible && category.Numbers != null && category.Numbers.Count() > 0)

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Condition = ObnoTec.Models.Condition;
 
 namespace ObnoTec.Controls
 {

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Controls;
 
-using Core.Communication;
 
 using ObnoTec.Communication;
 using ObnoTec.Models;

@@ -11,8 +11,6 @@
 using ObnoTec.Controls;
 using ObnoTec.Data;
 using ObnoTec.Models;
-using ObnoTec.Models.ViewModels;
-using ObnoTec.Xml;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -4,7 +4,6 @@
  * missing properties read as empty or zero. Patient IDs and session text use the injected natural
  * comparer, names compare case-insensitively, and a descending direction negates the result.
  */
-using ObnoTec.Entities;
 using System;
 using System.Collections;
 using System.ComponentModel;

@@ -70,7 +70,7 @@ namespace ObnoTec.ViewModels
             this.report = report;
             // ToList creates the wrappers once, so tick state persists between reads. Initial
             // ticks follow report.Sessions.Contains.
-            this.Sessions = sessions.Select(s => new SessionViewModel(s) { IsSelected = report.Sessions.Contains(s) }).ToList();
+            this.Sessions = sessions.Select(s => new SessionViewModel(s, null) { IsSelected = report.Sessions.Contains(s) }).ToList();
         }
 
         public void OK()

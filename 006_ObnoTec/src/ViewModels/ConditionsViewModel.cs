@@ -16,6 +16,7 @@ using System.Linq;
 using System.Windows;
 using System.Linq.Expressions;
 using System.Collections.Generic;
+using Condition = ObnoTec.Models.Condition;
 
 namespace ObnoTec.ViewModels
 {

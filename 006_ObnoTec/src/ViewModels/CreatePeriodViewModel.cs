@@ -6,7 +6,6 @@
  */
 using ObnoTec.Framework;
 using ObnoTec.Models;
-using ObnoTec.Shell;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;

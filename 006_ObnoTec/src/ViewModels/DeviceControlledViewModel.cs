@@ -327,10 +327,10 @@ namespace ObnoTec.ViewModels
                     }
                 }
                 else if (e.PropertyName == "StimType" || e.PropertyName == "RampDown" || e.PropertyName == "CurrentPhase" ||
-                    e.PropertyName == "EmgStimEts" || e.PropertyName == "Rate" || e.PropertyName == "Width" || e.PropertyName == "RampUp")
+                    e.PropertyName == "CurrentPhaseType" || e.PropertyName == "StimRate" || e.PropertyName == "StimWidth" || e.PropertyName == "RampUp")
                 {
                     // Any of these changes logs the stimulation parameters unless StimType is Off.
-                    if (App.Device.StimType != StimType.Off)
+                    if (App.Device.StimType != Communication.StimType.None)
                     {
                         var stimSample = App.Device.GetStimSample(time);
                         ObservableCollection<StimSample> stimParams = Graph.StimParams;

@@ -9,7 +9,6 @@
 using ObnoTec.Communication;
 using ObnoTec.Communication.Protocols.Packet190v1;
 using ObnoTec.Framework;
-using ObnoTec.Interfaces;
 using ObnoTec.Localization;
 using ObnoTec.Models;
 using ObnoTec.Models.Sessions;

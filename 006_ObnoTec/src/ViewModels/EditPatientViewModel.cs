@@ -8,7 +8,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using ObnoTec.Models;
-using ObnoTec.Utilities;
 using ObnoTec.Localization;
 using System.Windows.Controls;
 using System.Printing;

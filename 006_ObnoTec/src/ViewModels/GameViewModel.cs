@@ -58,10 +58,37 @@ namespace ObnoTec.ViewModels
 
         }
 
+        /// <summary>
+        /// Loads the patient's saved game state, starts the script engine on the surface with the
+        /// game's script (from the Games folder beside the program) and feeds it the device.
+        /// </summary>
+        public override void Activate()
+        {
+            if (App.Patient != null)
+                storage = storageRepo.GetByGameAndPatient(game.Id, App.Patient.Id);
+            flui.OnLine += ParseLine;
+            flui.SetLanguage(App.Options.Language);
+            flui.Init(w, h, surface);
+            flui.Load(game.File, System.IO.Path.Combine(App.BasePath, "Games"));
+            if (storage != null)
+                flui.PushEvent("storage", storage.Storage);
+            App.Device.EmgReceived += Device_EmgReceived;
+            App.Device.PropertyChanged += Device_PropertyChanged;
+            flui.Start();
+        }
+
         public override void Deactivate()
         {
             flui.Stop();
+            flui.OnLine -= ParseLine;
             App.Device.EmgReceived -= Device_EmgReceived;
+            App.Device.PropertyChanged -= Device_PropertyChanged;
+        }
+
+        void Device_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(App.Device.IsPumpActive))
+                Device_PumpActivity(App.Device.IsPumpActive);
         }
 
         public void MouseDown(double x, double y)

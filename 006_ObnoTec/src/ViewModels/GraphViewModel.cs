@@ -1,5 +1,4 @@
 using ObnoTec.Controls;
-using ObnoTec.Devices;
 using ObnoTec.Framework;
 using ObnoTec.Models;
 using ObnoTec.ViewModels.Helpers;
@@ -16,6 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Text.RegularExpressions;
+using Graph = ObnoTec.Models.Graph;
 
 namespace ObnoTec.ViewModels
 {
@@ -120,7 +120,7 @@ namespace ObnoTec.ViewModels
         {
             get
             {
-                return Period1?.Samples
+                return (IList<Sample>)Period1?.Samples
                     ?? (Template1?.Samples?.Count > 0 ? Template1.Samples : null);
             }
         }
@@ -129,7 +129,7 @@ namespace ObnoTec.ViewModels
         {
             get
             {
-                return Period2?.Samples
+                return (IList<Sample>)Period2?.Samples
                     ?? (Template2?.Samples?.Count > 0 ? Template2.Samples : null);
             }
         }

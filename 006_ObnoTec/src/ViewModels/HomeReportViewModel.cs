@@ -683,7 +683,7 @@ namespace ObnoTec.ViewModels
                 Source = new { Value = DaysStart }
             };
 
-            var grid = sheet.CreateGrid(binding, isDetailNumberVisible: IsDeviceReport);
+            var grid = sheet.CreateGrid(binding);
             var doc = new HomeReportDocument
             {
                 Diagram = { Content = grid },
@@ -697,10 +697,10 @@ namespace ObnoTec.ViewModels
                 doc,
                 patient,
                 App.User,
-                title: null,
-                period: string.Format(periodFormat, Months[SelectedMonth], Years[SelectedYear]),
+                condition: null,
+                timePeriod: string.Format(periodFormat, Months[SelectedMonth], Years[SelectedYear]),
                 date: IsDeviceReport ? this.report.Date : DateTime.Now,
-                showSessionInfo: IsDeviceReport
+                isDeviceReport: IsDeviceReport
             );
         }
 

@@ -10,7 +10,6 @@
  * an exit prompt. Banner text is read afresh from a BannerManager each time RefreshBanner
  * announces a change.
  */
-using FluiScriptClr;
 using ObnoTec.Common;
 using ObnoTec.Communication;
 using ObnoTec.Data;
@@ -19,7 +18,6 @@ using ObnoTec.Helpers.Banners;
 using ObnoTec.Localization;
 using ObnoTec.Models;
 using ObnoTec.Models.Sessions;
-using ObnoTec.MirrorRunner;
 using ObnoTec.Views.Parts;
 using Newtonsoft.Json;
 using System;
@@ -258,7 +256,7 @@ namespace ObnoTec.ViewModels
                 string patientId = Patient != null ? Patient.PatientId : "--";
                 if (App.Options.IsConfidential)
                 {
-                    patientName = patientName.MaskText();
+                    patientName = ConfidentialExtension.MaskText(patientName);
                 }
                 string version = FrameworkApplication.InformationalVersion;
                 // Any informational version containing "999" gets a testing warning appended to

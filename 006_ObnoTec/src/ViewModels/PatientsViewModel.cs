@@ -21,12 +21,8 @@ using ObnoTec.Localization;
 using System.Windows.Controls;
 using System.Printing;
 using System.Windows.Xps;
-using FluiScriptClr;
-using ObnoTec.Utilities;
 using System.Collections.ObjectModel;
-using ObnoTec.Resources;
 using Newtonsoft.Json;
-using Core.Common.Logging;
 using System.Windows.Forms;
 namespace ObnoTec.ViewModels
 {

@@ -21,6 +21,7 @@ using System.Windows;
 using ObnoTec.Controls;
 using ObnoTec.Localization;
 using Path = System.IO.Path;
+using Condition = ObnoTec.Models.Condition;
 
 namespace ObnoTec.ViewModels {
     public class ProgressReportViewModel : StackableScreenViewModel {

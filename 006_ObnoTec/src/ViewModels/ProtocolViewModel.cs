@@ -23,7 +23,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using ObnoTec.Properties;
 using ObnoTec.MirrorReleaseRunnerLib;
 
 namespace ObnoTec.ViewModels

@@ -61,7 +61,7 @@ namespace ObnoTec.ViewModels
 		{
 			Close();
 			SelectedReport.Sessions = sessionRepo.GetAllDeviceSessionsForReport(SelectedReport.Id).ToArray();
-			Show.Screen(new HomeReportViewModel(SelectedReport));
+			Show.Screen(new HomeReportViewModel(SelectedReport, false));
 		}
 		public void ChooseReport() { Display(); }
 	}

@@ -16,7 +16,6 @@ using System.Windows;
 
 using ObnoTec.Models;
 using ObnoTec.Communication;
-using ObnoTec.Functionality;
 using ObnoTec.Framework;
 using ObnoTec.Localization;
 using ObnoTec.ViewModels.Helpers;

@@ -150,7 +150,7 @@ namespace ObnoTec.ViewModels
 
 		public void Import()
 		{
-			string sourceFileName = Show.OpenFileDialog(fileFilter: "Template Files|*.template");
+			string sourceFileName = Show.OpenFileDialog(filter: "Template Files|*.template");
 			if (sourceFileName != null)
 			{
 				Template template = Template.Load(sourceFileName);

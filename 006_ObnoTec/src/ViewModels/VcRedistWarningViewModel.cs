@@ -7,7 +7,6 @@ using System;
 using ObnoTec.Framework;
 using ObnoTec.Helpers;
 using ObnoTec.Localization;
-using ObnoTec.Properties;
 
 namespace ObnoTec.ViewModels
 {

@@ -6,7 +6,6 @@
  * the CanStart, CanPause and CanContinue bindings. A device disconnect pauses a running session,
  * and reconnecting resumes it only if the disconnect caused that pause.
  */
-using ObnoTec.BackgroundServices;
 using ObnoTec.Communication;
 using ObnoTec.Framework;
 using ObnoTec.Localization;

@@ -23,11 +23,11 @@ namespace ObnoTec.Controls.SessionTables
         /// <param name="span">The number of columns this cell spans.</param>
         /// <param name="isalt">A function to determine if the row cell should substitute <paramref name="alt"/> instead of the value.</param>
         /// <param name="alt">If <paramref name="isalt"/> returns true, this parameter substitutes the value.</param>
-        public Cell(Func<T, object> value, int span = 1, Func<T, bool> isalt = null, string alt = null)
+        public Cell(Func<T, object> builder, int span = 1, Func<T, bool> has = null, string altValue = null)
         {
-            this.value = value;
-            this.isalt = isalt;
-            this.alt = alt;
+            this.value = builder;
+            this.isalt = has;
+            this.alt = altValue;
             this.Span = span;
         }
 

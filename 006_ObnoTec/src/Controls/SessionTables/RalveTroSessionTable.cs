@@ -10,7 +10,6 @@
 using ObnoTec.Models.Sessions;
 using System.Windows.Documents;
 using System.Windows.Controls;
-using ObnoTec.Devices;
 using ObnoTec.Models;
 using ObnoTec.Localization;
 
@@ -53,17 +52,17 @@ namespace ObnoTec.Controls.SessionTables
                 new Column<RalveTroSession>("")
             }, new[]
             {
-                new Row<RalveTroSession>("DutyCycle", units: "s", timeOptimized: false, cells: new[]{
+                new Row<RalveTroSession>("DutyCycle", units: "s", cells: new[]{
                     new Cell<RalveTroSession>(s => RalveTroHelper.FormatDutyCycle(s), 1,
                         (s) => s.Flags.HasFlag(RalveTroSessionFlags.CustomDutyCycle), "Manual")}),
 
-                new Row<RalveTroSession>("RampUpRampDown", format: "0.#", units: "s", timeOptimized: false, cells: new[]{
+                new Row<RalveTroSession>("RampUpRampDown", format: "0.#", units: "s", cells: new[]{
                     new Cell<RalveTroSession>(s => s.RampUp, 1)}),
 
-                new Row<RalveTroSession>("Frequency", units: "pps", timeOptimized: false, cells: new[]{
+                new Row<RalveTroSession>("Frequency", units: "pps", cells: new[]{
                     new Cell<RalveTroSession>(s => s.Frequency, 1)}),
 
-                new Row<RalveTroSession>("PulseWidth", units: "µs",  timeOptimized: false, cells: new[]{
+                new Row<RalveTroSession>("PulseWidth", units: "µs",  cells: new[]{
                     new Cell<RalveTroSession>(s => s.PulseWidth, 1)}),
 
                 new Row<RalveTroSession>("TreatmentDuration", cells: new[]{
@@ -96,15 +95,15 @@ namespace ObnoTec.Controls.SessionTables
 
                 new Row<RalveTroSession>("DelayTime", format: "0.#", units: "s", cells: new []{
                     new Cell<RalveTroSession>(s => s.Delay, 4, s => s.ChannelMode != RalveTroChannelMode.Independent, Translate.String("NotAvailable"))},
-                    visibility: s => s.Type.IsVms()),
+                    has: s => s.Type.IsVms()),
 
                 new Row<RalveTroSession>("Frequency", units: "pps", cells: new []{
                     new Cell<RalveTroSession>(s => s.Frequency, 4)},
-                    visibility: s => s.Type == RalveTroMode.SemgStim),
+                    has: s => s.Type == RalveTroMode.SemgStim),
 
                 new Row<RalveTroSession>("PulseWidth", units: "µs", cells: new []{
                     new Cell<RalveTroSession>(s => s.PulseWidth, 4)},
-                    visibility: s => s.Type == RalveTroMode.SemgStim),
+                    has: s => s.Type == RalveTroMode.SemgStim),
             }, true);
 
             // Used only for SemgMode. It covers two channels, and each measured row has one cell

@@ -7,7 +7,6 @@
  * the row-header builder reuse those styles, so an Application defining that resource must already
  * be running.
  */
-using ObnoTec.Headsets;
 using ObnoTec.Localization;
 using System;
 using System.Collections.Generic;

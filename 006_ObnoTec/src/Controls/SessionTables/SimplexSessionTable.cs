@@ -159,7 +159,7 @@ namespace ObnoTec.Controls.SessionTables
                         cells: new Cell<SimplexSession>[] { new Cell<SimplexSession>(s => (s as Session).TotalTime.ToMinutesSeconds()) }
                     )
                 },
-                isHeader: true
+                hasIcons: true
             );
         }
 

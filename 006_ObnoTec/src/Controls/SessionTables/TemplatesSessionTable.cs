@@ -40,7 +40,7 @@ namespace ObnoTec.Controls.SessionTables
                 false,
                 default(string),
                 default(string),
-                default(Column<Models.Sessions.TemplatesSession>),
+                null,
                 this.parametricUnitGetters));
             // The score uses the same per-channel not-available rule, but its unit stays a fixed
             // %.
@@ -52,7 +52,7 @@ namespace ObnoTec.Controls.SessionTables
                 false,
                 default(string),
                 default(string),
-                default(Column<Models.Sessions.TemplatesSession>),
+                null,
                 null));
             // Unlike the open-display table, this label column header is always blank, whatever
             // the feature switch.

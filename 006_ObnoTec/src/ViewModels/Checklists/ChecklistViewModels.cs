@@ -12,7 +12,6 @@ using System.Windows.Documents;
 
 using ObnoTec;
 using ObnoTec.Communication;
-using ObnoTec.Communication.Procedures;
 using ObnoTec.Communication.Protocols;
 using ObnoTec.Framework;
 using ObnoTec.Models.Sessions;
