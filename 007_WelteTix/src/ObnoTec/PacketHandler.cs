@@ -231,7 +231,7 @@ internal class PacketHandler
     {
         Attachment attachment = reader.ReadAttachment();
         byte[] contents = attachmentRepository.GetContents(attachment);
-        writer.Write(contents);
+        writer.WriteByteArray(contents);
     }
 
     private void IAttachmentRepository_GetAll(PacketReader reader, PacketWriter writer)

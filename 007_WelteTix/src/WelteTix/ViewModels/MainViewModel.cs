@@ -231,7 +231,7 @@ namespace WelteTix.ViewModels
                     if (!System.IO.File.Exists(App.DatabaseFile))
                         return false;
                     var info = DatabaseEncryptionAnalyzer.AnalyzeDatabase(App.DatabaseFile, SecureConfigurationManager.LEGACY_DATABASE_PASSWORD);
-                    if (info.EncryptionType == EncryptionType.Encrypted)
+                    if (info.EncryptionType == EncryptionType.RC4Legacy)
                         return true;
                     if (info.Status == DatabaseStatus.Corrupted)
                         return true; 
@@ -552,7 +552,7 @@ namespace WelteTix.ViewModels
                 try
                 {
                     var info = DatabaseEncryptionAnalyzer.AnalyzeDatabase(App.DatabaseFile, candidate);
-                    if (info.EncryptionType != EncryptionType.Encrypted) continue;
+                    if (info.EncryptionType != EncryptionType.RC4Legacy) continue;
                     result = DatabaseMigrator.Migrate(App.DatabaseFile, candidate, newPassword, msg => { });
                     break;
                 }
