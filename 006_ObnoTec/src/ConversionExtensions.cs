@@ -121,11 +121,11 @@ namespace ObnoTec
             // The protocol follows the first nonzero time in the order ETS, stim, EMG. A session
             // with 5 min ETS and 3 min stim is ETS, and one with all times zero is EMG.
             if (session.EtsTime != TimeSpan.Zero)
-                session.Protocol = ProtocolType.ETS;
+                session.Protocol = ProtocolType.Ets;
             else if (session.StimTime != TimeSpan.Zero)
-                session.Protocol = ProtocolType.ESTIM;
+                session.Protocol = ProtocolType.DeviceControlledStim;
             else
-                session.Protocol = ProtocolType.EMG;
+                session.Protocol = ProtocolType.DeviceControlledEmg;
         }
 
         /// <summary>
@@ -134,10 +134,10 @@ namespace ObnoTec
         public static Phase ToPhase(this EmgEtsStim phase)
         {
             if (phase == EmgEtsStim.EMG)
-                return Phase.EMG;
+                return Phase.Emg;
             if (phase == EmgEtsStim.ETS)
-                return Phase.ETS;
-            return Phase.ESTIM;
+                return Phase.Ets;
+            return Phase.Stim;
         }
 
         public static ProtocolType ToProtocol(this ClinicalMode mode, int program)
@@ -147,12 +147,12 @@ namespace ObnoTec
             switch (DeviceHelper.GetTypeOfMode(mode, program))
             {
                 case EmgEtsStim.ETS:
-                    return ProtocolType.ETS;
+                    return ProtocolType.Ets;
                 case EmgEtsStim.ESTIM:
-                    return ProtocolType.ESTIM;
+                    return ProtocolType.DeviceControlledStim;
                 case EmgEtsStim.EMG:
                 default:
-                    return ProtocolType.EMG;
+                    return ProtocolType.DeviceControlledEmg;
             }
         }
     }

@@ -32,7 +32,7 @@ namespace ObnoTec
 
 			switch (viewMode)
 			{
-				case ViewMode.Normal:
+				case ViewMode.ViewDual:
 					// Restores what other modes change: row span back to 1 and channel2Grid back
 					// to row 2 after Ch2Only moved it to row 0.
 					Grid.SetRowSpan(channel1Grid, 1);
@@ -61,7 +61,7 @@ namespace ObnoTec
 					break;
 				// Channels 1 to 4 are all bound to the first graph, and the combined caption
 				// replaces the channel 1 caption.
-				case ViewMode.CombinedCh1_Ch2:
+				case ViewMode.ViewMerged:
 					Grid.SetRowSpan(channel1Grid, 2);
 					channel1.BindChannel(1, suffix);
 					channel1.BindChannel(2, suffix);
@@ -84,7 +84,7 @@ namespace ObnoTec
 					}
 					break;
 				// channel2Grid keeps its current row here; it is only collapsed.
-				case ViewMode.Ch1Only:
+				case ViewMode.ViewChannel1:
 					Grid.SetRowSpan(channel1Grid, 2);
 					channel1.BindChannel(1, suffix);
 					channel1.Visibility = Visibility.Visible;
@@ -103,7 +103,7 @@ namespace ObnoTec
 						stimCaptions1.SetupStim(stimCount);
 					}
 					break;
-				case ViewMode.Ch2Only:
+				case ViewMode.ViewChannel2:
 					// channel2Grid moves up to row 0 and spans both rows. The caption elements
 					// keep the visibility left by the previous mode.
 					Grid.SetRowSpan(channel2Grid, 2);

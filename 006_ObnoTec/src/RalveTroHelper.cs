@@ -16,7 +16,7 @@ namespace ObnoTec
 
 		public static string FormatDutyCycle(RalveTroSession session)
 		{
-			if (session.ChannelMode == RalveTroChannelMode.Dual)
+			if (session.ChannelMode == RalveTroChannelMode.Reciprocal)
 				return FormatDutyCycle((int)session.WorkTime, (int)session.EvenWorkTime, (int)session.RestTime);
 			else
 				return FormatDutyCycle((int)session.WorkTime, (int)session.RestTime);
@@ -24,19 +24,19 @@ namespace ObnoTec
 
 		public static bool IsVms(this RalveTroMode mode)
 		{
-			return mode == RalveTroMode.VMS || mode == RalveTroMode.MandibularRest ||
-				mode == RalveTroMode.Microathetic || mode == RalveTroMode.Unilateral ||
-				mode == RalveTroMode.LimbRest || mode == RalveTroMode.LimbProgressive;
+			return mode == RalveTroMode.Vms1 || mode == RalveTroMode.Vms2 ||
+				mode == RalveTroMode.Vms3 || mode == RalveTroMode.Vms4 ||
+				mode == RalveTroMode.Vms5 || mode == RalveTroMode.Vms6;
 		}
 
 		public static string GetModeName(RalveTroMode mode)
 		{
 			if (IsVms(mode))
 				return "RalveTro_Vms";
-			if (mode == RalveTroMode.Dysphagia || mode == RalveTroMode.DysphagiaSEMG)
+			if (mode == RalveTroMode.EtsSwallows || mode == RalveTroMode.EmgSwallows)
 				return "RalveTro_Swallows";
 			// Special modes without translations
-			if (mode == RalveTroMode.SafeStim || mode == RalveTroMode.EasyStim)
+			if (mode == RalveTroMode.None || mode == RalveTroMode.Any)
 				return "";
 			return "RalveTro_" + mode.ToString();
 		}

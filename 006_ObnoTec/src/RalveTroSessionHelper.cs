@@ -37,13 +37,13 @@ namespace ObnoTec
             switch (stats.type)
             {
                 case VitalMode.SwallowDetection:
-                    protocol = Models.ProtocolType.SwallowDetection;
+                    protocol = Models.ProtocolType.RalveTroSwallows;
                     break;
                 case VitalMode.AirwayProtection:
-                    protocol = Models.ProtocolType.CervicalAndRespiratoryMuscleTraining;
+                    protocol = Models.ProtocolType.RalveTroVms;
                     break;
                 case VitalMode.TwoChannelsEstim:
-                    protocol = Models.ProtocolType.TwoChannelsEstimStanadard;
+                    protocol = Models.ProtocolType.RalveTro;
                     break;
                 // These coordination, pulse, exerciser, pump and pressure-ulcer modes are all
                 // recorded as plain neuromuscular electrical stimulation.
@@ -54,19 +54,19 @@ namespace ObnoTec
                 case VitalMode.DiaphragmTraining:
                 case VitalMode.SmallPumpWithStim:
                 case VitalMode.PressureUlcerPrevention:
-                    protocol = Models.ProtocolType.NeuroMuscularElectricalStimulation;
+                    protocol = Models.ProtocolType.RalveTroEts;
                     break;
                 case VitalMode.SEMGBiofeedback:
-                    protocol = Models.ProtocolType.SEMGBiofeedback;
+                    protocol = Models.ProtocolType.RalveTroEmg;
                     break;
                 case VitalMode.HeartBeat:
-                    protocol = Models.ProtocolType.HeartBeatFiltering;
+                    protocol = Models.ProtocolType.RalveTro;
                     break;
                 // Idle and any mode not listed fall back to the same protocol as TwoChannelsEstim.
                 // An unknown mode still produces a session instead of throwing.
                 case VitalMode.Idle:
                 default:
-                    protocol = Models.ProtocolType.TwoChannelsEstimStanadard;
+                    protocol = Models.ProtocolType.RalveTro;
                     break;
             }
 

@@ -1,6 +1,6 @@
 /*
  * Builds a StimSample for live plotting from the device's current phase and stimulation settings
- * at a given time. EMG gives an Off sample with zero values. ETS uses one rate and one width.
+ * at a given time. EMG gives an Emg (no stimulation) sample with zero values. ETS uses one rate and one width.
  * Other phases convert the device stim type, and Burst and WaveformBME carry a rate and width
  * range while the rest carry single values.
  */
@@ -16,16 +16,16 @@ namespace ObnoTec
         public static StimSample GetStimSample(this Communication.Device device, double time)
         {
             // Every numeric field starts at zero, so fields a branch does not set stay zero.
-            StimSample sample = new StimSample(time, StimType.Off, 0, 0, 0, 0, 0, 0);
+            StimSample sample = new StimSample(time, StimType.Emg, 0, 0, 0, 0, 0, 0);
             var type = device.CurrentPhaseType;
             if (device.CurrentPhase == EmgEtsStim.EMG)
             {
-                sample.Type = StimType.Off;
+                sample.Type = StimType.Emg;
             }
             else if (device.CurrentPhase == EmgEtsStim.ETS)
             {
                 // ETS always uses the single rate and width, so MaxRate and MaxWidth stay 0.
-                sample.Type = StimType.ETS;
+                sample.Type = StimType.Ets;
                 sample.RampUp = device.RampUp;
                 sample.RampDown = device.RampDown;
                 sample.MinRate = device.StimRate;

@@ -378,7 +378,7 @@ namespace ObnoTec.Controls
             {
                 var x = sample.Time * secondsWidth;
 
-                if (sample.Type == StimType.NONE) continue;
+                if (sample.Type == StimType.Emg) continue;
 
                 // The text is built from the localized captions, so a language change produces new
                 // cache keys.

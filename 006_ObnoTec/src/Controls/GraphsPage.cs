@@ -42,7 +42,7 @@ namespace ObnoTec.Controls
                 FontSize = 10, 
                 FontWeight = FontWeights.Bold, 
                 Margin = new Thickness(2), 
-                Text = Translate.String(viewMode == ViewMode.Channel2 ? "Channel2" : viewMode == ViewMode.Channel1And2 ? "Channel1And2" : "Channel1") 
+                Text = Translate.String(viewMode == ViewMode.ViewChannel2 ? "Channel2" : viewMode == ViewMode.ViewMerged ? "Channel1And2" : "Channel1") 
             });
 
             grid.AddChild(1, 0, WorkGraphs = CreateGraphsList(scaleX, scaleY, perPage, sessions, viewMode));
@@ -50,14 +50,14 @@ namespace ObnoTec.Controls
 
             // Channel1 mode shows channel 2 beside channel 1 in its own column, after a 10-pixel
             // spacer column.
-            if (viewMode == ViewMode.Channel1)
+            if (viewMode == ViewMode.ViewChannel1)
             {
 
                 grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(10) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
 
                 grid.AddChild(0, 2, new TextBlock() { FontSize = 10, FontWeight = FontWeights.Bold, Margin = new Thickness(2), Text = Translate.String("Channel2") });
-                grid.AddChild(1, 2, RestGraphs = CreateGraphsList(scaleX, scaleY, perPage, sessions, ViewMode.Channel2));
+                grid.AddChild(1, 2, RestGraphs = CreateGraphsList(scaleX, scaleY, perPage, sessions, ViewMode.ViewChannel2));
             }
 
             this.Child = grid;
@@ -85,12 +85,12 @@ namespace ObnoTec.Controls
                     // Channel1 and Channel1And2 draw channel 1, and Channel1And2 and Channel2 draw
                     // channel 2, so Channel1And2 overlays both channels in one graph. Each channel
                     // adds its EMG trace and then its threshold trace in the same colour.
-                    if(viewMode != ViewMode.Channel2)
+                    if(viewMode != ViewMode.ViewChannel2)
                     {
                         graph.AddGraph(scaleX, scaleY, s.Graph.Channel1Emg, new SolidColorBrush(App.Options.WorkColor1), 0.5, null, false);
                         graph.AddGraph(scaleX, scaleY, s.Graph.Channel1Threshold, new SolidColorBrush(App.Options.WorkColor1), 1, null, true);
                     }
-                    if(viewMode == ViewMode.Channel1And2 || viewMode == ViewMode.Channel2)
+                    if(viewMode == ViewMode.ViewMerged || viewMode == ViewMode.ViewChannel2)
                     {
                         graph.AddGraph(scaleX, scaleY, s.Graph.Channel2Emg, new SolidColorBrush(App.Options.WorkColor2), 0.5, null, false);
                         graph.AddGraph(scaleX, scaleY, s.Graph.Channel2Threshold, new SolidColorBrush(App.Options.WorkColor2), 1, null, true);
@@ -122,11 +122,11 @@ namespace ObnoTec.Controls
                 var valueWithMaxValue = sessions.Max(s =>
                 {
                     var g = s.Graph;
-                    if (viewMode == ViewMode.Channel1And2 || viewMode == ViewMode.Channel1)
+                    if (viewMode == ViewMode.ViewMerged || viewMode == ViewMode.ViewChannel1)
                     {
                         return Math.Max(g.Channel1Emg.GetMaxValue(), g.Channel2Emg.GetMaxValue()) * 1.1;
                     }
-                    else if(viewMode == ViewMode.Channel2)
+                    else if(viewMode == ViewMode.ViewChannel2)
                     {
                         return g.Channel2Emg.GetMaxValue() * 1.1;
                     }

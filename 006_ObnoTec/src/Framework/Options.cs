@@ -1147,7 +1147,7 @@ namespace ObnoTec.Framework
             // 300000000 in the database.
             this.TemplateColor1 = Colors.Yellow;
             this.TemplateColor2 = ParseColor("#80ff80");
-            this.ViewMode = ViewMode.Scroll;
+            this.ViewMode = ViewMode.ViewDual;
             this.DefaultViewableTimeOfGraph = TimeSpan.FromSeconds(30);
             this.DefaultGraphScale = 100;
             this.RegaColor = ParseColor("#C0C0C0");

@@ -21,9 +21,9 @@ namespace ObnoTec.ViewModels
         public TimeSpan EndTime { get { return Marker.EndTime; } }
         public TimeSpan TimeSpan { get { return EndTime - StartTime; } }
         public int BoxWidth { get { return GridColumns * 100; } }
-        public bool HasStats { get { return Marker.Type == GraphMarkerType.Default; } }
-        public string Background { get { return Marker.Type == GraphMarkerType.Default ? "#ffe5b6" : "#e5e5e5"; } }
-        public string Border { get { return Marker.Type == GraphMarkerType.Default ? "Orange" : "Gray"; } }
+        public bool HasStats { get { return Marker.Type == GraphMarkerType.Marker; } }
+        public string Background { get { return Marker.Type == GraphMarkerType.Marker ? "#ffe5b6" : "#e5e5e5"; } }
+        public string Border { get { return Marker.Type == GraphMarkerType.Marker ? "Orange" : "Gray"; } }
         public int GridColumns { get { return App.Options.VisibleMarkerFieldCount <= 10 ? 4 : 6; } }
         public string Title { get { return Comments.OneShortLine(30); } }
         public string Comments
@@ -57,7 +57,7 @@ namespace ObnoTec.ViewModels
                 graph.Markers.Remove(Marker);
                 graph.Marker = null;
 
-                if (Marker.Type == GraphMarkerType.Default)
+                if (Marker.Type == GraphMarkerType.Marker)
                 {
                     graph.CommonMarkers.Remove(Marker.Comments);
                 }
@@ -73,7 +73,7 @@ namespace ObnoTec.ViewModels
         {
             if (Marker.Comments != Comments)
             {
-                if (Marker.Type == GraphMarkerType.Default)
+                if (Marker.Type == GraphMarkerType.Marker)
                 {
                     graph.CommonMarkers.Remove(Marker.Comments);
                 }

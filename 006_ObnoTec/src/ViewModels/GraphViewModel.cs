@@ -192,7 +192,7 @@ namespace ObnoTec.ViewModels
                 if (_graphType != value)
                 {
                     _graphType = value;
-                    App.Options.IsFilled = value == GraphType.FilledGraph;
+                    App.Options.IsFilled = value == GraphType.Filled;
                     NotifyChange(() => GraphType);
                 }
             }
@@ -515,7 +515,7 @@ namespace ObnoTec.ViewModels
                 {
                     _hasMoreChannels = value;
                     if (!HasMoreChannels)
-                        ViewMode = ViewMode.Channel1;
+                        ViewMode = ViewMode.ViewChannel1;
                     NotifyChange(() => HasMoreChannels);
                     NotifyChange(() => HasMoreChannelsAndScalingToolbar);
                 }
@@ -741,7 +741,7 @@ namespace ObnoTec.ViewModels
             // Setting ViewMode can already run RescaleGraph on the empty channels when auto scale
             // is on.
             ViewMode = options.ViewMode;
-            GraphType = options.IsFilled ? GraphType.FilledGraph : GraphType.TransparentGraph;
+            GraphType = options.IsFilled ? GraphType.Filled : GraphType.Line;
             TemplateThickness = 30;
             IsDrawingEnabled = false;
             SmoothScrolling = options.SmoothScrolling;
@@ -838,7 +838,7 @@ namespace ObnoTec.ViewModels
             ScaleX = settings.ScaleX == 0 ? App.Options.DefaultViewableTimeOfGraph.TotalSeconds : settings.ScaleX;
             ScaleY = settings.ScaleY == 0 ? App.Options.DefaultGraphScale : settings.ScaleY;
             ScaleY2 = settings.ScaleY2 == 0 ? App.Options.DefaultGraphScale : settings.ScaleY2;
-            ViewMode = HasMoreChannels ? settings.ViewMode : ViewMode.Channel1;
+            ViewMode = HasMoreChannels ? settings.ViewMode : ViewMode.ViewChannel1;
             Offset = settings.Offset;
             IsThreshold1Enabled = settings.Threshold1Enabled;
             IsThreshold2Enabled = settings.Threshold2Enabled;
@@ -945,7 +945,7 @@ namespace ObnoTec.ViewModels
                 var maxScaleY2 = Math.Min(500, Math.Max(Math.Max(Channel2.Max * 1.1, Threshold2.GetMaxValue() * 2.0), Template2.Samples.GetMaxValue()));
                 // In Overlay mode both channels share the first axis, so it is sized to the larger
                 // channel.
-                if (ViewMode == ViewMode.Overlay)
+                if (ViewMode == ViewMode.ViewMerged)
                     ScaleY = Math.Max(maxScaleY, maxScaleY2);
                 else
                     ScaleY = maxScaleY;
@@ -1214,7 +1214,7 @@ namespace ObnoTec.ViewModels
             {
                 GraphId = GraphId,
                 Comments = Localization.Translate.String("DefaultIndicatorText"),
-                Value = ViewMode == ViewMode.Channel2 ? ScaleY2 / 2.0 : ScaleY / 2.0
+                Value = ViewMode == ViewMode.ViewChannel2 ? ScaleY2 / 2.0 : ScaleY / 2.0
             };
             var model = new GraphIndicatorViewModel(newIndicator);
             Indicators.Add(model);
@@ -1364,7 +1364,7 @@ namespace ObnoTec.ViewModels
         /// <summary>
         /// In Separate mode the second header row is hidden.
         /// </summary>
-        public bool ShowMarkerHeaders2 { get { return ShowMarkers && ViewMode != ViewMode.Separate; } }
+        public bool ShowMarkerHeaders2 { get { return ShowMarkers && ViewMode != ViewMode.ViewDual; } }
         /// <summary>
         /// Deselecting, by setting null, moves each used comment to the top of its common list,
         /// right after the two fixed entries. The no-selection entry, the "new" entry and numbered

@@ -252,8 +252,8 @@ namespace ObnoTec.ViewModels
             if (sessions.Length==0)
                 return;
             var patient = SelectedPatient.Patient;
-            // `ViewMode` is `Combo` if any one session has two channels. For example, with three
-            // sessions of which one has two channels, the mode is `Combo`.
+            // `ViewMode` is `ViewMerged` if any one session has two channels. For example, with three
+            // sessions of which one has two channels, the mode is `ViewMerged`.
             var report = new ProgressReport
             {
                 Number = reportRepo.GetNextReportNumber(patient),
@@ -264,7 +264,7 @@ namespace ObnoTec.ViewModels
                 Therapist = App.User,
                 ConditionId = sessions.First().ConditionId,
                 Sessions = sessions,
-                ViewMode = sessions.Any(s=>s.HasTwoChannels) ? ViewMode.Combo : ViewMode.Uni,
+                ViewMode = sessions.Any(s=>s.HasTwoChannels) ? ViewMode.ViewMerged : ViewMode.ViewChannel1,
                 ProblemsIdentifiedByTherapist = string.Join("\r\n\r\n", sessions.Select(s => 
                                                     {
                                                         // Produces one block per session: a general

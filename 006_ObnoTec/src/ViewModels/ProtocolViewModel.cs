@@ -227,7 +227,7 @@ namespace ObnoTec.ViewModels
 			// reports SupportsDeviceControlled.
 			if (EnsureSupportingDeviceControlled() && EnsureConditionSelected())
 			{
-				Show.Screen(new DeviceControlledViewModel(CreateSession<DeviceSession>(ProtocolType.DeviceControlled)));
+				Show.Screen(new DeviceControlledViewModel(CreateSession<DeviceSession>(ProtocolType.DeviceControlledEmg)));
 			}
 		}
 

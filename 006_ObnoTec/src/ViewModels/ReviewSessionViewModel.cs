@@ -308,11 +308,11 @@ namespace ObnoTec.ViewModels
 		{
 			get
 			{
-				return Protocol != ProtocolType.EmgContinuous &&
-					Protocol != ProtocolType.EmgRepetitive &&
-					Protocol != ProtocolType.EmgTAC &&
-					Protocol != ProtocolType.EmgEP &&
-					Protocol != ProtocolType.MotionContinuous;
+				return Protocol != ProtocolType.OpenDisplay &&
+					Protocol != ProtocolType.WorkRestTraining &&
+					Protocol != ProtocolType.TemplateTraining &&
+					Protocol != ProtocolType.WorkRestAssessment &&
+					Protocol != ProtocolType.Ets;
 			}
 		}
 		/// <summary>
@@ -402,7 +402,7 @@ namespace ObnoTec.ViewModels
 				return DeviceHelper.GetProgramName((ClinicalMode)deviceSession.ClinicalMode, deviceSession.Program);
 			}
 		}
-		public bool IsAssessment => Protocol == ProtocolType.Assessment;
+		public bool IsAssessment => Protocol == ProtocolType.WorkRestAssessment;
 		public bool IsAssessmentAndRalveTro => IsAssessment && FrameworkApplication.IsRalveTro;
 		public bool IsAssessmentAndNotRalveTro => IsAssessment && !FrameworkApplication.IsRalveTro;
 		/// <summary>

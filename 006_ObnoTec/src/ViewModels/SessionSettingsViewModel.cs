@@ -205,16 +205,16 @@ namespace ObnoTec.ViewModels
         {
             get
             {
-                return this.ProtocolType == ProtocolType.BasicAymmetricAssessment;
+                return this.ProtocolType == ProtocolType.WorkRestAssessment;
             }
         }
 
         public bool IsWorkRest {
             get
             {
-                // Both assessment protocols count as work/rest.
-                return this.ProtocolType == ProtocolType.BasicAymmetricAssessment ||
-                    this.ProtocolType == ProtocolType.RelativeAsymmetricAssessment;
+                // Work/rest assessment and training count as work/rest.
+                return this.ProtocolType == ProtocolType.WorkRestAssessment ||
+                    this.ProtocolType == ProtocolType.WorkRestTraining;
             }
         }
 

@@ -94,7 +94,7 @@ namespace ObnoTec.ViewModels
 
 		public bool IsSelectable
 		{
-			get { return (Session.Protocol == ProtocolType.SEMG && Session.GraphId != 0); }
+			get { return (Session.Protocol == ProtocolType.WorkRestTraining && Session.GraphId != 0); }
 		}
 
 		public int AttachmentCount

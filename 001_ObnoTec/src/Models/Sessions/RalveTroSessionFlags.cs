@@ -9,5 +9,6 @@ public enum RalveTroSessionFlags
    Channel2Active = 1 << 1,
    Channel3Active = 1 << 2,
    Channel4Active = 1 << 3,
-   RemoteSwitch = 1 << 4
+   RemoteSwitch = 1 << 4,
+   CustomDutyCycle = 1 << 5
 }

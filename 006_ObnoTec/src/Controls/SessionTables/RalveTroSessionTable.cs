@@ -48,7 +48,7 @@ namespace ObnoTec.Controls.SessionTables
             stimTable1 = new SessionTable<RalveTroSession>(new[]
             {
                 new Column<RalveTroSession>(
-                    (s) => s.Type == RalveTroMode.StimVsMode ? "STIMVSMode" : "STIMVMSMode"),
+                    (s) => s.Type == RalveTroMode.Stim ? "STIMVSMode" : "STIMVMSMode"),
                 new Column<RalveTroSession>("")
             }, new[]
             {
@@ -80,11 +80,11 @@ namespace ObnoTec.Controls.SessionTables
             stimTable2 = new SessionTable<RalveTroSession>(new[]
             {
                 new Column<RalveTroSession>(
-                    (s) => s.Type == RalveTroMode.StimVsMode ? "STIMVSMode" : s.Type == RalveTroMode.SemgStim ? "SEMGSTIMMode" : "STIMVMSMode"),
-                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D1Enabled); }),
-                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D2Enabled); }),
-                new Column<RalveTroSession>("Ch3", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D3Enabled); }),
-                new Column<RalveTroSession>("Ch4", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D4Enabled); }),
+                    (s) => s.Type == RalveTroMode.Stim ? "STIMVSMode" : s.Type == RalveTroMode.Ets ? "SEMGSTIMMode" : "STIMVMSMode"),
+                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel1Active); }),
+                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel2Active); }),
+                new Column<RalveTroSession>("Ch3", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel3Active); }),
+                new Column<RalveTroSession>("Ch4", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel4Active); }),
             }, new[]
             {
                 new Row<RalveTroSession>("AvgmALevel", format: "0.#", cells: new[]{
@@ -94,16 +94,16 @@ namespace ObnoTec.Controls.SessionTables
                     new Cell<RalveTroSession>(s => s.AvgStim4, 1)}),
 
                 new Row<RalveTroSession>("DelayTime", format: "0.#", units: "s", cells: new []{
-                    new Cell<RalveTroSession>(s => s.Delay, 4, s => s.ChannelMode != RalveTroChannelMode.Independent, Translate.String("NotAvailable"))},
+                    new Cell<RalveTroSession>(s => s.Delay, 4, s => s.ChannelMode != RalveTroChannelMode.Continuous, Translate.String("NotAvailable"))},
                     has: s => s.Type.IsVms()),
 
                 new Row<RalveTroSession>("Frequency", units: "pps", cells: new []{
                     new Cell<RalveTroSession>(s => s.Frequency, 4)},
-                    has: s => s.Type == RalveTroMode.SemgStim),
+                    has: s => s.Type == RalveTroMode.Ets),
 
                 new Row<RalveTroSession>("PulseWidth", units: "µs", cells: new []{
                     new Cell<RalveTroSession>(s => s.PulseWidth, 4)},
-                    has: s => s.Type == RalveTroMode.SemgStim),
+                    has: s => s.Type == RalveTroMode.Ets),
             }, true);
 
             // Used only for SemgMode. It covers two channels, and each measured row has one cell
@@ -112,8 +112,8 @@ namespace ObnoTec.Controls.SessionTables
             emgTable = new SessionTable<RalveTroSession>(new[]
             {
                 new Column<RalveTroSession>("SEMGMode"),
-                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D1Enabled); }),
-                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D2Enabled); })
+                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel1Active); }),
+                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel2Active); })
             }, new[]
             {
                 new Row<RalveTroSession>("MaxThreshold", format: "0.#", cells: new[]{
@@ -158,8 +158,8 @@ namespace ObnoTec.Controls.SessionTables
             emgSwallowTable = new SessionTable<RalveTroSession>(new[]
             {
                 new Column<RalveTroSession>("SEMGSTMode"),
-                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D1Enabled); }),
-                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D2Enabled); })
+                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel1Active); }),
+                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel2Active); })
             }, new[]
             {
                 new Row<RalveTroSession>("MaxThreshold", format: "0.#", cells: new[]{
@@ -203,8 +203,8 @@ namespace ObnoTec.Controls.SessionTables
             etsTable = new SessionTable<RalveTroSession>(new[]
             {
                 new Column<RalveTroSession>("SEMGSTIMMode"),
-                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D1Enabled); }),
-                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.D2Enabled); })
+                new Column<RalveTroSession>("Ch1", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel1Active); }),
+                new Column<RalveTroSession>("Ch2", (s) => { return s.Flags.HasFlag(RalveTroSessionFlags.Channel2Active); })
             }, new[]
             {
                 new Row<RalveTroSession>("MaxThreshold", format: "0.#", cells: new[]{
@@ -266,18 +266,18 @@ namespace ObnoTec.Controls.SessionTables
             // sets table1, and only the stimulation-bearing modes set table2.
             switch (((RalveTroSession)context).Type)
             {
-                case RalveTroMode.StimVsMode:
+                case RalveTroMode.Stim:
                     table1 = stimTable1.CreateDocumentTable((RalveTroSession)context);
                     table2 = stimTable2.CreateDocumentTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgMode:
+                case RalveTroMode.Emg:
                     table1 = emgTable.CreateDocumentTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgStim:
+                case RalveTroMode.Ets:
                     table1 = etsTable.CreateDocumentTable((RalveTroSession)context);
                     table2 = stimTable2.CreateDocumentTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgSwt:
+                case RalveTroMode.EmgSwallows:
                     table1 = emgSwallowTable.CreateDocumentTable((RalveTroSession)context);
                     break;
                 // Any Type not listed above, including values added to the enum later, is laid out
@@ -306,18 +306,18 @@ namespace ObnoTec.Controls.SessionTables
 
             switch (((RalveTroSession)context).Type)
             {
-                case RalveTroMode.StimVsMode:
+                case RalveTroMode.Stim:
                     g1 = stimTable1.CreateControlTable((RalveTroSession)context);
                     g2 = stimTable2.CreateControlTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgMode:
+                case RalveTroMode.Emg:
                     g1 = emgTable.CreateControlTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgStim:
+                case RalveTroMode.Ets:
                     g1 = etsTable.CreateControlTable((RalveTroSession)context);
                     g2 = stimTable2.CreateControlTable((RalveTroSession)context);
                     break;
-                case RalveTroMode.SemgSwt:
+                case RalveTroMode.EmgSwallows:
                     g1 = emgSwallowTable.CreateControlTable((RalveTroSession)context);
                     break;
                 // As in the document path, unlisted types fall back to both stim tables.
