@@ -25,6 +25,8 @@ namespace ObnoTec
 		/// </summary>
 		public static void Backup(string fileName, string dataPath)
 		{
+			// Closed connections stay pooled; close them so that the database file holds all its content
+			Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 			using (var fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None))
 			using (var archive = new ZipArchive(fileStream, ZipArchiveMode.Create))
 			{
@@ -257,6 +259,10 @@ namespace ObnoTec
 			
 			if (File.Exists(sourceDbFile))
 			{
+				// The old write-ahead log belongs to the replaced database
+				Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+				File.Delete(destDbFile + "-wal");
+				File.Delete(destDbFile + "-shm");
 				File.Copy(sourceDbFile, destDbFile, overwrite: true);
 			}
 

@@ -10,7 +10,11 @@ namespace ObnoTec.Data
 {
     public class PacketWriter : BinaryWriter
     {
-        public PacketWriter() : base(new MemoryStream(64))
+        public PacketWriter() : this(new MemoryStream(64))
+        {
+        }
+
+        public PacketWriter(Stream stream) : base(stream)
         {
             typeWriters = new Action<object>[]
             {
@@ -51,10 +55,6 @@ namespace ObnoTec.Data
                 WriteRalveTroChannel,
                 WriteWorkRestChannel
             };
-        }
-
-        public PacketWriter(Stream stream) : base(stream)
-        {
         }
 
         public MemoryStream GetMemoryStream() => (MemoryStream)BaseStream;

@@ -681,22 +681,7 @@ public class SQLiteDatabase : IDisposable
 
         this.CreateTable(t);
 
-        List<string> columnNames = this.Run(
-            command =>
-            {
-                using var reader = command.ExecuteReader();
-                List<string> columnNames = new List<string>();
-
-                while (reader.Read())
-                {
-                    for (int i = 0; i < reader.FieldCount; i++)
-                    {
-                        columnNames.Add(reader.GetName(i));
-                    }
-                    return columnNames;
-                }
-                return columnNames;
-            }, "SELECT * FROM _temp_ LIMIT 1");
+        List<string> columnNames = this.QueryColumn<string>("SELECT name FROM pragma_table_info('_temp_')").ToList()!;
 
         if (columnNames.Count > 0)
         {
