@@ -14,7 +14,8 @@ namespace ObnoTec
     {
         public const int MasterKeyLength = 32;
 
-        /// <summary>The fixed password of the legacy RC4 databases (read only to migrate them).</summary>
+        /// <summary>The fixed password of the legacy RC4 databases (read only to migrate them). The value the old
+        /// releases used is not in these sources: set it here to migrate their files.</summary>
         public const string LEGACY_DATABASE_PASSWORD = "ObnoTecLegacyDatabase";
 
         public static readonly string MasterKeyEnvironmentVariableName = "OBNOTEC_MASTER_KEY";
