@@ -23,6 +23,14 @@ public class DatabaseTests
         var header = System.Text.Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(t.File), 0, 15);
         Assert.NotEqual("SQLite format 3", header);
         Assert.Equal(DatabaseStatus.RequiresSQLCipherPassword, DatabaseEncryptionAnalyzer.AnalyzeDatabase(t.File).Status);
+        Assert.True(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(t.File, SecureConfigurationManager.DatabasePassword));
+        using var sqlcipher = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={t.File}");
+        sqlcipher.Open();
+        using var key = sqlcipher.CreateCommand();
+        key.CommandText = $"PRAGMA cipher='sqlcipher'; PRAGMA legacy=4; PRAGMA key='{SecureConfigurationManager.DatabasePassword}'";
+        key.ExecuteNonQuery();
+        key.CommandText = "SELECT COUNT(*) FROM patients";
+        Assert.Equal(1L, key.ExecuteScalar());
     }
 
     [Fact]

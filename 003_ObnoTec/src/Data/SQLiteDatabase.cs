@@ -201,7 +201,7 @@ public class SQLiteDatabase : IDisposable
     {
         var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
         {
-            DataSource = filePath,
+            DataSource = CipherDataSource(filePath, password),
             Password = password,
             Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate
         };
@@ -219,6 +219,14 @@ public class SQLiteDatabase : IDisposable
         ? DatabaseEncryptionAnalyzer.EncryptionType.None
         : DatabaseEncryptionAnalyzer.EncryptionType.SQLCipher;
     }
+
+    /// <summary>
+    /// Data source of a Microsoft.Data.Sqlite connection: with a password, a URI that selects the SQLCipher 4 format
+    /// of SQLite3 Multiple Ciphers (whose own default is ChaCha20).
+    /// </summary>
+    public static string CipherDataSource(string filePath, string? password) =>
+        string.IsNullOrEmpty(password) ? filePath
+            : "file:" + filePath.Replace("%", "%25").Replace("?", "%3f").Replace("#", "%23") + "?cipher=sqlcipher&legacy=4";
 
     private IDbTransaction? activeTransaction; // Track active transaction
 

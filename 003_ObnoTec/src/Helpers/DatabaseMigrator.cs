@@ -100,7 +100,7 @@ namespace ObnoTec.Helpers
             try
             {
                 // Verwende Microsoft.Data.Sqlite für moderne SQLCipher
-                using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={secureFile};Password={password}"))
+                using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={ObnoTec.Data.SQLiteDatabase.CipherDataSource(secureFile, password)};Password={password}"))
                 {
                     connection.Open();
                     using (var command = connection.CreateCommand())

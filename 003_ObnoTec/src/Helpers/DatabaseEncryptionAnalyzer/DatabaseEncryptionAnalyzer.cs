@@ -190,7 +190,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
             {
                 var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
                 {
-                    DataSource = filePath,
+                    DataSource = ObnoTec.Data.SQLiteDatabase.CipherDataSource(filePath, password),
                     Password = password
                 };
 
@@ -293,7 +293,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
                     sourceConnection.Open();
 
                     // Erstelle verschlüsselte Datenbank
-                    using (var destConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={targetDbPath};Password={password}"))
+                    using (var destConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={ObnoTec.Data.SQLiteDatabase.CipherDataSource(targetDbPath, password)};Password={password}"))
                     {
                         destConnection.Open();
 
@@ -419,7 +419,7 @@ namespace ObnoTec.Helpers.DatabaseEncryptionAnalyzer
         {
             try
             {
-                using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};Password={password}"))
+                using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={ObnoTec.Data.SQLiteDatabase.CipherDataSource(dbPath, password)};Password={password}"))
                 {
                     connection.Open();
 
