@@ -138,4 +138,24 @@ public class DatabaseTests
         Assert.Equal(graph.Channel1Emg, db.QueryById<Graph>(session.GraphId).Channel1Emg);
         Assert.Equal(2, db.QueryAll<Condition>().Count());
     }
+
+    [Fact]
+    public void PlainCopyIsEncryptedWithItsBlobs()
+    {
+        using var t = new TestDatabase(create: false);
+        var plain = Path.Combine(t.Folder, "plain.db");
+        Database.CreateNewDatabase(plain, null, false);
+        var graph = new Graph { Channel1Emg = new[] { new Sample(0.5, 12.5, SampleType.Work) } };
+        using (var db = new Database(plain))
+            db.Insert(graph);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+
+        SQLCipherEncryptionHelper.EncryptDatabase(plain, t.File, SecureConfigurationManager.DatabasePassword);
+
+        Assert.True(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(t.File, SecureConfigurationManager.DatabasePassword));
+        Assert.False(SQLCipherEncryptionHelper.VerifyEncryptedDatabase(t.File, "wrong"));
+        var encrypted = t.Open();
+        Assert.Equal(graph.Channel1Emg, encrypted.QueryById<Graph>(graph.Id).Channel1Emg);
+        Assert.Equal(Database.Version, encrypted.GetDatabaseVersion());
+    }
 }
