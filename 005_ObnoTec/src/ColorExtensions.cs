@@ -41,7 +41,7 @@ namespace ObnoTec
         private static Dictionary<SKColor, SKShader> shaderCache = new Dictionary<SKColor, SKShader>();
         private static Dictionary<SKColor, SKBitmap> bitmapCache = new Dictionary<SKColor, SKBitmap>();
 
-        public static SKShader StimPatternShader(SKColor color)
+        public static SKShader StimPatternShader(this SKColor color)
         {
             if (shaderCache.TryGetValue(color, out SKShader cachedShader))
             {

@@ -1,6 +1,6 @@
 using ObnoTec.Controls.Graphs;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
+using ObnoTec.Controls.Skia;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,6 @@
 using ObnoTec.Controls.Graphs;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
-using SkiaSharp.Views.WPF;
+using ObnoTec.Controls.Skia;
 using System;
 using System.Windows;
 using System.Windows.Controls;

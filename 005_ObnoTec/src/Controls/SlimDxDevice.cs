@@ -4,6 +4,8 @@ using System.Windows.Interop;
 
 namespace ObnoTec.Controls
 {
+    using DeviceType = SlimDX.Direct3D9.DeviceType;
+
     public static class SlimDxDevice
     {
         public static bool IsAvailable { get; private set; }

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using ObnoTec.Models;
 using SlimDX;
-using Constants = ObnoTec.Helpers.Constants;
+using Constants = ObnoTec.Constants;
 
 namespace ObnoTec.Controls {
     public class WpfGraph : GraphBaseControl {

@@ -53,7 +53,7 @@ namespace ObnoTec.Framework {
                 return default( T );
             }
 
-            Show.Window( window );
+            Show.Window( (IWindow)window );
             // Result is read after the modal window closes; a null window gives default(T) without
             // showing anything.
             return window.Result;

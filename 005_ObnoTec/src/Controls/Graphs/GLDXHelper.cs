@@ -430,8 +430,8 @@ namespace ObnoTec.Controls.Graphs
                         var x = ((float)marker.StartTime.TotalSeconds - offset) * sx;
                         var x3 = ((float)marker.EndTime.TotalSeconds - offset) * sx;
 
-                        var c = marker.Type == GraphMarkerType.Injection ? -23296 : -5921371;
-                        var rc = marker.Type == GraphMarkerType.Injection ? 1442817280 : 1436919205;
+                        var c = marker.Type == GraphMarkerType.Marker ? -23296 : -5921371;
+                        var rc = marker.Type == GraphMarkerType.Marker ? 1442817280 : 1436919205;
 
                         if(drawHeader)
                         {
@@ -453,8 +453,8 @@ namespace ObnoTec.Controls.Graphs
                 {
                     var v = (float)((xd - offset) * sx);
                     var x = (float)((xe - offset) * sx);
-                    var c = markerType == GraphMarkerType.Injection ? -23296 : -5921371;
-                    var rc = markerType == GraphMarkerType.Injection ? 1442817280 : 1436919205;
+                    var c = markerType == GraphMarkerType.Marker ? -23296 : -5921371;
+                    var rc = markerType == GraphMarkerType.Marker ? 1442817280 : 1436919205;
                     if(drawHeader)
                     {
                         buffer.AddRectangle(v, yoffset, x - v, y2 + 1, c);
