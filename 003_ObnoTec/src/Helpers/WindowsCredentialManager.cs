@@ -15,6 +15,7 @@ namespace ObnoTec
         private const int CRED_TYPE_GENERIC = 1;
         private const int CRED_PERSIST_LOCAL_MACHINE = 2;
         private const int ERROR_NOT_FOUND = 1168;
+        private const int ERROR_NO_SUCH_LOGON_SESSION = 1312; // service accounts such as LocalService have no credential store
 
         public static bool IsSupported => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
@@ -45,13 +46,13 @@ namespace ObnoTec
             }
         }
 
-        /// <summary>Reads the stored master key; null when none is stored.</summary>
+        /// <summary>Reads the stored master key; null when none is stored or the account has no credential store.</summary>
         public static byte[] ReadMasterKey()
         {
             if (!CredRead(MasterKeyTarget, CRED_TYPE_GENERIC, 0, out IntPtr pointer))
             {
                 int error = Marshal.GetLastWin32Error();
-                if (error == ERROR_NOT_FOUND)
+                if (error == ERROR_NOT_FOUND || error == ERROR_NO_SUCH_LOGON_SESSION)
                     return null;
                 throw new Win32Exception(error);
             }
