@@ -16,7 +16,7 @@ namespace ObnoTec
         private bool translate;
         private Func<object, object> get;
        
-        public CsvColumn(string path, string name = null, string format = null, string units = null, bool translate = false, Func<object, object> get = null)
+        public CsvColumn(string path, string name = null, string format = null, string units = null, bool translate = false, Func<dynamic, object> get = null)
         {            
             this.name = name ?? path;
             this.path = path.Split('.');

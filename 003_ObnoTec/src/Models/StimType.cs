@@ -9,5 +9,13 @@ public enum StimType
    Alt,
    Mod,
    Bst,
-   Han
+   Han,
+   BME,
+   Variable,
+   Static,
+   Burst,
+   Waveform,
+   WaveformBME,
+   BIPHASIC,
+   BIPHASIC_CC
 }

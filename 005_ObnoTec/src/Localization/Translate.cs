@@ -17,7 +17,7 @@ namespace ObnoTec.Localization
         /// </summary>
         /// <param name="key"></param>
         /// <returns>the translation object as a string, if it cannot return the key</returns>
-        public static string String(object key)
+        public static string String(this object key)
         {
             if (key == null)
             {
@@ -82,9 +82,9 @@ namespace ObnoTec.Localization
         /// Register a custom handler to translate a type of object
         /// </summary>
         /// <param name="handler">custom handler</param>
-        public static void AddTranslateHandler<T>(Func<object, Tuple<string, string>> handler)
+        public static void AddTranslateHandler<T>(Func<T, Tuple<string, string>> handler)
         {
-            translateHandlers.Add(typeof(T), handler);
+            translateHandlers.Add(typeof(T), o => handler((T)o));
         }
     }
 }

@@ -125,7 +125,7 @@ namespace ObnoTec.ViewModels
                 // ShouldInsertLine decides for both channels, which share the same type.
                 if (started && Graph.Channel1.ShouldInsertLine(isWork))
                 {
-                    type |= SampleType.BreakLine;
+                    type |= SampleType.LineBreak;
                     SoundHelper.PlayWorkRestSound(isWork);
                 }
 

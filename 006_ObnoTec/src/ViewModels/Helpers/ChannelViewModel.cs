@@ -371,11 +371,11 @@ namespace ObnoTec.ViewModels.Helpers
 				SampleType type = samples[i].Type;
 				if (IsInRange(ranges, time))
 				{
-					type |= SampleType.Artefact;
+					type |= SampleType.Artifact;
 				}
 				else
 				{
-					type &= ~SampleType.Artefact;
+					type &= ~SampleType.Artifact;
 				}
 				if (type != samples[i].Type)
 				{
