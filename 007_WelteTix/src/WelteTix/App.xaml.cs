@@ -16,9 +16,11 @@ namespace WelteTix
 {
     public partial class App : FrameworkApplication
     {
-        public const string ServiceName = "WelteTix";
-        public const string ServiceDisplayName = "WelteTix Server";
-        public const string ServiceDescription = "Serves the ObnoTec database to remote ObnoTec installations.";
+        public static string ServiceName => GetAssemblyValue<AssemblyServiceNameAttribute, string>(a => a.Name);
+
+        public static string ServiceDisplayName => Title;
+
+        public static string ServiceDescription => GetAssemblyValue<AssemblyServiceDescriptionAttribute, string>(a => a.Description);
 
         public static Config Config { get; private set; }
 

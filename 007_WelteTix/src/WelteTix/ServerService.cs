@@ -2,6 +2,7 @@
  * The Windows service that WindowsServiceHelpers registers (the WelteTix exe itself): on start it
  * reads the saved Config and starts the Server on its port, on stop it stops the Server.
  */
+using System.Reflection;
 using System.ServiceProcess;
 using ObnoTec;
 
@@ -13,7 +14,7 @@ namespace WelteTix
 
         public ServerService()
         {
-            ServiceName = App.ServiceName;
+            ServiceName = typeof(ServerService).Assembly.GetCustomAttribute<AssemblyServiceNameAttribute>().Name;
         }
 
         protected override void OnStart(string[] args)

@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using ObnoTec;
-using ObnoTec.Framework;
 using WelteTix.ViewModels;
 
 namespace WelteTix.Views
@@ -18,7 +17,7 @@ namespace WelteTix.Views
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Show.MainWindow = this;
+            ObnoTec.Framework.Show.MainWindow = this;
             LanguageHelper.SetupLanguagesMenu(LanguageMenu, language => ((MainViewModel)DataContext).Language = language);
         }
     }
