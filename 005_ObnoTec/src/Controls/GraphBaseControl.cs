@@ -269,6 +269,8 @@ namespace ObnoTec.Controls
 
         public GraphBaseControl()
         {
+            // A background makes the whole area take the mouse, not only what is drawn.
+            Background = Brushes.Transparent;
             if (options != null)
             {
                 foreach (var property in OptionProperties)

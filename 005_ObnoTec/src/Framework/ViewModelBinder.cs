@@ -3,8 +3,8 @@
  * the view model remembers its view. Each element the view's XAML names (x:Name, a trailing '_'
  * dropped, so "Close_" stands for Close) is joined to the view model member of that name: a
  * method becomes the element's command, guarded by a bool property Can<Name> when there is one; a
- * property is bound to the element's main property, which SetBoundProperty can set per control
- * type.
+ * property is bound to the element's main property (two-way where both sides can be written; lists
+ * and View.Model one-way), which SetBoundProperty can set per control type.
  */
 using System;
 using System.Collections.Generic;
@@ -67,7 +67,8 @@ namespace ObnoTec.Framework {
                 if( boundProperty == null ) continue;
 
                 var binding = new Binding( property.Name ) {
-                    Mode = property.CanWrite && !boundProperty.ReadOnly && boundProperty != ItemsControl.ItemsSourceProperty ? BindingMode.TwoWay : BindingMode.OneWay,
+                    Mode = property.CanWrite && !boundProperty.ReadOnly && boundProperty != ItemsControl.ItemsSourceProperty && boundProperty != View.ModelProperty
+                        ? BindingMode.TwoWay : BindingMode.OneWay,
                     ValidatesOnDataErrors = true,
                 };
                 if( binding.Mode == BindingMode.TwoWay ) binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for SkiaSharp.Views.WPF's SKElement and SkiaSharp.Views.Desktop's
  * SKPaintSurfaceEventArgs, which NuGet does not serve for this framework: an element that lets
- * PaintSurface draw with SkiaSharp into a WPF bitmap of its pixel size and shows that bitmap.
+ * PaintSurface draw with SkiaSharp into a WPF bitmap of its size and shows that bitmap.
  */
 using System;
 using System.Windows;
@@ -32,17 +32,15 @@ namespace ObnoTec.Controls.Skia
         protected override void OnRender(DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
-            if (Visibility != Visibility.Visible || PresentationSource.FromVisual(this) == null)
-                return;
-
-            var scale = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
-            int width = (int)(ActualWidth * scale.M11);
-            int height = (int)(ActualHeight * scale.M22);
-            if (width <= 0 || height <= 0)
+            // One pixel per device-independent unit: the graphs draw in those units and set the
+            // canvas matrix themselves.
+            int width = (int)ActualWidth;
+            int height = (int)ActualHeight;
+            if (Visibility != Visibility.Visible || width <= 0 || height <= 0)
                 return;
 
             if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
-                bitmap = new WriteableBitmap(width, height, 96 * scale.M11, 96 * scale.M22, PixelFormats.Pbgra32, null);
+                bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Pbgra32, null);
 
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
             bitmap.Lock();
@@ -50,8 +48,6 @@ namespace ObnoTec.Controls.Skia
             {
                 using (var surface = SKSurface.Create(info, bitmap.BackBuffer, bitmap.BackBufferStride))
                 {
-                    if (scale.M11 != 1 || scale.M22 != 1)
-                        surface.Canvas.Scale((float)scale.M11, (float)scale.M22);
                     PaintSurface?.Invoke(this, new SKPaintSurfaceEventArgs(surface, info));
                     surface.Canvas.Flush();
                 }
@@ -62,7 +58,7 @@ namespace ObnoTec.Controls.Skia
                 bitmap.Unlock();
             }
 
-            drawingContext.DrawImage(bitmap, new Rect(0, 0, ActualWidth, ActualHeight));
+            drawingContext.DrawImage(bitmap, new Rect(0, 0, width, height));
         }
     }
 }
