@@ -351,7 +351,7 @@ namespace ObnoTec.Controls.Graphs
         }
 
         /// <summary>
-        /// A box with rate, width and (when ramped) ramp times at each stimulation setting.
+        /// A box with rate, width and (for ramped types) ramp times at each stimulation setting.
         /// </summary>
         public static void DrawStimParams(SKCanvas canvas, GraphBaseControl graph, IList<StimSample> stimParams, float top)
         {
@@ -369,7 +369,7 @@ namespace ObnoTec.Controls.Graphs
                         Translate.String("Rate") + ": " + sample.Rate + " Hz",
                         Translate.String("Width") + ": " + sample.Width + " µS"
                     };
-                    if (sample.RampUp > 0 || sample.RampDown > 0)
+                    if (sample.Type != StimType.BIPHASIC && sample.Type != StimType.BIPHASIC_CC)
                     {
                         lines.Add(Translate.String("RampUp") + ": " + sample.RampUp.ToString("0.#") + " sec");
                         lines.Add(Translate.String("RampDown") + ": " + sample.RampDown.ToString("0.#") + " sec");
