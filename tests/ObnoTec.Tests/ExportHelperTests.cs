@@ -55,22 +55,22 @@ public class ExportHelperTests
     }
 
     [Fact]
-    public void ExportsSessionsOneRowEach()
+    public void LiveEmgExportsLabelledSecondsAndBothChannels()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
-        var patient = new Patient { PatientId = "P1", FirstName = "Ann", Surname = "Lee" };
-        var sessions = new Session[]
-        {
-            new ObnoTec.Models.Sessions.WorkRestSession { Patient = patient, Number = 1, Date = new DateTime(2024, 3, 5, 10, 0, 0) },
-            new ObnoTec.Models.Sessions.WorkRestSession { Patient = patient, Number = 2, Date = new DateTime(2024, 3, 6, 10, 0, 0) },
-        };
+        var session = new ObnoTec.Models.Sessions.OpenDisplaySession { Device = "MyoPlus2", Date = new DateTime(2024, 3, 5, 10, 0, 0), Patient = new Patient { FirstName = "Ann", Surname = "Lee" } };
+        var ch1 = Enumerable.Range(0, 4).Select(i => new Sample(i * 0.5, 10 + i)).ToArray();
+        var ch2 = new[] { new Sample(0, 1.5) };
         try
         {
-            ExportHelper.ExportAllSessions(sessions, path);
-            var lines = File.ReadAllLines(path).Where(l => l.Length > 0).ToArray();
-            Assert.Equal(3, lines.Length);
-            Assert.Contains("P1", lines[1]);
-            Assert.Contains("Lee", lines[2]);
+            ExportHelper.ExportEmg(session, path, ch1, ch2);
+            var rows = File.ReadAllLines(path).Select(l => l.Split(',')).ToArray();
+            Assert.Equal("Ann Lee", rows[1][1]);
+            var data = rows.SkipWhile(r => r[0] != "0h: 0m: 0sec").ToArray();
+            Assert.Equal(new[] { "0h: 0m: 0sec", "10", "1.5" }, data[0].Take(3));
+            Assert.Equal(new[] { "", "11" }, data[1].Take(2));
+            Assert.Equal(new[] { "0h: 0m: 1sec", "12" }, data[2].Take(2));
+            Assert.Equal(4, data.Length);
         }
         finally
         {
