@@ -33,7 +33,7 @@ namespace ObnoTec.Views {
         /// rebinds both graphs and the captions.
         /// </summary>
         public static readonly DependencyProperty ViewModeProperty = DependencyProperty.Register("ViewMode", typeof(ViewMode), typeof(GraphView),
-            new UIPropertyMetadata(ViewMode.Horizontal, ViewModeChangedCallback));
+            new UIPropertyMetadata(ViewMode.ViewDual, ViewModeChangedCallback));
 
         /// <summary>
         /// Shares ViewModeChangedCallback, so a new stimulus count goes through the same rebinding
@@ -203,7 +203,7 @@ namespace ObnoTec.Views {
             if (vm == null) return;
             // Only ScaleY notifications in merged mode that are not raised while this handler is
             // itself setting ScaleY2 count as a user gain change.
-            if (e.PropertyName == nameof(GraphViewModel.ScaleY) && vm.ViewMode == ViewMode.MergedHorizontal && !_updatingScaleY2) {
+            if (e.PropertyName == nameof(GraphViewModel.ScaleY) && vm.ViewMode == ViewMode.ViewMerged && !_updatingScaleY2) {
                 // When user changes Channel 1 gain in merged mode, keep Channel 2 gain in sync (linked)
                 if (_lastMergedScaleY.HasValue) {
                     // Example: baseline 100, ScaleY moves to 150, ScaleY2 at 80 becomes 130;
@@ -224,7 +224,7 @@ namespace ObnoTec.Views {
             if (e.PropertyName == nameof(GraphViewModel.ViewMode)) {
                 // Entering merged mode seeds the baseline with the current gain; leaving it clears
                 // the baseline, so changes made outside merged mode are not applied later.
-                _lastMergedScaleY = vm.ViewMode == ViewMode.MergedHorizontal ? vm.ScaleY : (double?)null;
+                _lastMergedScaleY = vm.ViewMode == ViewMode.ViewMerged ? vm.ScaleY : (double?)null;
             }
             // Any change that alters trial tiling, time span, gain, layout or period data rebuilds
             // both templates.
@@ -244,7 +244,7 @@ namespace ObnoTec.Views {
         private void SetSkiaSharpTemplates(GraphViewModel vm) {
             if (App.Options.GraphEngine != GraphEngine.SkiaSharp || vm == null) return;
 
-            var merged = vm.ViewMode == ViewMode.MergedHorizontal;
+            var merged = vm.ViewMode == ViewMode.ViewMerged;
 
             // In merged mode, both templates share the same graph area, so use a common scale factor
             // to maintain relative proportions between channels while staying within bounds
@@ -506,7 +506,7 @@ namespace ObnoTec.Views {
 
             // The overlay canvas for channel 2's template on channel 1 is shown only in merged
             // mode.
-            ch2onch1tpl.Visibility = ViewModel.ViewMode == ViewMode.MergedHorizontal ? Visibility.Visible : Visibility.Collapsed;
+            ch2onch1tpl.Visibility = ViewModel.ViewMode == ViewMode.ViewMerged ? Visibility.Visible : Visibility.Collapsed;
             // Ensure GraphHeight is set so second channel template is scaled and drawn in merged mode
             if (ViewModel != null) {
                 // Sets the height before rebuilding the templates, so the second channel's

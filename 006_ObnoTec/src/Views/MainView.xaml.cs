@@ -3,7 +3,6 @@
  * and fills the languages menu. Its menu handlers work through the MainViewModel held in
  * DataContext and through App.Options.
  */
-using FluiScriptClr;
 using ObnoTec;
 using ObnoTec.Framework;
 using ObnoTec.Localization;
@@ -25,7 +24,7 @@ namespace ObnoTec.Views
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Show.MainWindow = this;
+            Framework.Show.MainWindow = this;
 
             // The callback stores the chosen culture's two-letter code, such as "de" for German,
             // and saves it; the submenu handler compares item tags against this same value.
