@@ -1,6 +1,7 @@
 /*
- * Checks the Visual C++ 2015-2022 x86 runtime that the HID interop needs: the redistributable's
- * registry entry, and whether its runtime DLL actually loads. Off Windows neither is found.
+ * Checks the Visual C++ 2015-2022 runtime that the HID interop needs, for the process's bitness:
+ * the redistributable's registry entry, and whether its runtime DLL actually loads. Off Windows
+ * neither is found.
  */
 using Microsoft.Win32;
 using System;
@@ -18,7 +19,7 @@ namespace ObnoTec
 
     public static class VcRedistChecker
     {
-        private const string RuntimeKey = @"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x86";
+        private static readonly string RuntimeKey = @"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\" + (Environment.Is64BitProcess ? "x64" : "x86");
         private const string RuntimeDll = "vcruntime140.dll";
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
