@@ -6,6 +6,7 @@
  * sorter and refresh the view instead of letting the DataGrid sort.
  */
 using ObnoTec.Helpers;
+using System.Windows.Input;
 using ObnoTec.ViewModels;
 using System;
 using System.ComponentModel;
@@ -71,8 +72,13 @@ namespace ObnoTec.Views
 
         private void RefreshFilter()
         {
-            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(Patients.ItemsSource);
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(patients.ItemsSource);
             view?.Refresh();
+        }
+
+        private void Patients_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as PatientListViewModel)?.ChoosePatient();
         }
 
         private void Patients_Sorting(object sender, DataGridSortingEventArgs e)

@@ -61,6 +61,11 @@ namespace ObnoTec.Views
             }
         }
 
+        private void Sessions_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            Model.ChooseSession();
+        }
+
         private void TextBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;

@@ -10,7 +10,9 @@ namespace ObnoTec.Views
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Data;
+    using System.Windows.Input;
     using ObnoTec.Helpers;
+    using ObnoTec.ViewModels;
 
     /// <summary>
     /// A view for filtering, deleting, and opening saved device reports.
@@ -61,6 +63,11 @@ namespace ObnoTec.Views
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="DataGridSortingEventArgs"/> instance containing the event data.</param>
+        private void Reports_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as SavedDeviceReportsViewModel)?.ChooseReport();
+        }
+
         private void Reports_Sorting(object sender, DataGridSortingEventArgs e)
         {
             // Null only before Loaded has run.
