@@ -1,6 +1,6 @@
 /*
- * Code-behind for the session settings screen (times, trials, thresholds); Animate runs the bar of
- * the 4 s automatic threshold.
+ * Code-behind for the session settings screen (times, trials, thresholds with each channel's live
+ * level); Animate runs the bar of the 4 s automatic threshold.
  */
 using System;
 using System.Windows;
