@@ -19,10 +19,10 @@ namespace ObnoTec.Controls.SessionTables
         /// <summary>
         /// Default constructor.
         /// </summary>
-        /// <param name="value">A function to retrieve the cell value given a row.</param>
+        /// <param name="builder">A function to retrieve the cell value given a row.</param>
         /// <param name="span">The number of columns this cell spans.</param>
-        /// <param name="isalt">A function to determine if the row cell should substitute <paramref name="alt"/> instead of the value.</param>
-        /// <param name="alt">If <paramref name="isalt"/> returns true, this parameter substitutes the value.</param>
+        /// <param name="has">A function to determine if the row cell should substitute <paramref name="altValue"/> instead of the value.</param>
+        /// <param name="altValue">If <paramref name="has"/> returns true, this parameter substitutes the value.</param>
         public Cell(Func<T, object> builder, int span = 1, Func<T, bool> has = null, string altValue = null)
         {
             this.value = builder;
