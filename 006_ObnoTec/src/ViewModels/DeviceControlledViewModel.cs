@@ -329,7 +329,7 @@ namespace ObnoTec.ViewModels
                 else if (e.PropertyName == "StimType" || e.PropertyName == "RampDown" || e.PropertyName == "CurrentPhase" ||
                     e.PropertyName == "CurrentPhaseType" || e.PropertyName == "StimRate" || e.PropertyName == "StimWidth" || e.PropertyName == "RampUp")
                 {
-                    // Any of these changes logs the stimulation parameters unless StimType is Off.
+                    // Any of these changes logs the stimulation parameters unless StimType is None.
                     if (App.Device.StimType != Communication.StimType.None)
                     {
                         var stimSample = App.Device.GetStimSample(time);
