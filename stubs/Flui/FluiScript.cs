@@ -12,15 +12,12 @@ namespace Flui
 {
     public static class FluiScript
     {
-        private static string fontsPath;
         private static Bitmap frame;
         private static Action<Bitmap> updateCallback;
-        private static Action<string> printCallback;
         private static Func<string, bool> panicCallback;
 
         public static void SetFontsPath(string path)
         {
-            fontsPath = path;
         }
 
         public static void Init(int width, int height)
@@ -36,7 +33,6 @@ namespace Flui
 
         public static void SetPrintCallback(Action<string> callback)
         {
-            printCallback = callback;
         }
 
         public static void SetPanicCallback(Func<string, bool> callback)
@@ -82,7 +78,6 @@ namespace Flui
             frame?.Dispose();
             frame = null;
             updateCallback = null;
-            printCallback = null;
             panicCallback = null;
         }
     }

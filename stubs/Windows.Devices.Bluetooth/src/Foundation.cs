@@ -11,7 +11,6 @@ namespace Windows.Foundation
 
     public interface IAsyncOperation<TResult>
     {
-        TResult GetResults();
     }
 
     internal sealed class AsyncOperation<TResult> : IAsyncOperation<TResult>
@@ -21,8 +20,6 @@ namespace Windows.Foundation
         public AsyncOperation(Task<TResult> task) { Task = task; }
 
         public static AsyncOperation<TResult> FromResult(TResult result) => new AsyncOperation<TResult>(System.Threading.Tasks.Task.FromResult(result));
-
-        public TResult GetResults() => Task.Result;
     }
 }
 

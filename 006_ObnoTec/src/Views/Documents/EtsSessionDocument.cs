@@ -9,10 +9,6 @@ namespace ObnoTec.Views.Documents
 {
     public class EtsSessionDocument : OpenDisplaySessionDocument
     {
-        /// <summary>
-        /// Leaves both patient and session null.
-        /// </summary>
-        public EtsSessionDocument() : this(null, null) { }
         public EtsSessionDocument(Patient patient, Session session)
             : base(patient, session, new EtsSessionTable())
         { }

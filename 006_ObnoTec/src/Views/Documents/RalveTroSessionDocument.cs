@@ -9,10 +9,6 @@ namespace ObnoTec.Views.Documents
 {
     public class RalveTroSessionDocument : OpenDisplaySessionDocument
     {
-        /// <summary>
-        /// Leaves both patient and session null.
-        /// </summary>
-        public RalveTroSessionDocument() : this(null, null) { }
         public RalveTroSessionDocument(Patient patient, Session session)
             : base(patient, session, new RalveTroSessionTable())
         { }

@@ -9,10 +9,6 @@ namespace ObnoTec.Views.Documents
 {
     public class SimplexSessionDocument : OpenDisplaySessionDocument
     {
-        /// <summary>
-        /// Leaves both patient and session null.
-        /// </summary>
-        public SimplexSessionDocument() : this(null, null) { }
         public SimplexSessionDocument(Patient patient, Session session)
             : base(patient, session, new SimplexSessionTable())
         { }

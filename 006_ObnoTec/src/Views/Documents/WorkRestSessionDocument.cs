@@ -9,10 +9,6 @@ namespace ObnoTec.Views.Documents
 {
     public class WorkRestSessionDocument : OpenDisplaySessionDocument
     {
-        /// <summary>
-        /// Leaves both patient and session null.
-        /// </summary>
-        public WorkRestSessionDocument() : this(null, null) { }
         public WorkRestSessionDocument(Patient patient, Session session)
             : base(patient, session, new WorkRestSessionTable())
         { }
