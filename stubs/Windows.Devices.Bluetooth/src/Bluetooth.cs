@@ -48,7 +48,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success = 0,
-        Unreachable = 1,
     }
 
     [Flags]
@@ -71,7 +70,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattWriteOption
     {
-        WriteWithResponse = 0,
         WriteWithoutResponse = 1,
     }
 
@@ -175,14 +173,12 @@ namespace Windows.Devices.Bluetooth.Advertisement
     public enum BluetoothLEAdvertisementFlags : uint
     {
         None = 0,
-        LimitedDiscoverableMode = 1,
         GeneralDiscoverableMode = 2,
         ClassicNotSupported = 4,
     }
 
     public enum BluetoothLEScanningMode
     {
-        Passive = 0,
         Active = 1,
     }
 
