@@ -280,12 +280,6 @@ namespace ObnoTec.Communication
 			var handler = DebugReceived;
 			if (handler != null) Execute.OnUIThread(() => handler(message));
 		}
-
-		public void InvokeRalveTroSession(int index, int total, string clinicName, Protocols.Packet190v1.PatientData patient, Protocols.Packet190v1.SessionStatistics statistics)
-		{
-			var handler = OnRalveTroSession;
-			if (handler != null) Execute.OnUIThread(() => handler(index, total, clinicName, patient, statistics));
-		}
 		#endregion
 
 		#region Statistics

@@ -190,8 +190,6 @@ namespace ObnoTec.Communication
 		ReportStatistics,
 		NoData,
 		Sessions,
-		Connected,
-		Started,
 		QuickCheck,
 		InfrareOn,
 		Standby,

@@ -363,7 +363,7 @@ namespace ObnoTec
 
 		public static bool EnsureEmgDevice()
 		{
-			if (DeviceManager.Device.State != DeviceState.Connected)
+			if (DeviceManager.Device.State != DeviceState.Emg)
 			{
 				Show.Warning(DeviceManager.Device.Type == DeviceType.BravoHR || DeviceManager.Device.Type == DeviceType.BravoLE ? "PleaseSelectEmgCustomBravo" : "PleaseSelectEmgCustom");
 				return false;
@@ -600,9 +600,9 @@ namespace ObnoTec
 		void Device_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
             var device = (Device)sender;
-            if (e.PropertyName == "State")
+            if (e.PropertyName == "IsStarted")
 			{
-				if (device.State == DeviceState.Started)
+				if (device.IsStarted)
 				{
                     // switch on sessions - but not if we are already in the middle of running one            
                     if (!switchedOnSessions && mainViewModel.ActiveScreen is not ProtocolViewModel)

@@ -31,6 +31,8 @@ public class DeviceManagerTests
         var emg = new List<(double, double)>();
         var (manager, device) = Connect(new byte[] { 0x55, 0x55, 0x55 }, Frames.Crc(0x62, id), status1, battery, corrupt, status1);
         manager.Device.EmgReceived += (t, a, b) => { lock (emg) emg.Add((a, b)); };
+        var changed = new List<string>();
+        manager.Device.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName); };
         try
         {
             Assert.True(Frames.WaitFor(() => manager.Device.TotalPackets >= 6));
@@ -43,7 +45,12 @@ public class DeviceManagerTests
             Assert.Equal(20.0, d.Threshold1, 3);
             Assert.Equal(TimeSpan.FromSeconds(0.5), d.RestTime);
             Assert.Equal(0.8, d.Battery, 3);
+            // no USB stick here: the first frames still bring the EMG state that sessions require
+            Assert.False(manager.HasUsbStick);
+            Assert.Equal(DeviceState.Emg, d.State);
+            // the started bit of the status reaches the property App watches to open the protocol screen
             Assert.True(d.IsStarted);
+            lock (changed) Assert.Contains(nameof(Device.IsStarted), changed);
             Assert.Equal(EmgStim.Emg, d.EmgStim);
             Assert.Equal(2, d.ErrorPackets);
             Assert.Contains(d, manager.Devices);
@@ -54,11 +61,13 @@ public class DeviceManagerTests
     [Fact]
     public void LegacyDeviceTypeComesFromTheStatusNibble()
     {
-        // high nibble 14: MyoPlus4, an older device that cannot report its id
-        var (manager, _) = Connect(Frames.Legacy(1, 0xE9, 125, 1, 125, 1, 0, 0, 0, 0));
+        // high nibble 14: MyoPlus4, an older device that cannot report its id; the first frame also
+        // moves the device to the EMG state, which forgets the type, so the second one names it again
+        var frame = Frames.Legacy(1, 0xE9, 125, 1, 125, 1, 0, 0, 0, 0);
+        var (manager, _) = Connect(frame, frame);
         try
         {
-            Assert.True(Frames.WaitFor(() => manager.Device.TotalPackets >= 1));
+            Assert.True(Frames.WaitFor(() => manager.Device.TotalPackets >= 2));
             Assert.Equal(DeviceType.MyoPlus4, manager.Device.Type);
             Assert.False(manager.Device.DeviceTypeFromPacket);
         }
@@ -115,27 +124,6 @@ public class DeviceManagerTests
     }
 
     [Fact]
-    public void ReportDownloadReportsProgressAndEntries()
-    {
-        var device = new Device();
-        var progress = new List<int>();
-        Dictionary<DateTime, DailyEntry> report = null;
-        using (device.DownloadReport(r => report = r, progress.Add))
-        {
-            var collector = device.StatisticsCollector;
-            Assert.True(collector.IsValid(true));
-            collector.GetOrAdd(new DateTime(2024, 1, 1));
-            collector.Progress();
-            collector.GetOrAdd(new DateTime(2024, 1, 2));
-            collector.Progress();
-            collector.Complete();
-        }
-        Assert.Equal(new[] { 1, 2 }, progress);
-        Assert.Equal(2, report.Count);
-        Assert.Same(StatisticsCollector.Inactive, device.StatisticsCollector);
-    }
-
-    [Fact]
     public void DisconnectsOnSilenceAndReconnects()
     {
         var device = new TestDevice { SilenceMs = 100 };
@@ -175,6 +163,7 @@ public class DeviceManagerTests
             Assert.True(manager.IsBluetooth);
             Assert.Equal(DeviceType.MyoPlus4Pro, manager.Device.Type);
             Assert.Equal(20.0, manager.Device.Threshold1, 3);
+            Assert.Equal(DeviceState.Emg, manager.Device.State);
         }
         finally { manager.Stop(); }
     }

@@ -179,7 +179,7 @@ namespace ObnoTec.Communication.Protocols
 
         protected virtual void GoodPacketReceived(Device device, byte[] buffer, int shift, int length)
         {
-            if (device.State == DeviceState.NotConnected)
+            if (device.State == DeviceState.NotConnected || device.State == DeviceState.NoUsbStick)
             {
                 device.Reset(DeviceState.Emg, 0);
             }
