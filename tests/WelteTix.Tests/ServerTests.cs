@@ -140,6 +140,13 @@ namespace WelteTix.Tests
             var contents = client.Action("IAttachmentRepository.GetContents", w => w.Write(attachment));
             Assert.Equal(attachment.Contents, contents.ReadByteArray());
             Assert.Equal(contents.BaseStream.Length, contents.BaseStream.Position);
+
+            // what the client wrote is in the file: the server stops, starts again on it and serves it
+            server.Stop();
+            server.Start(port);
+            using var again = new TestClient(port);
+            Assert.Equal("Ann", again.Action("IPatientRepository.GetById", w => w.Write(patient.Id)).ReadPatient().FirstName);
+            Assert.Equal(attachment.Contents, again.Action("IAttachmentRepository.GetContents", w => w.Write(attachment)).ReadByteArray());
         }
 
         [Fact]
