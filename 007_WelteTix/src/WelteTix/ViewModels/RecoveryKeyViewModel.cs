@@ -3,9 +3,10 @@
  * restores it from one, and Mode chooses which half the dialog shows. Backup checks that a master
  * key is initialized, asks for a confirmed PIN and a save path, exports the 32-byte key and passes
  * it to RecoveryKeyManager. Restore asks for a file and a PIN, recovers the key, resets the
- * default admin's password in the local database, writes the key to the machine key store, resets
- * SecureConfigurationManager and closes the dialog. Both operations hold IsLoading for their whole
- * run and report every outcome through StatusMessage and a message box.
+ * default admin's password in the local database, writes the key to the machine key store and the
+ * user's Credential Manager, resets SecureConfigurationManager and closes the dialog. Both
+ * operations hold IsLoading for their whole run and report every outcome through StatusMessage and
+ * a message box.
  */
 using System;
 using System.IO;
@@ -326,6 +327,8 @@ namespace WelteTix.ViewModels
                 {
                     throw new InvalidOperationException("Failed to update machine key store: " + machineKeyStoreError);
                 }
+                // The window reads the user's Credential Manager before the machine key store: the key goes there too
+                WindowsCredentialManager.StoreMasterKey(recoveredMasterKey);
 
                 // Reset to force re-initialization with new credentials after editor restart.
                 SecureConfigurationManager.Reset();
