@@ -121,7 +121,7 @@ namespace ObnoTec
 
         private static readonly Category Ets = new Category
         {
-            Header = "ETS",
+            Header = "Ets",
             Rows = new[]
             {
                 new Row { Type = RowType.Double, Property1 = "EtsTime", Color1 = "timeBrush", Property2 = "EtsStimTime", Color2 = "stimBrush", Units = "min", Icon = "etsTimeIcon" },
