@@ -1,6 +1,5 @@
 /*
- * Code-behind for the About window; the constructor only loads the XAML with its single Close
- * button.
+ * Code-behind for the About window; the constructor only loads the XAML.
  */
 using System.Windows;
 using System.Windows.Controls;
