@@ -36,6 +36,8 @@ public class CoreTests
         Assert.Equal(5, await TaskUtil.WithTimeout(() => Task.FromResult(5), 1000));
         await Assert.ThrowsAsync<TimeoutException>(() => TaskUtil.WithTimeout(() => Task.Delay(2000), 50));
         await Assert.ThrowsAsync<TimeoutException>(() => Task.Delay(2000).WithTimeout(50));
+        using var cancelled = new CancellationTokenSource(50);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => TaskUtil.WithTimeout(() => Task.Delay(2000), 5000, cancelled.Token));
         Assert.Equal(7, await TaskHelper.ExecuteWithTimeoutAsync(ct => Task.FromResult(7), TimeSpan.FromSeconds(1)));
         await Assert.ThrowsAsync<TimeoutException>(() =>
             TaskHelper.ExecuteWithTimeoutAsync(ct => Task.Delay(2000, ct), TimeSpan.FromMilliseconds(50)));

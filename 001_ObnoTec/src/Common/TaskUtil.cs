@@ -11,7 +11,7 @@ public static class TaskUtil
         using var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, timeoutCancellationTokenSource.Token);
 
         var actionTask = Task.Run(action, combinedTokenSource.Token);
-        var timeoutTask = Task.Delay(timeoutMs, token);
+        var timeoutTask = Task.Delay(timeoutMs, combinedTokenSource.Token);
 
         var result = await Task.WhenAny(actionTask, timeoutTask);
         if (result == actionTask)
@@ -22,6 +22,7 @@ public static class TaskUtil
         else
         {
             combinedTokenSource.Cancel();
+            token.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
     }
@@ -32,7 +33,7 @@ public static class TaskUtil
         using var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, timeoutCancellationTokenSource.Token);
 
         var actionTask = Task.Run(action, combinedTokenSource.Token);
-        var timeoutTask = Task.Delay(timeoutMs, token);
+        var timeoutTask = Task.Delay(timeoutMs, combinedTokenSource.Token);
 
         var result = await Task.WhenAny(actionTask, timeoutTask);
         if (result == actionTask)
@@ -43,6 +44,7 @@ public static class TaskUtil
         else
         {
             combinedTokenSource.Cancel();
+            token.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
     }
@@ -53,7 +55,7 @@ public static class TaskUtil
         using var timeoutCancellationTokenSource = new CancellationTokenSource();
         using var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, timeoutCancellationTokenSource.Token);
 
-        var timeoutTask = Task.Delay(timeoutMs, token);
+        var timeoutTask = Task.Delay(timeoutMs, combinedTokenSource.Token);
 
         var result = await Task.WhenAny(task, timeoutTask);
         if (result == task)
@@ -64,6 +66,7 @@ public static class TaskUtil
         else
         {
             combinedTokenSource.Cancel();
+            token.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
     }
@@ -73,7 +76,7 @@ public static class TaskUtil
         using var timeoutCancellationTokenSource = new CancellationTokenSource();
         using var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, timeoutCancellationTokenSource.Token);
 
-        var timeoutTask = Task.Delay(timeoutMs, token);
+        var timeoutTask = Task.Delay(timeoutMs, combinedTokenSource.Token);
 
         var result = await Task.WhenAny(task, timeoutTask);
         if (result == task)
@@ -84,6 +87,7 @@ public static class TaskUtil
         else
         {
             combinedTokenSource.Cancel();
+            token.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
     }
