@@ -165,8 +165,8 @@ namespace ObnoTec.Communication
 
         protected override void Dispose(bool disposing)
         {
-            readSemaphore.Wait();
-            writeSemaphore.Wait();
+            if (stream == null)
+                return;
             try
             {
                 stream?.Dispose();
@@ -175,6 +175,8 @@ namespace ObnoTec.Communication
             catch { }
             finally
             {
+                readSemaphore.Wait();
+                writeSemaphore.Wait();
                 stream = null;
                 client = null;
                 readSemaphore.Release();
