@@ -1,7 +1,7 @@
 /*
  * Groups Bluetooth Low Energy errors under one abstract base, so callers can catch them together
- * or one kind at a time. Each type only passes its message to the base, and only the notification
- * error also keeps an optional underlying exception.
+ * or one kind at a time. Each type passes its message to the base, and only the notification
+ * error also passes on and keeps an optional underlying exception.
  */
 using System;
 
@@ -10,6 +10,10 @@ namespace ObnoTec.Communication.BluetoothLEExceptions
   public abstract class BluetoothLEException : Exception
   {
         public BluetoothLEException(string message) : base(message)
+        {
+        }
+
+        protected BluetoothLEException(string message, Exception innerException) : base(message, innerException)
         {
         }
     }
@@ -40,7 +44,7 @@ namespace ObnoTec.Communication.BluetoothLEExceptions
         /// <summary>
         /// The underlying error may be left out, and the property then stays null.
         /// </summary>
-        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message)
+        public BluetoothLENotificationException(string message, Exception innerException = null) : base(message, innerException)
         {
             InnerException = innerException;
         }
