@@ -193,9 +193,13 @@ namespace ObnoTec.Communication
 
         private async Task WriteValueToChaAsync(byte[] buffer, int offset, int count)
         {
-            await _chaWrt.WriteValueAsync(buffer.AsBuffer(offset, count), GattWriteOption.WriteWithoutResponse)
+            GattCommunicationStatus status = await _chaWrt.WriteValueAsync(buffer.AsBuffer(offset, count), GattWriteOption.WriteWithoutResponse)
                 .AsTask()
                 .WithTimeout(WriteTimeoutMs, _cancellationToken);
+            if (status != GattCommunicationStatus.Success)
+            {
+                throw new System.IO.IOException($"Failed to write value: {status}");
+            }
         }
 
         private Task<byte> GetByteFromPacketQueueAsync()
