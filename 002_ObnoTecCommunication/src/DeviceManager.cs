@@ -338,7 +338,7 @@ namespace ObnoTec.Communication
 			}
 			set
 			{
-				if (value)
+				if (_usbSerialDevicesEnabled != value)
 				{
 					_usbSerialDevicesEnabled = value;
 					NotifyChange(() => this.UsbSerialDevicesEnabled);
