@@ -173,7 +173,8 @@ public class DeviceManagerTests
     {
         var program = Program.GetProgram(ClinicalMode.MyoPlusContinence, 12);
         Assert.Equal("Prolapse", program.Name);
-        Assert.Equal(PhaseType.Ets, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 1).Type);
+        Assert.Equal(PhaseType.Ets, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 2).Type);
+        Assert.Equal(PhaseType.StimSyn, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 4).Type);
         Assert.Null(Program.GetProgram(ClinicalMode.MyoPlusContinence, 0));
         Assert.Equal(EmgEtsStim.ETS, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusContinence, 12));
         Assert.Equal(EmgEtsStim.ESTIM, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusContinence, 1));

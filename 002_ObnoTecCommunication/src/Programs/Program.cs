@@ -341,9 +341,9 @@ namespace ObnoTec.Communication.Programs
 		public static Phase GetPhase(ClinicalMode clinicalMode, int programNumber, int phaseNumber)
 		{
 			Program program = GetProgram(clinicalMode, programNumber);
-			if (program != null && phaseNumber > 0 && phaseNumber < program.Phases.Length)
+			if (program != null && phaseNumber > 0 && phaseNumber <= program.Phases.Length)
 			{
-				return program.Phases[phaseNumber];
+				return program.Phases[phaseNumber - 1];
 			}
 			return null;
 		}
