@@ -64,6 +64,8 @@ public class DeviceManagerTests
         // high nibble 14: MyoPlus4, an older device that cannot report its id; the first frame also
         // moves the device to the EMG state, which forgets the type, so the second one names it again
         var frame = Frames.Legacy(1, 0xE9, 125, 1, 125, 1, 0, 0, 0, 0);
+        // a resync may start at a legacy frame anywhere in the buffer
+        Assert.True(ProtocolHelper.CanBeStartOfPacket(frame, 0, frame.Length));
         var (manager, _) = Connect(frame, frame);
         try
         {
