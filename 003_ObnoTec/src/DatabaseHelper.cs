@@ -74,8 +74,11 @@ namespace ObnoTec
                     database?.Dispose();
                     Log($"Database open attempt {attemptCount} failed: {e.Message}");
                     
-                    // Track the exception (keep the last one for error reporting)
-                    lastNonPasswordException = e;
+                    // Track the exception (a non-password error is kept over later password errors)
+                    if (!hasNonPasswordError || !IsPasswordRelatedError(e))
+                    {
+                        lastNonPasswordException = e;
+                    }
                     
                     // Check if this is a password-related error
                     // Password errors: "File is encrypted", "File is not a database" (when wrong password)
