@@ -72,12 +72,12 @@ namespace ObnoTec.Models.Channels
                 e++;
             }
 
-            AverageDeviation = u / n;
+            AverageDeviation = n > 0 ? u / n : 0;
         }
 
         public void NewCalculateStatistics(Sample[] emg, Sample[] template, double templateWidth)
         {
-            if (template != null)
+            if (template != null && template.Length > 0 && emg != null)
             {
                 var templateStart = template.First().Time;
                 var templateEnd = template.Last().Time;
@@ -117,7 +117,7 @@ namespace ObnoTec.Models.Channels
                     e++;
                 }
 
-                Score = matched * 100 / count;
+                Score = count > 0 ? matched * 100 / count : 0;
             }
 
             base.NewCalculateStatistics(emg);
