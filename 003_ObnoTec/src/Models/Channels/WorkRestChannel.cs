@@ -177,8 +177,6 @@ namespace ObnoTec.Models.Channels
                         break;
                     }
 
-                    onsetThresholdSampleCount++;
-
                     var sampleType = emg[sampleIndex].Type;
 
                     // Skip onset and separator samples
@@ -194,9 +192,10 @@ namespace ObnoTec.Models.Channels
                     }
 
                     onsetThreshold += emg[sampleIndex].Value;
+                    onsetThresholdSampleCount++;
                 }
 
-                onsetThreshold /= onsetThresholdSampleCount;
+                if (onsetThresholdSampleCount > 0) onsetThreshold /= onsetThresholdSampleCount;
 
                 var onsetLimit = onsetThreshold * 0.75;
 
