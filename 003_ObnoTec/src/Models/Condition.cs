@@ -15,6 +15,6 @@ namespace ObnoTec.Models
                 return false;
             return (Id != 0 && Id == b.Id) || (Id == 0 && Id == b.Id && Name == b.Name);
         }
-        public override int GetHashCode() => Name.GetHashCode() ^ Id.GetHashCode();
+        public override int GetHashCode() => Id != 0 ? Id.GetHashCode() : (Name?.GetHashCode() ?? 0);
     }
 }
