@@ -233,7 +233,7 @@ namespace ObnoTec.Models {
         }
 
         public override int GetHashCode() {
-            return this.Name.GetHashCode() ^ this.Id.GetHashCode();
+            return this.Id != 0 ? this.Id.GetHashCode() : (this.Name == null ? 0 : this.Name.GetHashCode());
         }
     }
 
