@@ -30,9 +30,9 @@ namespace ObnoTec.Models.Sessions {
         }
 
         public double AveragemA {
-            get { return (this.AveragemA1 + this.AveragemA2 + this.AveragemA3 + this.AveragemA4) / 4; }
+            get { return (this.AveragemA1 + this.AveragemA2 + this.AveragemA3 + this.AveragemA4) / (HasFourChannels ? 4 : 2); }
         }
-        public double Stim { get { return (this.Stim1 + this.Stim2 + this.Stim3 + this.Stim4) / 4; } }
+        public double Stim { get { return (this.Stim1 + this.Stim2 + this.Stim3 + this.Stim4) / (HasFourChannels ? 4 : 2); } }
 
         public bool HasFourChannels { get { return HasTwoChannels && (this.AveragemA3 > 0 || this.AveragemA4 > 0 || this.Stim3 > 0 || this.Stim4 > 0); } }
 
