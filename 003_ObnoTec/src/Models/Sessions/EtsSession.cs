@@ -47,7 +47,7 @@ namespace ObnoTec.Models.Sessions {
                         onsetFound = false;
                     }
 
-                    if (!onsetFound && (sample.Type & onsetMask) == onsetMask) {
+                    if (!onsetFound && (sample.Type & onsetMask) != 0) {
                         double onsetTime = sample.Time - trialStartTime;
                         if (onsetTime < workTime) {
                             trialTimeOnThreshold += (workTime - onsetTime) / workTime;
