@@ -99,7 +99,7 @@ namespace ObnoTec
 							int p1 = int.Parse(str[0]);
 							int p2 = int.Parse(str[1]);
 							int p3 = int.Parse(str[2]);
-							dt = p2 > 12 ? new DateTime(p3, p1, p2) : new DateTime(p3, p2, p1);
+							dt = str[0].Trim().Length == 4 ? new DateTime(p1, p2, p3) : (p2 > 12 ? new DateTime(p3, p1, p2) : new DateTime(p3, p2, p1));
 							foundFormat = true;
 							break;
 						} catch {}
@@ -134,7 +134,7 @@ namespace ObnoTec
 					return i;
 			}
 			
-			return 0;
+			return -1;
 		}
 	}
 }
