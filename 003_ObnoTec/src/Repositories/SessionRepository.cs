@@ -146,6 +146,7 @@ namespace ObnoTec.Repositories
                 foreach (var session in sessions)
                 {
                     attachmentRepo.RemoveAllForSession(session);
+                    elecRepo.RemoveAllForSession(session);
                     graphRepo.Remove(session.GraphId);
                 }
 
