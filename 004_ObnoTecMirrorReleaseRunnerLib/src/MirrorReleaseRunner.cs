@@ -127,7 +127,7 @@ namespace ObnoTec.MirrorReleaseRunnerLib
             var workingDir = Path.GetDirectoryName(fileName);
             // Validate file exists at path
             if (!File.Exists(fileName)) { throw new Exception($"File {fileName} does not exist."); }
-            Process process = new Process
+            using (Process process = new Process
             {
                 StartInfo =
                 {
@@ -137,9 +137,11 @@ namespace ObnoTec.MirrorReleaseRunnerLib
                     WorkingDirectory = workingDir,
                     LoadUserProfile = false
                 }
-            };
-            process.Start();
-            return process.Id;
+            })
+            {
+                process.Start();
+                return process.Id;
+            }
         }
 
         private static string QuoteArgument(string value)
