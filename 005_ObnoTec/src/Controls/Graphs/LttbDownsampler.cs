@@ -105,7 +105,7 @@ namespace ObnoTec.Controls.Graphs
                 }
                 else if(downsampled.Count > 0)
                 {
-                    for(int i = 1; i < downsampled.Count; i++)
+                    for(int i = 0; i < downsampled.Count; i++)
                     {
                         result.Add(downsampled[i]);
                     }
@@ -150,13 +150,13 @@ namespace ObnoTec.Controls.Graphs
                 nextEnd = Math.Min(nextEnd, end);
 
                 // Calculate average of next bucket (for area computation)
-                Sample avg = ComputeAverage(data, nextEnd + 1, Math.Min(nextEnd + 1 + (int)bucketSize, end + 1));
+                Sample avg = ComputeAverage(data, nextEnd, Math.Min(nextEnd + (int)bucketSize, end + 1));
 
                 // Find point in current bucket that forms largest triangle
                 double largestArea = -1;
                 int largestAreaIndex = nextStart;
 
-                for(int j = nextStart; j <= nextEnd; j++)
+                for(int j = nextStart; j < nextEnd; j++)
                 {
                     double area = ComputeTriangleArea(a, data[j], avg);
                     if(area > largestArea)
