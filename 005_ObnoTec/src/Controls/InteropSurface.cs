@@ -70,6 +70,10 @@ namespace ObnoTec.Controls
             // handles only once.
             if(!disposed)
             {
+                if (Bitmap != null)
+                {
+                    Bitmap.Dispose();
+                }
                 NativeMethods.UnmapViewOfFile(map);
                 NativeMethods.CloseHandle(section);
                 disposed = true;
