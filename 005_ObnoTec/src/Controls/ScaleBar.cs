@@ -56,6 +56,9 @@ namespace ObnoTec.Controls
         {
             ValueProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(20.0, ValuesChangedCallback));
             FontSizeProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(12.0, ValuesChangedCallback));
+            FontFamilyProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(ValuesChangedCallback));
+            FontWeightProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(ValuesChangedCallback));
+            FontStyleProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(ValuesChangedCallback));
 
             MaximumProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(100.0, ValuesChangedCallback));
             MinimumProperty.OverrideMetadata(typeof(ScaleBar), new FrameworkPropertyMetadata(10.0, ValuesChangedCallback));
@@ -225,7 +228,8 @@ namespace ObnoTec.Controls
         private static void ValuesChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var scale = d as ScaleBar;
-            if (e.Property == UnitsProperty || e.Property == FontSizeProperty)
+            if (e.Property == UnitsProperty || e.Property == FontSizeProperty
+                || e.Property == FontFamilyProperty || e.Property == FontWeightProperty || e.Property == FontStyleProperty)
             {
                 scale.cache.Clear();
             }
@@ -256,7 +260,7 @@ namespace ObnoTec.Controls
         }
         private static bool Divides(double a, double b)
         {
-            var d = a / b % 1;
+            var d = Math.Abs(a / b % 1);
             return d < 0.001 || d > 0.999;
         }
     }
