@@ -143,6 +143,9 @@ namespace ObnoTec.Controls
             // Draw fills in the colour of its first vertex.
             vertices.Add(vertex.Position);
             colors.Add(vertex.Color);
+            if (vertices.Count % 3 == 0)
+                TriangleCount++;
+            cacheDirty = true;
         }
 
         /// <summary>
