@@ -133,7 +133,8 @@ namespace ObnoTec.Controls
 
         private void SkiaSharpGraph_Unloaded(object sender, RoutedEventArgs e)
         {
-            this.Dispose();
+            this.ReleaseResources();
+            changed = true;
         }
 
         private void SkiaSharpGraph_ElementDestroyed(object sender, EventArgs e)
@@ -588,6 +589,7 @@ namespace ObnoTec.Controls
                 workRestPaint?.Dispose();
                 markersPaint?.Dispose();
                 stimOutlinePaint?.Dispose();
+                dotPaint?.Dispose();
                 for (int i = 0; i < 4; i++)
                     stimPaints[i]?.Dispose();
             }
