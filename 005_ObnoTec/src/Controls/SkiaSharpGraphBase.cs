@@ -421,6 +421,10 @@ namespace ObnoTec.Controls
 
                 if (gpuHost != null)
                 {
+                    if (hasGpu)
+                    {
+                        OnElementDestroyed(EventArgs.Empty);
+                    }
                     gpuHost.PaintSurface -= OnPaintSurface;
                     gpuHost.SurfaceReady -= GpuHost_SurfaceReady;
                     gpuHost.SurfaceLost -= GpuHost_SurfaceLost;
