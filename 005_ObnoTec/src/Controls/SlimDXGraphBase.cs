@@ -198,8 +198,9 @@ namespace ObnoTec.Controls {
 
             try{
                 lastRenderTime = now;
-                if (device == null){
-                    Initialize( startThread );
+                if (device == null && !Initialize( startThread )){
+                    consecutiveErrorCount++;
+                    return;
                 }
 
                 if (sizeChanged){
