@@ -117,7 +117,7 @@ namespace SlimDX.Direct3D9
     public enum Cull { None = 1 }
     public enum Blend { SourceAlpha = 5, InverseSourceAlpha = 6 }
     public enum BlendOperation { Add = 1 }
-    public enum SamplerState { AddressU = 1, AddressV = 2 }
+    public enum SamplerState { AddressU = 1, AddressV = 2, MagFilter = 5, MinFilter = 6 }
     public enum TextureFilter { Linear = 2 }
     public enum TextureAddress { Wrap = 1 }
     [Flags] public enum Usage { None = 0, WriteOnly = 8 }
