@@ -38,7 +38,8 @@ namespace ObnoTec.Controls
             this.rectangles = rectangles;
             // The image is opened only to read its width into Size; the stream comes from
             // ResourceHelper through GetStream.
-            using (System.Drawing.Image image = System.Drawing.Image.FromStream(GetStream()))
+            using (Stream stream = GetStream())
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(stream))
             {
                 Size = image.Width;
             }

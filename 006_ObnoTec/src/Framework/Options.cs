@@ -1102,7 +1102,8 @@ namespace ObnoTec.Framework
             // keeps whatever it held before, which during construction is null.
             try
             {
-                this.Logo = ResourceHelper.GetDefaultLogoImage().ToByteArray();
+                using (Stream logo = ResourceHelper.GetDefaultLogoImage())
+                    this.Logo = logo.ToByteArray();
             }
             catch { }
         }
