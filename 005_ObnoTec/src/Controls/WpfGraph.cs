@@ -413,7 +413,7 @@ namespace ObnoTec.Controls {
             }
 
             if (Channel2 != null && Channel2.Count > 0){
-                x = Channel2.Last().Time;
+                x = Math.Max( x, Channel2.Last().Time );
             }
 
             return x;
