@@ -35,7 +35,9 @@ namespace ObnoTec.Framework {
                     // deactivated here; clearing the field stops the deactivation below from
                     // running a second time.
                     stackableScreen.Parent = _activeScreen;
-                    _activeScreen.Deactivate();
+                    if( _activeScreen != null ) {
+                        _activeScreen.Deactivate();
+                    }
                     _activeScreen = null;
                 }
                 else if( !ignoreCanClose && !CanClose( _activeScreen ) ) {
