@@ -1,7 +1,7 @@
 /*
  * Shows and closes one transparent, borderless 1×1 window placed at the screen's top-left corner
- * and kept out of the taskbar. The window is created once and reused, and both methods take the
- * same lock.
+ * and kept out of the taskbar. The window is created when needed and reused until closed, and
+ * both methods take the same lock.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -33,6 +33,7 @@ namespace ObnoTec.Framework {
             lock(bugWindowLocker) {
                 if (bugWindow != null) {
                     bugWindow.Close();
+                    bugWindow = null;
                 }
             }
         }
