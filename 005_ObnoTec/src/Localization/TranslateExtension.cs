@@ -32,7 +32,16 @@ namespace ObnoTec.Localization {
             // With no key given, the target element's Name is used with trailing underscores
             // removed, so an element named Title_ looks up Title.
             if( key == null ) {
-                key = (provider.TargetObject as FrameworkElement).Name.TrimEnd('_');
+                object target = provider != null ? provider.TargetObject : null;
+                if( target is FrameworkElement ) {
+                    key = ( ( FrameworkElement ) target ).Name.TrimEnd('_');
+                }
+                else if( target is FrameworkContentElement ) {
+                    key = ( ( FrameworkContentElement ) target ).Name.TrimEnd('_');
+                }
+                else {
+                    throw new InvalidOperationException( "A key is required when the target has no Name." );
+                }
             }
 
             BindingBase binding = CreateBinding(key);
