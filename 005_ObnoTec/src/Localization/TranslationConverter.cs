@@ -10,7 +10,7 @@ using System.Windows.Data;
 namespace ObnoTec.Localization {
     public class TranslationConverter : IValueConverter {
         public object Convert( object value, Type targetType, object parameter, CultureInfo culture ) {
-            return TranslationManager.Instance.Translate(value.ToString());
+            return value == null ? null : TranslationManager.Instance.Translate(value.ToString());
         }
 
         public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture ) {
