@@ -81,6 +81,8 @@ namespace ObnoTec.Controls {
 
         // For example, value 5 with Maximum 100 in a 200-pixel-high element gives a 10-pixel bar.
         var height = value / maximum * totalHeight;
+        if( height < 0 )
+	        continue;
 
         // Small positive bars are raised to 3 pixels so they stay visible; value 1 in the example
         // above would give 2 pixels, so it is drawn as 3.
