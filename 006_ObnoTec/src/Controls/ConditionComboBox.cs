@@ -32,6 +32,8 @@ namespace ObnoTec.Controls
 			set { SetValue(ConditionProperty, value); }
 		}
 
+		private bool applyingCondition;
+
 		public ConditionComboBox()
 		{
 			IsEditable = true;
@@ -68,7 +70,7 @@ namespace ObnoTec.Controls
 
 		protected override void OnSelectionChanged(SelectionChangedEventArgs e)
 		{
-			Condition = SelectedItem as ConditionViewModel;
+			if (!applyingCondition) Condition = SelectedItem as ConditionViewModel;
 
 			base.OnSelectionChanged(e);
 		}
@@ -84,7 +86,15 @@ namespace ObnoTec.Controls
 			}
 			else
 			{
-				control.SelectedItem = null;
+				control.applyingCondition = true;
+				try
+				{
+					control.SelectedItem = null;
+				}
+				finally
+				{
+					control.applyingCondition = false;
+				}
 				// Setting Text re-enters TextChangedHanler; for an unsaved value this only writes
 				// the same Name back.
 				if (value != null) control.Text = value.Name;
