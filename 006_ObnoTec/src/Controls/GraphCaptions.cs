@@ -402,7 +402,7 @@ namespace ObnoTec.Controls
             var secondsWidth = ActualWidth / ScaleX;
             var height = ActualHeight;
 
-            var stims = new IList<Sample>[] { Stim1, Stim2, Stim3, Stim4 };
+            var stims = new IList<Sample>[] { Stim1, Stim2, Stim3, Stim4 }.Where(s => s != null).ToArray();
             var numberOfMeasurements = stims.Where(s => s != null).Count();
             if (numberOfMeasurements == 0) return;
             // Example: if the height were 400 and the padding 40, two channels would get 180 px
@@ -507,6 +507,8 @@ namespace ObnoTec.Controls
                 var text = CreateFormattedText(m.Comments);
                 if (!double.IsNaN(lastDrawn))
                     text.MaxTextWidth = Math.Max(0, lastDrawn - x);
+                else
+                    text.MaxTextWidth = 0;
                 // With the 16 unit line height set in CreateFormattedText, a 20 unit limit leaves
                 // room for one line.
                 text.MaxTextHeight = 20;
