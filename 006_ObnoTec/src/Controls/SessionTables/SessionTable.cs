@@ -222,6 +222,7 @@ namespace ObnoTec.Controls.SessionTables
                     // As in the document table, cells map to Columns from index 1 onward, and a
                     // hidden column is skipped by advancing the index without adding anything.
                     var columnCounter = 1;
+                    var gridColumnCounter = 1;
                     for (var cellCounter = 0; cellCounter < row.Cells.Count(); cellCounter++)
                     {
                         var cell = row.Cells[cellCounter];
@@ -247,7 +248,7 @@ namespace ObnoTec.Controls.SessionTables
                         }
 
                         Grid.SetRow(border, gridRowCounter + 1);
-                        Grid.SetColumn(border, columnCounter);
+                        Grid.SetColumn(border, gridColumnCounter);
 
                         // With columnCounter at 1 and Span 3, the border covers columns 1 to 3 and
                         // the next cell lands at column 4.
@@ -258,17 +259,20 @@ namespace ObnoTec.Controls.SessionTables
                             // Subtract one because the next cell should be one after the span, and the base
                             // loop increments 1 after each cell.
                             columnCounter += cell.Span - 1;
+                            gridColumnCounter += cell.Span - 1;
                         }
                         grid.Children.Add(border);
                         columnCounter++;
+                        gridColumnCounter++;
                     }
 
-                    // The rest of the row is padded with blank Borders up to Columns.Count. With 5
-                    // columns and a counter that ends at 3, Borders are added at columns 3 and 4.
-                    while (columnCounter < Columns.Count)
+                    // The rest of the row is padded with blank Borders up to the visible grid
+                    // column count. With 5 grid columns and a counter that ends at 3, Borders are
+                    // added at columns 3 and 4.
+                    while (gridColumnCounter < grid.ColumnDefinitions.Count)
                     {
-                        grid.AddChild(gridRowCounter + 1, columnCounter, new Border());
-                        columnCounter++;
+                        grid.AddChild(gridRowCounter + 1, gridColumnCounter, new Border());
+                        gridColumnCounter++;
                     }
 
                     gridRowCounter++;
