@@ -120,6 +120,20 @@ namespace ObnoTec.Controls
 			// Captions are decoration only, so mouse input passes through to whatever lies
 			// underneath.
 			IsHitTestVisible = false;
+			Loaded += (s, e) =>
+			{
+				if (Samples is INotifyCollectionChanged n)
+				{
+					n.CollectionChanged -= CollectionChangedCallback;
+					n.CollectionChanged += CollectionChangedCallback;
+				}
+				InvalidateVisual();
+			};
+			Unloaded += (s, e) =>
+			{
+				if (Samples is INotifyCollectionChanged n)
+					n.CollectionChanged -= CollectionChangedCallback;
+			};
 		}
 
 		protected override void OnRender(DrawingContext context)
@@ -230,6 +244,12 @@ namespace ObnoTec.Controls
 			// With ActualWidth 800, ScaleX 20 and Offset 5, the content moves 200 px left, which
 			// puts the sample at Time 5 at the left edge. ActualWidth is read at call time.
 			RenderTransform = new TranslateTransform(-(ActualWidth / ScaleX) * Offset, 0);
+		}
+
+		protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+		{
+			base.OnRenderSizeChanged(sizeInfo);
+			UpdateRenderTransform();
 		}
 
 		/// <summary>
