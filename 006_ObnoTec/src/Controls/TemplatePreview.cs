@@ -73,6 +73,8 @@ namespace ObnoTec.Controls
             // TemplateCanvas.TryAddSample.
             double maxt = Samples.Last().Time;
             double maxv = Samples.Max(s => s.Value);
+            if (maxt == 0) { maxt = 1; }
+            if (maxv == 0) { maxv = 1; }
 
             var pen = new Pen(new SolidColorBrush(this.Color), thickness);
             thickness = thickness / 2;
