@@ -212,6 +212,12 @@ namespace ObnoTec.Controls
             }
         }
 
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            UpdateRenderTransform();
+        }
+
         private void UpdateRenderTransform()
         {
             // Shifts left by Offset times the full timeline width: Offset 0.5 with w 800 and
@@ -236,12 +242,12 @@ namespace ObnoTec.Controls
             var newCollection = e.NewValue as INotifyCollectionChanged;
             if (oldCollection != null)
             {
-                oldCollection.CollectionChanged -= obj.CollectionChangedCallback;
+                CollectionChangedEventManager.RemoveHandler(oldCollection, obj.CollectionChangedCallback);
             }
 
             if (newCollection != null)
             {
-                newCollection.CollectionChanged += obj.CollectionChangedCallback;
+                CollectionChangedEventManager.AddHandler(newCollection, obj.CollectionChangedCallback);
             }
 
             (d as WorkRestCaptions).InvalidateVisual();
