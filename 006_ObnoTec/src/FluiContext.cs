@@ -104,7 +104,7 @@ namespace ObnoTec
             {
                 if (OnLine != null)
                 {
-                    Execute.OnUIThread(() => OnLine(msg));
+                    Execute.OnUIThread(() => { var handler = OnLine; if (handler != null) handler(msg); });
                 }
             });
 
@@ -188,7 +188,7 @@ namespace ObnoTec
                 {
                     if (OnQuit != null)
                     {
-                        Execute.OnUIThread(() => OnQuit());
+                        Execute.OnUIThread(() => { var handler = OnQuit; if (handler != null) handler(); });
                     }
                 }
             }
