@@ -83,7 +83,7 @@ namespace ObnoTec
                 {
                     FileName = "Games2\\" + game,
                     WorkingDirectory = Path.Combine(App.BasePath, "Games2"),
-                    Arguments = $"\\\\.\\pipe\\{pipeName} {language} \"{patientName}\"{(startInFullscreen ? " -f" : "")}",
+                    Arguments = $"\\\\.\\pipe\\{pipeName} \"{language}\" \"{patientName}\"{(startInFullscreen ? " -f" : "")}",
                     RedirectStandardOutput = true,
                     UseShellExecute = false
                 };
@@ -99,7 +99,16 @@ namespace ObnoTec
                 {
                     ParseLine(game, patient, e.Data);
                 };
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch
+                {
+                    App.DeviceManager.Device.EmgReceived -= action;
+                    pipe.Dispose();
+                    throw;
+                }
                 // Asynchronous line reading needs RedirectStandardOutput set and must begin after
                 // Start.
                 process.BeginOutputReadLine();
