@@ -112,9 +112,9 @@ namespace ObnoTec.Helpers
             }
             catch (Exception ex)
             {
-                // Any failure shows the exception text and returns null instead of a page.
+                // Any failure shows the exception text and then passes the exception on to the caller.
                 MessageBox.Show(ex.ToString());
-                return null;
+                throw;
             }
         }
 
