@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Numerics;
 using System.Text.RegularExpressions;
 
 namespace ObnoTec.Helpers
@@ -32,8 +33,8 @@ namespace ObnoTec.Helpers
                 // with a digit sorts before one that starts with text, e.g. "2b" before "a".
                 if (i == 0)
                 {
-                    if (xPart is int && yPart is string) return -1;
-                    if (xPart is string && yPart is int) return 1;
+                    if (xPart is BigInteger && yPart is string) return -1;
+                    if (xPart is string && yPart is BigInteger) return 1;
                 }
 
                 int result = CompareParts(xPart, yPart);
@@ -57,8 +58,8 @@ namespace ObnoTec.Helpers
                     parts.Add(input.Substring(lastIndex, match.Index - lastIndex));
                 }
 
-                // A digit run larger than int.MaxValue makes int.Parse throw OverflowException.
-                parts.Add(int.Parse(match.Value));
+                // A digit run of any length is parsed as a BigInteger, so it cannot overflow.
+                parts.Add(BigInteger.Parse(match.Value));
                 lastIndex = match.Index + match.Length;
             }
 
@@ -78,7 +79,7 @@ namespace ObnoTec.Helpers
 
         private int CompareParts(object xPart, object yPart)
         {
-            if (xPart is int xInt && yPart is int yInt)
+            if (xPart is BigInteger xInt && yPart is BigInteger yInt)
             {
                 return xInt.CompareTo(yInt);
             }
