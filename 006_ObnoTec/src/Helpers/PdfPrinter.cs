@@ -22,12 +22,15 @@ namespace ObnoTec.Helpers
             {
                 // Opening the queue by name throws when no queue has that exact name, and the
                 // catch turns that into false.
-                var queue = new PrintQueue(new LocalPrintServer(), PrinterName);
-                var writer = PrintQueue.CreateXpsDocumentWriter(queue);
-                // Write runs synchronously, so true means the whole paginator was handed to the
-                // queue without an exception.
-                writer.Write(paginator);
-                return true;
+                using (var server = new LocalPrintServer())
+                using (var queue = new PrintQueue(server, PrinterName))
+                {
+                    var writer = PrintQueue.CreateXpsDocumentWriter(queue);
+                    // Write runs synchronously, so true means the whole paginator was handed to the
+                    // queue without an exception.
+                    writer.Write(paginator);
+                    return true;
+                }
             }
             catch
             {
@@ -43,17 +46,22 @@ namespace ObnoTec.Helpers
         {
             try
             {
-                PrintServer server = new LocalPrintServer();
-                PrintQueueCollection queues = server.GetPrintQueues();
-                foreach (var queue in queues)
+                using (PrintServer server = new LocalPrintServer())
+                using (PrintQueueCollection queues = server.GetPrintQueues())
                 {
-                    // The name must match exactly, including case.
-                    if (queue.Name == PrinterName)
+                    foreach (var queue in queues)
                     {
-                        return true;
+                        using (queue)
+                        {
+                            // The name must match exactly, including case.
+                            if (queue.Name == PrinterName)
+                            {
+                                return true;
+                            }
+                        }
                     }
+                    return false;
                 }
-                return false;
             }
             catch
             {
