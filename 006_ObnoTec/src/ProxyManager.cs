@@ -273,7 +273,8 @@ namespace ObnoTec
         public void Dispose()
         {
             running = false;
-            pingThread.Join();
+            if (pingThread != null)
+                pingThread.Join();
             Disconnect();
         }
     }
