@@ -20,8 +20,10 @@ namespace ObnoTec
 
 		private static void LanguageChanged(object sender, EventArgs e)
 		{
+			if (workPlayer != null) { if (workPlayer.Stream != null) workPlayer.Stream.Dispose(); workPlayer.Dispose(); }
 			workPlayer = new SoundPlayer(Translate.Stream("WorkSound"));
 			workPlayer.Load();
+			if (restPlayer != null) { if (restPlayer.Stream != null) restPlayer.Stream.Dispose(); restPlayer.Dispose(); }
 			restPlayer = new SoundPlayer(Translate.Stream("RestSound"));
 			restPlayer.Load();
 			if (workBeepPlayer == null || restBeepPlayer == null)
