@@ -36,6 +36,7 @@ namespace ObnoTec.ViewModels
         // These are the 3 flags that should be used to keep track of the current state of the View/ViewModel.
         // They should all be initialized inside Activate, and disposed of inside Deactivate.
         private ManualResetEventSlim _normalUpdateCheckFlag, _manualUpdateCheckFlag, _closeFlag;
+        private CancellationTokenSource _closeCancellation;
 
         public RichTextBox Changelog { get; set; }
         public string UpdateAvailable
@@ -95,6 +96,8 @@ namespace ObnoTec.ViewModels
             _normalUpdateCheckFlag = new ManualResetEventSlim(false);
             _manualUpdateCheckFlag = new ManualResetEventSlim(false);
             _closeFlag = new ManualResetEventSlim(false);
+            _closeCancellation = new CancellationTokenSource();
+            var closeToken = _closeCancellation.Token;
 
             // The wait order does not matter, because a set event stays set. The three conditions
             // may be met in any order. While an available update is shown, only DownloadUpdate
@@ -102,9 +105,20 @@ namespace ObnoTec.ViewModels
             Task.Factory.StartNew(() =>
             {
                 // Wait until the token have been set from all of the necessary threads.
-                _normalUpdateCheckFlag.Wait();
-                _manualUpdateCheckFlag.Wait();
-                _closeFlag.Wait();
+                try
+                {
+                    _normalUpdateCheckFlag.Wait(closeToken);
+                    _manualUpdateCheckFlag.Wait(closeToken);
+                    _closeFlag.Wait(closeToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 // Close the View/ViewModel.
                 Execute.OnUIThread(() =>
                 {
@@ -147,6 +161,9 @@ namespace ObnoTec.ViewModels
             // Dispose of all HTTP requests...
             latestVersionRequest.Dispose();
             latestVersionManualRequest.Dispose();
+
+            // Release the waiting task before the WaitHandles are disposed.
+            _closeCancellation.Cancel();
 
             // Dispose of all WaitHandles to free the resources they are using...
             _normalUpdateCheckFlag.Dispose();
