@@ -114,6 +114,7 @@ namespace ObnoTec.ViewModels
                     if (replace != null)
                     {
                         repo.RemoveWithReplace(condition, replace.Condition);
+                        SelectedCondition.Dispose();
                         App.Conditions.Remove(SelectedCondition);
                         NotifyChange(() => Conditions);
                     }
@@ -121,6 +122,7 @@ namespace ObnoTec.ViewModels
                 else
                 {
                     repo.Remove(condition.Id);
+                    SelectedCondition.Dispose();
                     App.Conditions.Remove(SelectedCondition);
                     NotifyChange(() => Conditions);
                 }
@@ -144,6 +146,10 @@ namespace ObnoTec.ViewModels
             if (!result) return;
 
             // Remove existing conditions
+            foreach (var viewmodel in App.Conditions)
+            {
+                viewmodel.Dispose();
+            }
             App.Conditions.Clear();
             // ToList reads the whole query into a snapshot before any row is removed.
             foreach (var condition in repo.GetAll().ToList())
