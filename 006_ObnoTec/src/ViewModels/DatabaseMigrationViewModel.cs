@@ -85,6 +85,7 @@ namespace ObnoTec.ViewModels
                     _hasMigrationFailed = value;
                     NotifyChange(() => HasMigrationFailed);
                     NotifyChange(() => IsErrorVisible);
+                    NotifyChange(() => IsStartMigrationVisible);
                     NotifyChange(() => IsCloseVisible);
                     // IsCloseVisible and IsCloseEnabled read this flag, so the close button is
                     // re-evaluated when a failure is recorded.
