@@ -280,7 +280,7 @@ namespace ObnoTec.ViewModels
                 });
                 // Each counted packet uses up one step of the countdown; with 50 the capture stops
                 // after the 50th.
-                if (--packetsToCaptureLeft <= 0)
+                if (--packetsToCaptureLeft == 0)
                 {
                     Stop();
                 }
