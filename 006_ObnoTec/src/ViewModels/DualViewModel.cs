@@ -15,6 +15,7 @@ namespace ObnoTec.ViewModels
         private DateTime timerStarted;
         private TimeSpan timerOffset;
         private DateTime lastTick;
+        private readonly object timerLock = new object();
 
         private TimeSpan _time;
         private TimeSpan _displayTime;
@@ -158,12 +159,15 @@ namespace ObnoTec.ViewModels
         {
             while (isTimerRunning)
             {
-                if (IsStarted)
+                lock (timerLock)
                 {
-                    DateTime now = DateTime.Now;
-                    Time += now - lastTick;
-                    lastTick = now;
-                    Graph.Time = Time.TotalSeconds;
+                    if (IsStarted)
+                    {
+                        DateTime now = DateTime.Now;
+                        Time += now - lastTick;
+                        lastTick = now;
+                        Graph.Time = Time.TotalSeconds;
+                    }
                 }
 
                 // Sleeping
@@ -179,13 +183,16 @@ namespace ObnoTec.ViewModels
 
         private void StopTimer()
         {
-            if (IsStarted)
+            lock (timerLock)
             {
-                IsStarted = false;
+                if (IsStarted)
+                {
+                    IsStarted = false;
 
-                DateTime now = DateTime.Now;
-                Time += now - lastTick;
-                timerOffset += now - timerStarted;
+                    DateTime now = DateTime.Now;
+                    Time += now - lastTick;
+                    timerOffset += now - timerStarted;
+                }
             }
         }
 
