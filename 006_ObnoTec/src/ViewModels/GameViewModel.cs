@@ -151,7 +151,7 @@ namespace ObnoTec.ViewModels
                     // Update patient in-memory to include the new session
                     App.RefreshActivePatientGameSessions();
                 }
-                if (data.Storage != null)
+                if (patient != null && data.Storage != null)
                 {
                     // The first payload creates and adds a record; later payloads overwrite that
                     // same record's Storage and update it.
@@ -172,8 +172,9 @@ namespace ObnoTec.ViewModels
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("Game result could not be saved: {0}", ex);
             }
         }
 
