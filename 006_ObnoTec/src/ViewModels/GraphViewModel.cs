@@ -1444,12 +1444,12 @@ namespace ObnoTec.ViewModels
                 markerRepo.Add(marker);
             if (type == GraphMarkerType.Marker)
             {
-                if (addMarker != null && !newMarkerRegex.IsMatch(addMarker))
+                if (addMarker != null && !newMarkerRegex.IsMatch(addMarker) && !CommonMarkers.Contains(addMarker))
                     CommonMarkers.Add(addMarker);
             }
             else
             {
-                if (addArtifact != null && !newArtifactRegex.IsMatch(addArtifact))
+                if (addArtifact != null && !newArtifactRegex.IsMatch(addArtifact) && !CommonArtifacts.Contains(addArtifact))
                     CommonArtifacts.Add(addArtifact);
             }
             AddMarker(marker);
