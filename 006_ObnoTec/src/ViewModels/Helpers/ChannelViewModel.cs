@@ -257,7 +257,7 @@ namespace ObnoTec.ViewModels.Helpers
 				{
 					sum += value;
 					double min = ((samplesCount != 0) ? Math.Min(_min, value) : value);
-					double max = Math.Max(_max, value);
+					double max = ((samplesCount != 0) ? Math.Max(_max, value) : value);
 					// The average is truncated to an integer. For example, samples 10, 11 and 13
 					// give a sum of 34 over 3, so the average is 11.
 					int avg = (int)(sum / ++samplesCount);
