@@ -91,7 +91,7 @@ namespace ObnoTec.ViewModels.Helpers
                 {
                     Models.Sample sample = Samples[i];
                     Samples.Add(new Models.Sample(
-                        sample.Time + duration, sample.Value, Models.SampleType.High));
+                        sample.Time + duration, sample.Value, sample.Type));
                 }
             }
         }
