@@ -332,7 +332,7 @@ namespace ObnoTec.ViewModels
 
         public void ClearSelectedDay()
         {
-            if (Selected != null && SelectedYear != -1)
+            if (Selected != null && Selected != HomeReportEntry.Empty && SelectedYear != -1)
             {
                 // The indices are turned into real year, month and day numbers for the date and
                 // for the lookups.
