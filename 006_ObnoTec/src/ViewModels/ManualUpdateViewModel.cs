@@ -25,8 +25,8 @@ namespace ObnoTec.ViewModels
 
         /// <summary>
         /// Returns the URL from the server once HandleSuccess sets one, otherwise
-        /// FrameworkApplication.Url. Activate also uses it as the request base, so it is still the
-        /// default at that point.
+        /// FrameworkApplication.Url. Activate uses FrameworkApplication.Url as the request base
+        /// instead.
         /// </summary>
         public string MessageOrDefaultUrl
         {
@@ -119,7 +119,7 @@ namespace ObnoTec.ViewModels
         {
             // The endpoint name is appended directly, so the base URL must end with a path
             // separator.
-            request = WebHelper.HttpGetAsync(MessageOrDefaultUrl + "LatestVersionManual51x", HandleSuccess, HandleError);
+            request = WebHelper.HttpGetAsync(FrameworkApplication.Url + "LatestVersionManual51x", HandleSuccess, HandleError);
         }
 
         public override void Deactivate()
