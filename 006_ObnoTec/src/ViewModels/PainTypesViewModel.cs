@@ -91,6 +91,7 @@ namespace ObnoTec.ViewModels
                 }
                 repo.Remove(SelectedPainType.PainType.Id);
                 App.PainTypes.Remove(SelectedPainType);
+                SelectedPainType.Dispose();
 
                 NotifyChange(() => PainTypes);
             }
@@ -120,6 +121,10 @@ namespace ObnoTec.ViewModels
                 return;
             }
 
+            foreach (PainTypeViewModel old in App.PainTypes)
+            {
+                old.Dispose();
+            }
             App.PainTypes.Clear();
             // All records are read into a list first and then removed one by one.
             foreach (PainType type in repo.GetAll().ToList())
