@@ -181,12 +181,16 @@ namespace ObnoTec.ViewModels
         // ms after activation. System.Timers.Timer raises Elapsed on a thread-pool thread, not on
         // the UI thread.
         var timer = new System.Timers.Timer();
+        var uiContext = System.Threading.SynchronizationContext.Current;
         timer.Interval = 500;
         timer.Start();
         timer.Elapsed += (s, e) =>
 		{
-            UpdateFieldsFromPatient();
             timer.Stop();
+            if (uiContext is null)
+                UpdateFieldsFromPatient();
+            else
+                uiContext.Post(_ => UpdateFieldsFromPatient(), null);
         };
 		}
 
@@ -207,7 +211,7 @@ namespace ObnoTec.ViewModels
 
 		public void OpenDisplay()
 		{
-			if (App.EnsureEmgDevice() && EnsureConditionSelected())
+			if (App.EnsureEmgDevice() && EnsurePatientSelected() && EnsureConditionSelected())
 			{
 				// Both thresholds start enabled and take the device's current Threshold1 and
 				// Threshold2 values.
@@ -225,7 +229,7 @@ namespace ObnoTec.ViewModels
 		{
 			// This protocol skips the EMG-device check and instead needs a connected device that
 			// reports SupportsDeviceControlled.
-			if (EnsureSupportingDeviceControlled() && EnsureConditionSelected())
+			if (EnsureSupportingDeviceControlled() && EnsurePatientSelected() && EnsureConditionSelected())
 			{
 				Show.Screen(new DeviceControlledViewModel(CreateSession<DeviceSession>(ProtocolType.DeviceControlledEmg)));
 			}
@@ -233,7 +237,7 @@ namespace ObnoTec.ViewModels
 
 		public void TemplateTraining()
 		{
-			if (App.EnsureEmgDevice() && EnsureConditionSelected())
+			if (App.EnsureEmgDevice() && EnsurePatientSelected() && EnsureConditionSelected())
 			{
 				Show.Screen(new SessionSettingsViewModel(CreateSession<TemplatesSession>(ProtocolType.TemplateTraining)));
 			}
@@ -241,7 +245,7 @@ namespace ObnoTec.ViewModels
 
 		public void WorkRestAssessment()
 		{
-			if (App.EnsureEmgDevice() && EnsureConditionSelected())
+			if (App.EnsureEmgDevice() && EnsurePatientSelected() && EnsureConditionSelected())
 			{
 				Show.Screen(new SessionSettingsViewModel(CreateSession<WorkRestSession>(ProtocolType.WorkRestAssessment)));
 			}
@@ -249,7 +253,7 @@ namespace ObnoTec.ViewModels
 
 		public void WorkRestTraining()
 		{
-			if (App.EnsureEmgDevice() && EnsureConditionSelected())
+			if (App.EnsureEmgDevice() && EnsurePatientSelected() && EnsureConditionSelected())
 			{
 				// Uses the same session type as the assessment; only the ProtocolType value tells
 				// the two apart.
@@ -397,6 +401,16 @@ namespace ObnoTec.ViewModels
 			{
 				protocolView.FocusCondition();
 			}
+			return false;
+		}
+
+		private bool EnsurePatientSelected()
+		{
+			if (Patient is not null)
+			{
+				return true;
+			}
+			Show.Screen(new EditPatientViewModel(null));
 			return false;
 		}
 
