@@ -503,7 +503,8 @@ namespace ObnoTec.ViewModels
 				// Condition and pain type are compared by Id against the stored Ids.
 				if (Condition == null && session.ConditionId != 0 ||
 					(Condition != null && Condition.Id != session.ConditionId ||
-					PainType != null && PainType.Id != session.PainTypeId))
+					PainType != null && PainType.Id != session.PainTypeId ||
+					PainType == null && session.PainTypeId != 0))
 				{
 					return true;
 				}
