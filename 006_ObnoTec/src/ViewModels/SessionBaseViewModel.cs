@@ -52,6 +52,7 @@ namespace ObnoTec.ViewModels
         /// - lastTick, so each stretch of time is counted only once.
         /// </summary>
         private DateTime lastTick;
+        private readonly object timeLock = new object();
         private DateTime lastMemoryCheck = DateTime.Now;
 
         private TimeSpan _time;
@@ -317,17 +318,20 @@ namespace ObnoTec.ViewModels
 
         protected virtual void StopTimer()
         {
-            if (IsStarted)
+            lock (timeLock)
             {
-                IsStarted = false;
-                DateTime now = DateTime.Now;
-                // Adds the remainder since the last tick: a last tick at 10.000 s and a stop at
-                // 10.020 s add 20 ms.
-                Time += now - lastTick;
-                // The offset grows by the whole interval that just ended, so the next interval's
-                // timestamps continue from it.
-                timerOffset += now - timerStarted;
-                lastTick = timerStarted = now;
+                if (IsStarted)
+                {
+                    IsStarted = false;
+                    DateTime now = DateTime.Now;
+                    // Adds the remainder since the last tick: a last tick at 10.000 s and a stop at
+                    // 10.020 s add 20 ms.
+                    Time += now - lastTick;
+                    // The offset grows by the whole interval that just ended, so the next interval's
+                    // timestamps continue from it.
+                    timerOffset += now - timerStarted;
+                    lastTick = timerStarted = now;
+                }
             }
         }
 
@@ -458,14 +462,17 @@ namespace ObnoTec.ViewModels
             {
                 // Time advances only while started. Because StartTimer resets lastTick, a pause is
                 // never added on the first tick after resuming.
-                if (IsStarted)
+                lock (timeLock)
                 {
-                    DateTime now = DateTime.Now;
-                    Time += now - lastTick;
-                    lastTick = now;
-                    // The graph's time follows the clock in seconds and is also set from this
-                    // background thread.
-                    Graph.Time = Time.TotalSeconds;
+                    if (IsStarted)
+                    {
+                        DateTime now = DateTime.Now;
+                        Time += now - lastTick;
+                        lastTick = now;
+                        // The graph's time follows the clock in seconds and is also set from this
+                        // background thread.
+                        Graph.Time = Time.TotalSeconds;
+                    }
                 }
 
                 // Sleep briefly to prevent CPU overload
