@@ -353,19 +353,22 @@ namespace ObnoTec.ViewModels
 					Show.Warning("SecretQuestionIsMissing");
 					return;
 				}
-
-				usr.PasswordPbkdf2 = PasswordHelper.HashPasswordPBKDF2(Password, 10000, 16, 32);
-				// Once the PBKDF2 hash is set, the Password field is cleared, so this user object
-				// keeps only the hashed form.
-				usr.Password = null;
-				usr.SecretQuestion = SecretQuestion;
-				usr.SecretAnswer = SecretAnswer;
 			}
 
 			// Profile fields are copied and saved only when the name is unchanged or the user
 			// confirms the rename.
 			if (usr.Name == Name || Show.Confirmation("ConfirmUserNameChange"))
 			{
+				if (!String.IsNullOrWhiteSpace(Password))
+				{
+					usr.PasswordPbkdf2 = PasswordHelper.HashPasswordPBKDF2(Password, 10000, 16, 32);
+					// Once the PBKDF2 hash is set, the Password field is cleared, so this user object
+					// keeps only the hashed form.
+					usr.Password = null;
+					usr.SecretQuestion = SecretQuestion;
+					usr.SecretAnswer = SecretAnswer;
+				}
+
 				usr.Login = Login;
 				usr.Name = Name;
 				usr.IdNumber = IdNumber;
