@@ -175,6 +175,7 @@ namespace ObnoTec.ViewModels {
         
         private void InnerClear() {
             IsSessionPaused = false;
+            IsSessionStarted = false;
             Graph.Clear(true);
             ClearTimer();
             ResetThresholds();
