@@ -76,8 +76,12 @@ namespace ObnoTec.Views {
         private GraphBaseControl channel1;
         private GraphBaseControl channel2;
         /// <summary>
+        /// Window whose Deactivated and LocationChanged events this view is attached to.
+        /// </summary>
+        private Window parentWindow;
+        /// <summary>
         /// Picks which gain scales a drag in foo_PreviewMouseMove; set to 1 or 2 by
-        /// Ch1_IndicatorDrag and Ch2_IndicatorDrag, and 1 until either runs.
+        /// Ch1_IndicatorDrag, Ch2_IndicatorDrag and Graph_IndicatorDrag, and 1 until one of them runs.
         /// </summary>
         private int channel = 1;
 
@@ -111,6 +115,13 @@ namespace ObnoTec.Views {
                 ViewModel.GraphHeight = channel1.ActualHeight;
             }
             Loaded += GraphView_Loaded;
+            Unloaded += (s, e) => {
+                if (parentWindow != null) {
+                    parentWindow.Deactivated -= ParentWindow_Deactivated;
+                    parentWindow.LocationChanged -= ParentWindow_LocationChanged;
+                    parentWindow = null;
+                }
+            };
             PreviewMouseDown += GraphView_PreviewMouseDown;
             // Detaching from the old view model stops a replaced one from still rebuilding this
             // view's templates.
@@ -159,6 +170,7 @@ namespace ObnoTec.Views {
             }
             var window = Window.GetWindow(this);
             if (window != null) {
+                parentWindow = window;
                 // Removing before adding keeps the handlers from stacking up when Loaded fires
                 // more than once for the same window.
                 window.Deactivated -= ParentWindow_Deactivated;
@@ -425,7 +437,7 @@ namespace ObnoTec.Views {
 
         private void SetupMarkerView() {
             // With no selected marker the popup is hidden and no position is computed.
-            if (ViewModel.Marker == null) {
+            if (ViewModel?.Marker == null) {
                 markerPopup.IsOpen = false;
                 return;
             }
@@ -451,6 +463,7 @@ namespace ObnoTec.Views {
         }
 
         private void ScaleOrSizeChanged() {
+            if (ViewModel == null) return;
             string newSuffix = "";
             double time = ViewModel.ScaleX;
             double windowWidth = ActualWidth;
@@ -499,6 +512,7 @@ namespace ObnoTec.Views {
         }
 
         private void ViewModeChanged() {
+            if (ViewModel == null) return;
             // Rebinds both graphs, both channel grids and all captions for the current mode,
             // stimulus count and suffix in one call.
             GraphHelper.SetupBindings(ViewModel.ViewMode, ViewModel.StimCount, Suffix, channel1, channel2, channel1Grid, channel2Grid,
@@ -778,7 +792,7 @@ namespace ObnoTec.Views {
 
                 // The drag is scaled by the gain of the channel chosen in the channel field.
                 var scale = channel == 1 ? ViewModel.ScaleY : ViewModel.ScaleY2;
-                var totalHeight = channel1.ActualHeight;
+                var totalHeight = channel1.ActualHeight == 0 ? channel2.ActualHeight : channel1.ActualHeight;
                 var position = e.GetPosition(this);
                 // Screen Y grows downward, so moving up gives a positive delta: 60 px up on a 300
                 // px graph with gain 100 adds 20.
@@ -832,6 +846,7 @@ namespace ObnoTec.Views {
             // match is ignored.
             var indicator = ViewModel.Indicators?.FirstOrDefault(i => i.GraphIndicator == e.Indicator);
             if (indicator != null) {
+                channel = sender == channel2 ? 2 : 1;
                 draggedIndicator = indicator;
                 startValue = indicator.Value;
                 startLocation = e.StartPosition;
