@@ -95,6 +95,7 @@ namespace ObnoTec.Views.Parts
 
             // Unhook rendering when view is unloaded
             Unloaded += (s, e) => System.Windows.Media.CompositionTarget.Rendering -= OnCompositionTargetRendering;
+            Loaded += (s, e) => { System.Windows.Media.CompositionTarget.Rendering -= OnCompositionTargetRendering; System.Windows.Media.CompositionTarget.Rendering += OnCompositionTargetRendering; };
         }
 
         /// <summary>
@@ -307,6 +308,7 @@ namespace ObnoTec.Views.Parts
                 isRunning = false;
                 nextSampleTimestamp = DateTime.MinValue;
                 stopwatch.Stop();
+                fpsStopwatch.Stop();
                 StatusText.Text = "Stopped";
             }
         }
@@ -544,7 +546,7 @@ namespace ObnoTec.Views.Parts
 
         /// <summary>
         /// Scans from the start on every call, so its cost grows with the whole history. When the
-        /// window holds no samples it returns the full list, not an empty one.
+        /// window holds no samples it returns an empty list.
         /// </summary>
         private IList<Sample> ExtractVisibleRange(IList<Sample> data, double startTime, double endTime)
         {
@@ -560,7 +562,7 @@ namespace ObnoTec.Views.Parts
                     break;
             }
 
-            return visible.Count > 0 ? visible : data;
+            return visible;
         }
 
         /// <summary>
