@@ -28,6 +28,18 @@ namespace ObnoTec.Views
         {
             InitializeComponent();
             Loaded += PatientListView_Loaded;
+            Unloaded += PatientListView_Unloaded;
+        }
+
+        private void PatientListView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is PatientListViewModel viewModel)
+                viewModel.FilterChanged -= ViewModel_FilterChanged;
+        }
+
+        private void ViewModel_FilterChanged(object sender, EventArgs e)
+        {
+            RefreshFilter();
         }
 
         private void PatientListView_Loaded(object sender, RoutedEventArgs e)
@@ -43,7 +55,10 @@ namespace ObnoTec.Views
 
             // Subscribe to filter changes so we can re-run CollectionViewSource.Refresh.
             if (DataContext is PatientListViewModel viewModel)
-                viewModel.FilterChanged += (s, args) => RefreshFilter();
+            {
+                viewModel.FilterChanged -= ViewModel_FilterChanged;
+                viewModel.FilterChanged += ViewModel_FilterChanged;
+            }
         }
 
         private void CollectionViewSource_Filter(object sender, FilterEventArgs e)
@@ -100,6 +115,8 @@ namespace ObnoTec.Views
             _patientSorter.SetSortDirection(sortDesc);
 
             // The header arrow is set here because the DataGrid's own sorting is skipped.
+            foreach (var column in patients.Columns)
+                if (column != e.Column) column.SortDirection = null;
             e.Column.SortDirection = direction;
 
             var view = (FindResource("patientsViewSource") as System.Windows.Data.CollectionViewSource)?.View;
