@@ -188,10 +188,13 @@ namespace ObnoTec
                     backend.Bind($"tcp://127.0.0.1:{_internalProxyPort}");
 
                     
-                    var proxy = new Proxy(frontend, backend);
-                    // Proxy.Start blocks this task's thread while it forwards messages between the
-                    // two sockets.
+                    using var poller = new NetMQPoller { frontend, backend };
+                    var proxy = new Proxy(frontend, backend, null, poller);
+                    // The poller blocks this task's thread while it forwards messages between the
+                    // two sockets, until the token is cancelled.
                     proxy.Start(); 
+                    using (_token.Register(() => poller.Stop()))
+                        poller.Run();
                 }
                 catch (Exception)
                 {
@@ -225,6 +228,8 @@ namespace ObnoTec
                     while (!_token.IsCancellationRequested)
                     {
                         var frames = await subscriberSocket.ReceiveMultipartMessageAsync(4, _token);
+                        if (frames.FrameCount < 2)
+                            continue;
                         var commandType = frames[1].ConvertToString();
 
                         if (commandType == "SYNC")
