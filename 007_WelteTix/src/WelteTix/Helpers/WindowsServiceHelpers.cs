@@ -104,6 +104,16 @@ namespace WelteTix.Helpers
             // when the service reaches Stopped.
             WaitUntilServiceCanAcceptStop(svcName, () =>
             {
+                using (var controller = new ServiceController(svcName))
+                {
+                    controller.Refresh();
+                    if (controller.Status == ServiceControllerStatus.Stopped)
+                    {
+                        onSuccess?.Invoke();
+                        return;
+                    }
+                }
+
                 RunCommandAsAdmin(command, onSuccess: () =>
                 {
                     WaitForServiceStatus(svcName, ServiceControllerStatus.Stopped, onSuccess, onFailure);
