@@ -482,11 +482,12 @@ namespace WelteTix.ViewModels
             
             if (MessageBox.Show(message, migrationTitle, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
+            bool wasStarted = false;
             try
             {
                 IsDatabaseMigrationInProgress = true;
                 Mouse.OverrideCursor = Cursors.Wait;
-                bool wasStarted = IsStarted;
+                wasStarted = IsStarted;
                 if (wasStarted)
                 {
                     await System.Threading.Tasks.Task.Run(() => Stop());
@@ -518,7 +519,7 @@ namespace WelteTix.ViewModels
             catch (Exception ex)
             {
                 MessageBox.Show(Translate.String("MigrationFailed", "Migration failed. See error details below.") + Environment.NewLine + Environment.NewLine + ex.Message, migrationTitle, MessageBoxButton.OK, MessageBoxImage.Error);
-                if (!IsServiceInstalled) {
+                if (wasStarted && !IsServiceInstalled) {
                     try { Start(); } catch { }
                 }
             }
