@@ -1,5 +1,6 @@
 using ObnoTec.Models;
 using ObnoTec.Models.Sessions;
+using ObnoTec.Models.Channels;
 using Xunit;
 
 namespace ObnoTec.Data.Tests;
@@ -46,5 +47,36 @@ public class ModelTests
         Assert.Equal(template.Channel1, t.Channel1);
         Assert.Equal((5L, "Rest", period.Date), (p.Id, p.Name, p.Date));
         Assert.Equal(period.Samples, p.Samples);
+    }
+    [Fact]
+    public void SessionStatisticsOnPlainData()
+    {
+        var workRest = new WorkRestSession();
+        workRest.CalculateStatistics(new Graph
+        {
+            Channel1Emg = new[]
+            {
+                new Sample(0, 2), new Sample(0.5, 2),
+                new Sample(1, 6, SampleType.Prepare | SampleType.Work), new Sample(1.5, 10, SampleType.Work), new Sample(2, 20, SampleType.Work),
+                new Sample(2.5, 2, SampleType.Prepare | SampleType.Release), new Sample(3, 2),
+            }
+        });
+        Assert.Equal(0.5, workRest.Channel1.AverageOnset);
+
+        var etsGraph = new Graph
+        {
+            Channel1Emg = new[] { new Sample(0, 1, SampleType.NormalMep), new Sample(1, 5, SampleType.ThresholdCrossUp), new Sample(3, 1, SampleType.ThresholdCrossDown) },
+            Channel1Threshold = new[] { new Sample(0, 3) }
+        };
+        var ets = new EtsSession { WorkTime = TimeSpan.FromSeconds(5), Trials = 1, TotalTime = TimeSpan.FromSeconds(10), Graph = etsGraph };
+        ets.CalculateStatistics(etsGraph);
+        Assert.Equal(80, ets.AverageScore, 6);
+
+        var device = new DeviceSession { HasTwoChannels = true, AveragemA1 = 10, AveragemA2 = 20, Stim1 = 4, Stim2 = 6 };
+        Assert.Equal((15.0, 5.0), (device.AveragemA, device.Stim));
+
+        var templates = new TemplatesChannel();
+        templates.CalculateStatistics(new[] { new Sample(5, 1), new Sample(6, 1) }, new[] { new Sample(0, 0), new Sample(1, 1) });
+        Assert.Equal(0, templates.AverageDeviation);
     }
 }
