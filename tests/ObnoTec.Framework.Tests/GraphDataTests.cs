@@ -60,6 +60,19 @@ public class GraphDataTests
         buffer.Open().Dispose();
         Assert.True(buffer.IsEmpty);
         Assert.Equal(0, buffer.TriangleCount);
+
+        // Triangles given vertex by vertex count, and those added after a Draw are drawn too.
+        foreach (var (x, y) in new[] { (0, 0), (10, 0), (10, 10) })
+            buffer.Add(new SkiaVertex(x, y, SKColors.Red));
+        Assert.Equal(1, buffer.TriangleCount);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            buffer.Draw(canvas, new SKPaint());
+            foreach (var (x, y) in new[] { (20, 20), (30, 20), (30, 30) })
+                buffer.Add(new SkiaVertex(x, y, SKColors.Red));
+            buffer.Draw(canvas, new SKPaint());
+        }
+        Assert.Equal(SKColors.Red, bitmap.GetPixel(28, 22));
     }
 
     [Fact]
@@ -74,6 +87,9 @@ public class GraphDataTests
         Assert.Equal(data[0], result[0]);
         Assert.Equal(data[999], result[49]);
         Assert.Contains(data[500], result);
+        Assert.Equal(result.Count, result.Distinct().Count());
+        var typed = Enumerable.Range(0, 1000).Select(i => new Sample(i * 0.01, i % 7, i < 500 ? SampleType.Work : SampleType.Rest)).ToList();
+        Assert.Contains(typed[500], LttbDownsampler.Downsample(typed, 50));
         Assert.Same(data, LttbDownsampler.Downsample(data, 2000));
     }
 }

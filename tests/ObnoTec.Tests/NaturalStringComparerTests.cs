@@ -11,5 +11,6 @@ public class NaturalStringComparerTests
         var ids = new[] { "pt10", "Pt9", "P2", null, "P10", "a" };
         var sorted = ids.OrderBy(x => x, new NaturalStringComparer()).ToArray();
         Assert.Equal(new[] { null, "a", "P2", "P10", "Pt9", "pt10" }, sorted);
+        Assert.Equal(new[] { "P2", "P12345678901" }, new[] { "P12345678901", "P2" }.OrderBy(x => x, new NaturalStringComparer()));
     }
 }
