@@ -58,6 +58,7 @@ public class RepositoryTests : IDisposable
         new HomeReportEntryRepository().InsertAll(new[] { new HomeReportEntry { PatientId = patient.Id } });
         new GameStorageRepository().Add(new GameStorage { PatientId = patient.Id, Game = "g" });
         new DeviceReportRepository().Add(new DeviceReport { PatientId = patient.Id, Number = 1, Sessions = new DeviceSession[0] });
+        new ElectrodePlacementRepository().Add(new ElectrodePlacement { SessionId = session.Id, SessionType = Database.GetSessionType(session), Image = 1 });
 
         Assert.Equal(8, patients.GetNextPatientId());
         Assert.True(patients.PatientIdExists("7", 0));
@@ -73,6 +74,7 @@ public class RepositoryTests : IDisposable
         Assert.Empty(new HomeReportEntryRepository().GetAllForPatient(patient.Id));
         Assert.Null(new GameStorageRepository().GetByGameAndPatient("g", patient.Id));
         Assert.Empty(new DeviceReportRepository().GetAll());
+        Assert.Null(new ElectrodePlacementRepository().GetForSession(session));
     }
 
     [Fact]
