@@ -64,6 +64,8 @@ public class DeviceManagerTests
         // high nibble 14: MyoPlus4, an older device that cannot report its id; the first frame also
         // moves the device to the EMG state, which forgets the type, so the second one names it again
         var frame = Frames.Legacy(1, 0xE9, 125, 1, 125, 1, 0, 0, 0, 0);
+        // a resync may start at a legacy frame anywhere in the buffer
+        Assert.True(ProtocolHelper.CanBeStartOfPacket(frame, 0, frame.Length));
         var (manager, _) = Connect(frame, frame);
         try
         {
@@ -173,7 +175,8 @@ public class DeviceManagerTests
     {
         var program = Program.GetProgram(ClinicalMode.MyoPlusContinence, 12);
         Assert.Equal("Prolapse", program.Name);
-        Assert.Equal(PhaseType.Ets, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 1).Type);
+        Assert.Equal(PhaseType.Ets, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 2).Type);
+        Assert.Equal(PhaseType.StimSyn, Program.GetPhase(ClinicalMode.MyoPlusContinence, 12, 4).Type);
         Assert.Null(Program.GetProgram(ClinicalMode.MyoPlusContinence, 0));
         Assert.Equal(EmgEtsStim.ETS, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusContinence, 12));
         Assert.Equal(EmgEtsStim.ESTIM, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusContinence, 1));
