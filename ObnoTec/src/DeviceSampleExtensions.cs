@@ -11,7 +11,7 @@ using StimType = ObnoTec.Models.StimType;
 namespace ObnoTec
 {
     // Should only be used for live plotting.
-    public static class SampleExtensions2
+    public static class DeviceSampleExtensions
     {
         public static StimSample GetStimSample(this Communication.Device device, double time)
         {
