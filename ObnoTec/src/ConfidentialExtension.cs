@@ -47,11 +47,11 @@ namespace ObnoTec
             var multiBinding = new MultiBinding();
             multiBinding.Converter = new Converter();
             // A Binding key is used directly so the text can come from data; any other key is
-            // wrapped in j<object> and read through a property named Key.
+            // wrapped in KeyHolder<object> and read through a property named Key.
             if (key is Binding keyBinding)
                 multiBinding.Bindings.Add(keyBinding);
             else
-                multiBinding.Bindings.Add(new Binding("Key") { Source = new j<object>(key), Mode = BindingMode.OneWay });
+                multiBinding.Bindings.Add(new Binding("Key") { Source = new KeyHolder<object>(key), Mode = BindingMode.OneWay });
             multiBinding.Bindings.Add(new Binding("IsConfidential") { Source = App.Options, Mode = BindingMode.OneWay });
             return multiBinding;
         }

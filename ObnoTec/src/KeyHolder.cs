@@ -3,9 +3,9 @@
  */
 namespace ObnoTec
 {
-    public class j<T>
+    public class KeyHolder<T>
     {
-        public j(T key)
+        public KeyHolder(T key)
         {
             Key = key;
         }
