@@ -59,6 +59,7 @@ public static class DeviceTypeUtility {
             case DeviceType.MyoPlus:
             case DeviceType.MyoPlus1Pro:
             case DeviceType.MyoPlusProSM:
+            case DeviceType.IntelectETS1:
             case DeviceType.Lanmetra:
             case DeviceType.Simplex:
             case DeviceType.Garritia:

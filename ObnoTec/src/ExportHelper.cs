@@ -1,6 +1,7 @@
 /*
  * Turns sessions, EMG sample arrays and patients into Csv grids and saves them, and reads patient
- * lists back from CSV. All session exports share one column table that is built once on first use.
+ * lists back from CSV. All session exports share one column table that is built on first use and
+ * again when the weight setting changes.
  * A single-session file stacks a statistics block, an optional marker table and an EMG block whose
  * row and column layout WriteEmg works out from the sample times. Batch exports write each session
  * to its own CSV in a temp folder, then copy or zip the results, and always delete that folder in
@@ -108,6 +109,8 @@ namespace ObnoTec
         /// the table.
         /// </summary>
         private static CsvColumn[] sessionColumns = null;
+        /// <summary>The weight setting that sessionColumns' weight column was labelled with.</summary>
+        private static WeightUnits sessionColumnsWeightUnits;
         /// <summary>
         /// Session statistics layout shared by ExportSession, ExportAllSessions and both batch
         /// exports, so a column added here appears in every session CSV.
@@ -116,10 +119,11 @@ namespace ObnoTec
         {
             get
             {
-                // Once built, the array is reused, so the unit label on the weight column is fixed
-                // by the weight setting at the moment of first access.
-                if (sessionColumns != null)
+                // Once built, the array is reused until the weight setting changes, so the unit
+                // label on the weight column always names the unit its values are given in.
+                if (sessionColumns != null && sessionColumnsWeightUnits == GetWeightUnitsSafe())
                     return sessionColumns;
+                sessionColumnsWeightUnits = GetWeightUnitsSafe();
 
                 // Columns with a lambda compute their cell from the session itself; for example
                 // Date gives an empty cell for an unset date, FOIS gives an empty cell for 0, and
@@ -454,7 +458,10 @@ namespace ObnoTec
                         var zipPath = Path.ChangeExtension(savePath, ".zip");
                         // Several sessions cannot go into one CSV, so the extension is changed and
                         // the archive is written next to the requested path. Callers must use the
-                        // returned path, because it differs from savePath in this case.
+                        // returned path, because it differs from savePath in this case. An archive
+                        // left there by an earlier export is replaced, as for a .zip target.
+                        if (File.Exists(zipPath))
+                            File.Delete(zipPath);
                         using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                         {
                             foreach (var file in files)

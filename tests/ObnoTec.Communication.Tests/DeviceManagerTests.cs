@@ -41,6 +41,8 @@ public class DeviceManagerTests
             Assert.True(d.IsConnected);
             Assert.Equal(DeviceType.MyoPlus4Pro, d.Type);
             Assert.Equal("myo420p", d.TypeId);
+            // the one-channel ETS that names itself ctt120p has one channel
+            Assert.Equal(1, DeviceTypeUtility.GetChannelCount(DeviceTypeUtility.DeviceIdToType("ctt120p")));
             lock (emg) Assert.Equal((12.5, 2.5), emg[0]);
             Assert.Equal(20.0, d.Threshold1, 3);
             Assert.Equal(TimeSpan.FromSeconds(0.5), d.RestTime);

@@ -158,4 +158,27 @@ public class DatabaseTests
         Assert.Equal(graph.Channel1Emg, encrypted.QueryById<Graph>(graph.Id).Channel1Emg);
         Assert.Equal(Database.Version, encrypted.GetDatabaseVersion());
     }
+
+    public class Renamed
+    {
+        [ObnoTec.Data.ColumnName("Renamed_Id")] public long Id { get; set; }
+        [ObnoTec.Data.ColumnName("Body_Text")] public string Body { get; set; }
+    }
+
+    [Fact]
+    public void ColumnNamesFromTheAttributeServeTheKeyAndTheRead()
+    {
+        using var t = new TestDatabase();
+        var db = Database.Instance;
+        db.CreateTable(typeof(Renamed));
+        var first = new Renamed { Body = "a" };
+        var second = new Renamed { Body = "b" };
+        db.Insert(first);
+        db.Insert(second);
+
+        Assert.Equal("a", db.QueryById<Renamed>(first.Id).Body);
+        db.Delete(first);
+        db.DeleteById<Renamed>(second.Id);
+        Assert.Empty(db.QueryAll<Renamed>());
+    }
 }

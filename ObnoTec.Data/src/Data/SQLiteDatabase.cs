@@ -540,7 +540,7 @@ public class SQLiteDatabase : IDisposable
         var objType = obj.GetType();
         var td = TypeDescription.Get(objType);
 
-        string sql = $"DELETE FROM {td.TableName} WHERE {td.Key!.Name.ToLowerInvariant()}=?";
+        string sql = $"DELETE FROM {td.TableName} WHERE {this.GetColumnName(td.Key!)}=?";
 
         this.Execute(sql, td.Key.GetValue(obj));
     }
@@ -554,7 +554,7 @@ public class SQLiteDatabase : IDisposable
     {
         var td = TypeDescription.Get(typeof(T));
 
-        string sql = $"DELETE FROM {td.TableName} WHERE {td.Key!.Name.ToLowerInvariant()}=?";
+        string sql = $"DELETE FROM {td.TableName} WHERE {this.GetColumnName(td.Key!)}=?";
 
         this.Execute(sql, id);
     }
@@ -569,7 +569,7 @@ public class SQLiteDatabase : IDisposable
     {
         var td = TypeDescription.Get(typeof(T));
 
-        string sql = $"SELECT * FROM {td.TableName} WHERE {td.Key!.Name.ToLowerInvariant()}=?";
+        string sql = $"SELECT * FROM {td.TableName} WHERE {this.GetColumnName(td.Key!)}=?";
 
         return this.QueryRow<T>(sql, id);
     }
@@ -911,7 +911,7 @@ public class SQLiteDatabase : IDisposable
                 field = fieldsDict.Values.FirstOrDefault(f =>
                 {
                     var columnNameAttribute = f.Property.GetCustomAttributes(typeof(ColumnNameAttribute), false).FirstOrDefault() as ColumnNameAttribute;
-                    return columnNameAttribute != null && columnNameAttribute.Name == fieldName;
+                    return columnNameAttribute != null && string.Equals(columnNameAttribute.Name, fieldName, StringComparison.OrdinalIgnoreCase);
                 });
 
                 if (field != null)

@@ -42,12 +42,12 @@ namespace ObnoTec.Controls
             if (pb.Password != newPassword)
             {
                 pb.Password = newPassword;
-                // register handlers
-                pb.PasswordChanged -= RoutedEventHandler;
-                // Removing before adding keeps a single subscription however often a value is
-                // pushed.
-                pb.PasswordChanged += RoutedEventHandler;
             }
+            // register handlers, also when the value pushed is the one the box already holds
+            pb.PasswordChanged -= RoutedEventHandler;
+            // Removing before adding keeps a single subscription however often a value is
+            // pushed.
+            pb.PasswordChanged += RoutedEventHandler;
         }
 
         // this event handler acts as the setter for the Password property from the UI direction
